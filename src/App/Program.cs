@@ -1,0 +1,4 @@
+using Shared.Debug;
+
+Log.Error("client: the start is not joined yet");
+return 1;
