@@ -1,0 +1,26 @@
+namespace Peers;
+
+/// <summary>
+/// Starts every peer of a configuration in this process; tests use it with port 0.
+/// </summary>
+public sealed class PeerHost : IDisposable
+{
+    private PeerHost(PeersConfig config)
+    {
+        Config = config;
+    }
+
+    public PeersConfig Config { get; }
+
+    public PeerCa Ca { get; } = new();
+
+    public static PeerHost Start(PeersConfig config)
+    {
+        var host = new PeerHost(config);
+        return host;
+    }
+
+    public void Dispose()
+    {
+    }
+}

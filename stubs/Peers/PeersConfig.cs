@@ -1,0 +1,38 @@
+using System.Text.Json;
+
+namespace Peers;
+
+/// <summary>
+/// The stand-in's configuration file: who may sign in, and the sites and gateways they reach.
+/// </summary>
+public class PeersConfig
+{
+    public int ControllerPort { get; set; }
+    public List<PeerUser> Users { get; set; } = new();
+    public List<PeerSite> Sites { get; set; } = new();
+
+    public static PeersConfig Load(string path) =>
+        JsonSerializer.Deserialize<PeersConfig>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web))
+        ?? throw new InvalidDataException($"{path} holds no configuration");
+}
+
+public class PeerUser
+{
+    public string Name { get; set; } = "";
+    public string Password { get; set; } = "";
+    public List<string> Sites { get; set; } = new();
+}
+
+public class PeerSite
+{
+    public string Name { get; set; } = "";
+    public string? Description { get; set; }
+    public List<string> Routes { get; set; } = new();
+    public List<PeerGateway> Gateways { get; set; } = new();
+}
+
+public class PeerGateway
+{
+    public string Name { get; set; } = "";
+    public int Port { get; set; }
+}

@@ -1,0 +1,15 @@
+using Peers;
+
+if (args.Length != 1)
+{
+    Console.Error.WriteLine("usage: dotnet run --project stubs/Peers -- <config.json>");
+    return 2;
+}
+
+using var host = PeerHost.Start(PeersConfig.Load(args[0]));
+var stop = new TaskCompletionSource();
+Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
+AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
+Console.WriteLine("peers running; Ctrl+C stops them");
+await stop.Task;
+return 0;
