@@ -17,7 +17,6 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Tokens;
 using Shared.Client.Tokens.Contracts;
-using Shared.Client.Tokens.Exceptions;
 using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Cryptography;
 using Shared.Debug;

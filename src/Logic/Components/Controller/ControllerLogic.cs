@@ -68,48 +68,6 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 
 namespace Shared.Client.Logic.Components.Controller
 {
-    /// <summary>
-    /// Maps the controller's OTP initialization reply to a seed object by its Type string.
-    /// </summary>
-    internal static class OtpSeedContractExtension
-    {
-        internal static IOtpSeed ToSeed(this OtpInitializationResponseContract otpInitializationResponseContract)
-        {
-            switch (otpInitializationResponseContract.Type)
-            {
-                case "Secret":
-                {
-                    Log.Info("New OTP Secret is received.");
-                    return new SecretOtp(otpInitializationResponseContract.Secret, otpInitializationResponseContract.Barcode,
-                        otpInitializationResponseContract.OtpAuthUrl, otpInitializationResponseContract.InputType);
-                }
-                case "RadiusChallenge":
-                {
-                    Log.Info($"Radius Challenge received. Message: {otpInitializationResponseContract.ResponseMessage}");
-                    return new RadiusChallenge(otpInitializationResponseContract.ResponseMessage, otpInitializationResponseContract.State,
-                        otpInitializationResponseContract.Timeout, otpInitializationResponseContract.InputType);
-                }
-                case "Push":
-                {
-                    Log.Info("Push OTP received.");
-                    return new PushOtp(otpInitializationResponseContract.SendPassword, otpInitializationResponseContract.Timeout);
-                }
-                case "Fido2":
-                {
-                    Log.Info("FIDO2 OTP received.");
-                    return new FIDO2Otp(otpInitializationResponseContract.Challenge, otpInitializationResponseContract.IsRegistrationFlow);
-                }
-                // Any Type not matched above, including null, is treated as an already initialized
-                // seed.
-                default:
-                {
-                    Log.Info("OTP seed is already initialized for this user.");
-                    return new NoSeed(otpInitializationResponseContract.InputType);
-                }
-            }
-        }
-    }
-
     public partial class ControllerLogic
     {
         public event LogoutDelegate OnLogout;
