@@ -20,7 +20,7 @@ public static class TokenParser
         var parts = Split(jwt);
         if (Decode<JwtHeader>(parts[0]).Alg != "RS256")
         {
-            throw new CryptographicException("The JWT is not signed with RS256.");
+            throw new CryptographicException("The JWT is not signed with RS256");
         }
 
         using var key = RSA.Create();
@@ -28,7 +28,7 @@ public static class TokenParser
         if (!key.VerifyData(Encoding.ASCII.GetBytes($"{parts[0]}.{parts[1]}"), FromBase64Url(parts[2]),
                             HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
         {
-            throw new CryptographicException("The JWT's signature does not match the key.");
+            throw new CryptographicException("The JWT's signature does not match the key");
         }
 
         return Decode<T>(parts[1]);

@@ -14,13 +14,17 @@ public sealed class PeerHost : IDisposable
 
     public PeerCa Ca { get; } = new();
 
+    public ControllerServer Controller { get; private set; } = null!;
+
     public static PeerHost Start(PeersConfig config)
     {
         var host = new PeerHost(config);
+        host.Controller = new ControllerServer(config, host.Ca);
         return host;
     }
 
     public void Dispose()
     {
+        Controller.Dispose();
     }
 }

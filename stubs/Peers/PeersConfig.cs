@@ -10,6 +10,7 @@ public class PeersConfig
     public int ControllerPort { get; set; }
     public List<PeerUser> Users { get; set; } = new();
     public List<PeerSite> Sites { get; set; } = new();
+    public PeerController Controller { get; set; } = new();
 
     public static PeersConfig Load(string path) =>
         JsonSerializer.Deserialize<PeersConfig>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web))
@@ -21,6 +22,9 @@ public class PeerUser
     public string Name { get; set; } = "";
     public string Password { get; set; } = "";
     public List<string> Sites { get; set; } = new();
+    /// <summary>Signing in needs a one-time code (TOTP) until the device is on-boarded.</summary>
+    public bool Mfa { get; set; }
+    public DateTime? PasswordExpires { get; set; }
 }
 
 public class PeerSite
@@ -29,10 +33,12 @@ public class PeerSite
     public string? Description { get; set; }
     public List<string> Routes { get; set; } = new();
     public List<PeerGateway> Gateways { get; set; } = new();
+    public List<PeerEntitlement> Entitlements { get; set; } = new();
 }
 
 public class PeerGateway
 {
     public string Name { get; set; } = "";
     public int Port { get; set; }
+    public int Weight { get; set; } = 1;
 }

@@ -10,6 +10,7 @@ using var host = PeerHost.Start(PeersConfig.Load(args[0]));
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
 AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
+Console.WriteLine($"controller at {host.Controller.Url} (CA SHA-256 {Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(host.Ca.Certificate.RawData))})");
 Console.WriteLine("peers running; Ctrl+C stops them");
 await stop.Task;
 return 0;

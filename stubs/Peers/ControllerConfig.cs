@@ -1,0 +1,51 @@
+namespace Peers;
+
+/// <summary>The controller stand-in's part of the configuration file ("controller").</summary>
+public class PeerController
+{
+    /// <summary>The API version it speaks (discovery, sites' control channel).</summary>
+    public string ApiVersion { get; set; } = "20";
+    /// <summary>Clients asking for a lower API version get 406.</summary>
+    public string MinimumApiVersion { get; set; } = "18";
+    public string Version { get; set; } = "1.0";
+    public int ClaimsTokenSeconds { get; set; } = 3600;
+    public int EntitlementTokenSeconds { get; set; } = 3600;
+    public int VpnCertificateDays { get; set; } = 30;
+    public List<PeerIdentityProvider> IdentityProviders { get; set; } = new() { new() };
+    /// <summary>Plays a controller that knows only the GET form of OTP seed initialization.</summary>
+    public bool LegacyOtpInitialize { get; set; }
+    /// <summary>Offers a next CA (a fresh one) to signed-in clients.</summary>
+    public bool NextCa { get; set; }
+    /// <summary>How many distinct users may get entitlements; 0: no limit.</summary>
+    public int UserLicenses { get; set; }
+    public List<string> DnsServers { get; set; } = new();
+    public List<string> DnsSearchDomains { get; set; } = new();
+    public int InactivityTimeoutMinutes { get; set; }
+    public string? MessageOfTheDay { get; set; }
+    public string? HelpUrl { get; set; }
+    public string? TrustedNetworkCheckDnsSuffix { get; set; }
+    /// <summary>Scripts every device runs for its on-demand claims.</summary>
+    public List<PeerDeviceScript> DeviceScripts { get; set; } = new();
+    /// <summary>Controller names vouched for in a Verified DNS Names JWT (signed with the stand-in's own key).</summary>
+    public List<string> VerifiedDnsNames { get; set; } = new();
+}
+
+public class PeerIdentityProvider
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; } = "local";
+    public string Type { get; set; } = "Credentials";
+}
+
+public class PeerDeviceScript
+{
+    public string Name { get; set; } = "";
+    public string Content { get; set; } = "";
+}
+
+public class PeerEntitlement
+{
+    public string Name { get; set; } = "";
+    public List<string> Hosts { get; set; } = new();
+    public List<string> AppShortcuts { get; set; } = new();
+}

@@ -1,0 +1,457 @@
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace Peers;
+
+/// <summary>
+/// Stands in for the controller: its REST API over HTTPS on 127.0.0.1, answering from the
+/// configuration. It signs its JWTs (RS256) with its own key and client certificates with the
+/// peers' CA, which the gateways trust.
+/// </summary>
+public sealed class ControllerServer : IDisposable
+{
+    private const string ApiVersionHeader = "Api-Version";
+
+    private readonly PeersConfig _config;
+    private readonly PeerCa _ca;
+    private readonly Lazy<PeerCa> _nextCa = new();
+    private readonly WebApplication _app;
+    private readonly ConcurrentDictionary<string, byte[]> _otpSecrets = new();
+    private readonly ConcurrentDictionary<string, bool> _otpConfirmed = new();
+    private readonly ConcurrentDictionary<string, bool> _signedOut = new();
+    private readonly ConcurrentDictionary<string, bool> _licensed = new();
+
+    public ControllerServer(PeersConfig config, PeerCa ca)
+    {
+        _config = config;
+        _ca = ca;
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.Services.AddSingleton<IHostLifetime, HostedLifetime>();
+        builder.WebHost.ConfigureKestrel(kestrel =>
+            kestrel.Listen(IPAddress.Loopback, config.ControllerPort, listen => listen.UseHttps(ca.IssueServerCertificate("controller"))));
+        _app = builder.Build();
+        _app.Use(GuardAsync);
+        Map();
+        _app.StartAsync().GetAwaiter().GetResult();
+        Url = new Uri(_app.Urls.First());
+    }
+
+    public Uri Url { get; }
+
+    /// <summary>Signs claims, entitlement and on-boarding tokens.</summary>
+    public RSA TokenKey { get; } = RSA.Create(2048);
+
+    /// <summary>Uploaded log packages by id.</summary>
+    public ConcurrentDictionary<string, byte[]> UploadedLogs { get; } = new();
+
+    private PeerController C => _config.Controller;
+
+    /// <summary>The code the user's authenticator app shows now.</summary>
+    public string CurrentOtp(string userName) => Totp(_otpSecrets[userName], DateTimeOffset.UtcNow);
+
+    /// <summary>The payload of a token of that type signed with <see cref="TokenKey"/> and not expired; otherwise null.</summary>
+    public JsonElement? VerifyToken(string? jwt, string type)
+    {
+        var parts = jwt?.Split('.');
+        if (parts is not { Length: 3 })
+        {
+            return null;
+        }
+
+        var payload = Json(() => FromBase64Url(parts[1]));
+        try
+        {
+            if (!TokenKey.VerifyData(Encoding.ASCII.GetBytes($"{parts[0]}.{parts[1]}"), FromBase64Url(parts[2]),
+                                     HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+            {
+                return null;
+            }
+        }
+        catch (FormatException)
+        {
+            return null;
+        }
+
+        return Text(payload, "typ") == type && payload!.Value.TryGetProperty("exp", out var exp) &&
+               exp.GetInt64() > DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? payload : null;
+    }
+
+    public void Dispose()
+    {
+        _app.StopAsync().GetAwaiter().GetResult();
+        _app.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        TokenKey.Dispose();
+    }
+
+    private void Map()
+    {
+        _app.MapGet("/discovery", (string? providerName, HttpContext context) => new
+        {
+            apiVersion = C.ApiVersion,
+            version = C.Version,
+            identityProvider = Provider(p => providerName == null || p.Name == providerName),
+            clientConnections = new[] { $"{context.Request.Scheme}://{context.Request.Host}" }
+        });
+        _app.MapGet("/time", () => new { dateTime = DateTime.UtcNow });
+        _app.MapGet("/identity-providers/{name}", (string name) => Provider(p => p.Name == name));
+        _app.MapGet("/identity-providers/by-id/{id:guid}", (Guid id) => Provider(p => p.Id == id));
+        _app.MapGet("/certificate-authority/ca/", () => new { certificate = _ca.CaPem });
+        _app.MapGet("/certificate-authority/ca/next", (HttpContext context) =>
+        {
+            Bearer(context);
+            return new { certificate = C.NextCa ? _nextCa.Value.CaPem : null };
+        });
+        _app.MapPost("/certificate-authority/csr/client/", (CsrRequest body, HttpContext context) =>
+            new { certificate = SignCsr(Bearer(context).User, body.PublicKey) });
+
+        _app.MapPost("/authentication/", (LoginRequest body) =>
+        {
+            var user = CheckPassword(body);
+            if (user.Mfa && Text(VerifyToken(body.OnBoardingCookie, "onboarding"), "sub") != user.Name)
+            {
+                throw new Reject(412, new
+                {
+                    otpRequired = true,
+                    otpMessage = "Enter the code your authenticator app shows.",
+                    username = user.Name,
+                    message = "This device is not on-boarded yet."
+                });
+            }
+
+            return Authentication(user, body.OnBoardingCookie, body.Device?.DeviceId);
+        });
+        _app.MapPost("/authentication/on-boarding/otp/initialize/", (LoginRequest body) => Seed(CheckPassword(body)));
+        _app.MapPost("/authentication/on-boarding/otp/", (LoginRequest body) =>
+        {
+            var user = CheckPassword(body);
+            CheckOtp(user, body.Otp?.Otp);
+            var cookie = Sign(new { typ = "onboarding", sub = user.Name, exp = Expiry(30 * 86400) });
+            return Authentication(user, cookie, body.Device?.DeviceId);
+        });
+        _app.MapPost("/authentication/otp/initialize/", (OtpInitializeRequest body, HttpContext context) =>
+        {
+            if (C.LegacyOtpInitialize)
+            {
+                throw Fail(405, "OTP seed initialization takes GET here.");
+            }
+
+            var user = Bearer(context).User;
+            Provider(p => p.Id.ToString() == body.ProviderId);
+            return body.UserPassword == user.Password ? Seed(user) : throw Fail(401, "The password is wrong.", "InvalidCredentials");
+        });
+        _app.MapGet("/authentication/otp/initialize/", (HttpContext context) =>
+        {
+            var user = Bearer(context).User;
+            Provider(p => context.Request.Query["provider_id"] == p.Id.ToString());
+            return Seed(user);
+        });
+        _app.MapPost("/authentication/otp/", (OtpRequest body, HttpContext context) =>
+        {
+            var user = Bearer(context).User;
+            CheckOtp(user, body.Otp);
+            return Authentication(user, null, null, body.ClaimSuffix);
+        });
+        _app.MapPost("/authentication/enter-password", (EnterPasswordRequest body, HttpContext context) =>
+        {
+            var user = Bearer(context).User;
+            return body.Password == user.Password
+                ? Authentication(user, null, null, body.ClaimSuffix)
+                : throw Fail(401, "The password is wrong.", "InvalidCredentials");
+        });
+        _app.MapGet("/authentication/refresh-token", (HttpContext context) => Authentication(Bearer(context).User, null, null));
+        _app.MapPost("/authentication/logout/", (HttpContext context) =>
+        {
+            _signedOut[Bearer(context).Jti] = true;
+            return Results.NoContent();
+        });
+
+        _app.MapGet("/authorization/", (HttpContext context) => Authorization(Bearer(context)));
+        _app.MapGet("/device-scripts/download", (HttpContext context) =>
+        {
+            Bearer(context);
+            return new
+            {
+                data = context.Request.Query["name"]
+                              .Select(name => C.DeviceScripts.Find(s => s.Name == name) ?? throw Fail(404, $"No device script '{name}'."))
+                              .Select(script => new { name = script.Name, content = script.Content }).ToList()
+            };
+        });
+        _app.MapPost("/logs/{id}", async (string id, HttpContext context) =>
+        {
+            Bearer(context);
+            if (context.Request.Query["hostname"] != context.Request.Host.Host)
+            {
+                throw Fail(400, "The hostname is not this controller's.");
+            }
+
+            using var content = new MemoryStream();
+            await context.Request.Body.CopyToAsync(content);
+            UploadedLogs[id] = content.ToArray();
+            return Results.NoContent();
+        });
+    }
+
+    /// <summary>Refuses API versions below the minimum (406) and writes every refusal as JSON.</summary>
+    private async Task GuardAsync(HttpContext context, RequestDelegate next)
+    {
+        try
+        {
+            var asked = context.Request.Headers[ApiVersionHeader].ToString();
+            if (asked != "" && Numeric(asked) < Numeric(C.MinimumApiVersion))
+            {
+                throw new Reject(406, new
+                {
+                    message = $"API version {asked} is below this controller's minimum {C.MinimumApiVersion}.",
+                    clientApiVersion = asked,
+                    minimumApiVersion = C.MinimumApiVersion,
+                    controllerApiVersion = C.ApiVersion
+                });
+            }
+
+            await next(context);
+        }
+        catch (Reject reject)
+        {
+            context.Response.StatusCode = reject.Status;
+            await context.Response.WriteAsJsonAsync(reject.Body);
+        }
+    }
+
+    private object Provider(Func<PeerIdentityProvider, bool> match) =>
+        C.IdentityProviders.FirstOrDefault(match) is { } p
+            ? new { id = p.Id, name = p.Name, type = p.Type }
+            : throw Fail(404, "No such identity provider.");
+
+    private PeerUser CheckPassword(LoginRequest login)
+    {
+        if (C.IdentityProviders.All(p => p.Name != login.ProviderName))
+        {
+            throw Fail(401, $"Identity provider '{login.ProviderName}' is unknown.", "UnknownProvider");
+        }
+
+        var user = _config.Users.Find(u => u.Name == login.Username) ?? throw Fail(401, $"User '{login.Username}' is unknown.", "UnknownUser");
+        return user.Password == login.Password ? user : throw Fail(401, "The password is wrong.", "InvalidCredentials");
+    }
+
+    /// <summary>The user of the bearer's claims token, the token's id, and the untrusted device claims if any.</summary>
+    private (PeerUser User, string Jti, JsonElement? Device) Bearer(HttpContext context)
+    {
+        var header = context.Request.Headers.Authorization.ToString();
+        var bearer = header.StartsWith("Bearer ") ? Json(() => Convert.FromBase64String(header[7..])) : null;
+        var claims = VerifyToken(Text(bearer, "claimsToken"), "claims") ?? throw Fail(401, "The claims token is missing, invalid or expired.", "InvalidToken");
+        var jti = Text(claims, "jti")!;
+        if (_signedOut.ContainsKey(jti))
+        {
+            throw Fail(401, "The claims token was signed out.", "InvalidToken");
+        }
+
+        var user = _config.Users.Find(u => u.Name == Text(claims, "sub")) ?? throw Fail(401, "The user is no longer known.", "UnknownUser");
+        var untrusted = Text(bearer, "untrustedClaimsToken");
+        var device = untrusted == null ? null : Json(() => FromBase64Url(untrusted.Split('.')[1]));
+        return untrusted != null && device == null ? throw Fail(400, "The untrusted claims token is not a JWT.") : (user, jti, device);
+    }
+
+    private object Authentication(PeerUser user, string? onBoardingCookie, string? deviceId, string? claimSuffix = null) => new
+    {
+        claimsToken = Sign(new
+        {
+            typ = "claims", sub = user.Name, jti = Guid.NewGuid().ToString("N"), dev = deviceId, acr = claimSuffix,
+            exp = Expiry(C.ClaimsTokenSeconds)
+        }),
+        onDemandClaims = C.DeviceScripts.Select(s => new { name = s.Name, command = "runScript", args = new[] { s.Name } }),
+        deviceScriptChecksums = C.DeviceScripts.Select(s => new { name = s.Name, checksum = Sha256(s.Content) }),
+        // Signed with the stand-in's own key: it does not hold the key that clients trust for these.
+        verifiedDnsNamesJwts = C.VerifiedDnsNames.Count == 0
+            ? Array.Empty<string>()
+            : new[] { Sign(new { expiration = DateTime.UtcNow.AddDays(1), names = C.VerifiedDnsNames, hashes = C.VerifiedDnsNames.Select(Sha256) }) },
+        onBoardingCookie,
+        dnsServers = C.DnsServers,
+        dnsSearchDomains = C.DnsSearchDomains,
+        inactivityTimeoutMinutes = C.InactivityTimeoutMinutes,
+        networkInactivityTimeoutEnabled = C.InactivityTimeoutMinutes > 0,
+        passwordWarning = user.PasswordExpires is { } expires ? new { message = $"Your password expires on {expires:yyyy-MM-dd}.", expires } : null
+    };
+
+    private object Authorization((PeerUser User, string Jti, JsonElement? Device) bearer)
+    {
+        var user = bearer.User;
+        if (C.UserLicenses > 0 && !_licensed.ContainsKey(user.Name) && _licensed.Count >= C.UserLicenses)
+        {
+            throw Fail(402, "All user licences are in use.");
+        }
+
+        _licensed[user.Name] = true;
+        return new
+        {
+            entitlementTokens = _config.Sites.Where(site => user.Sites.Contains(site.Name)).Select(site => Sign(new
+            {
+                typ = "entitlement", sub = user.Name, dev = Text(bearer.Device, "deviceId"), exp = Expiry(C.EntitlementTokenSeconds),
+                siteInfo = new
+                {
+                    name = site.Name, description = site.Description, apiVersion = C.ApiVersion,
+                    gateways = site.Gateways.Select(g => new { name = g.Name, host = "127.0.0.1", port = g.Port, weight = g.Weight })
+                },
+                siteEntitlements = new { entitlements = site.Entitlements }
+            })).ToList(),
+            messageOfTheDay = C.MessageOfTheDay,
+            helpUrl = C.HelpUrl,
+            trustedNetworkCheckDnsSuffix = C.TrustedNetworkCheckDnsSuffix
+        };
+    }
+
+    /// <summary>A client certificate (clientAuth) for the CSR's key, naming the signed-in user.</summary>
+    private string SignCsr(PeerUser user, string csrPem)
+    {
+        CertificateRequest asked;
+        try
+        {
+            asked = CertificateRequest.LoadSigningRequestPem(csrPem, HashAlgorithmName.SHA256);
+        }
+        catch (Exception e) when (e is CryptographicException or ArgumentException)
+        {
+            throw Fail(400, $"The certificate signing request is not valid: {e.Message}");
+        }
+
+        var request = new CertificateRequest(new X500DistinguishedName($"CN={user.Name}"), asked.PublicKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
+        request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.2") }, false));
+        using var certificate = request.Create(_ca.Certificate, DateTimeOffset.UtcNow.AddMinutes(-5),
+                                               DateTimeOffset.UtcNow.AddDays(C.VpnCertificateDays), RandomNumberGenerator.GetBytes(16));
+        return certificate.ExportCertificatePem();
+    }
+
+    /// <summary>A new TOTP secret until the user has confirmed one with a code.</summary>
+    private object Seed(PeerUser user)
+    {
+        if (_otpConfirmed.ContainsKey(user.Name))
+        {
+            return new { type = "None", inputType = "Numeric" };
+        }
+
+        var secret = Base32(_otpSecrets[user.Name] = RandomNumberGenerator.GetBytes(20));
+        return new { type = "Secret", secret, otpAuthUrl = $"otpauth://totp/Peers:{user.Name}?secret={secret}&issuer=Peers", inputType = "Numeric" };
+    }
+
+    private void CheckOtp(PeerUser user, string? otp)
+    {
+        if (!_otpSecrets.TryGetValue(user.Name, out var secret))
+        {
+            throw Fail(401, "No one-time code is set up for this user.", "NoOtpSeed");
+        }
+
+        var now = DateTimeOffset.UtcNow;
+        if (new[] { -30, 0, 30 }.All(shift => Totp(secret, now.AddSeconds(shift)) != otp))
+        {
+            throw Fail(401, "The one-time code is wrong.", "InvalidOtp");
+        }
+
+        _otpConfirmed[user.Name] = true;
+    }
+
+    /// <summary>RFC 6238: HMAC-SHA1, 30-second steps, 6 digits.</summary>
+    private static string Totp(byte[] secret, DateTimeOffset time)
+    {
+        var counter = new byte[8];
+        BinaryPrimitives.WriteInt64BigEndian(counter, time.ToUnixTimeSeconds() / 30);
+        var hash = HMACSHA1.HashData(secret, counter);
+        return ((BinaryPrimitives.ReadInt32BigEndian(hash.AsSpan(hash[^1] & 0x0f)) & 0x7fffffff) % 1_000_000).ToString("D6");
+    }
+
+    private static string Base32(byte[] data)
+    {
+        const string alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
+        var text = new StringBuilder();
+        for (var bit = 0; bit < data.Length * 8; bit += 5)
+        {
+            var chunk = 0;
+            for (var i = bit; i < bit + 5; i++)
+            {
+                chunk = chunk << 1 | (i < data.Length * 8 ? data[i / 8] >> (7 - i % 8) & 1 : 0);
+            }
+
+            text.Append(alphabet[chunk]);
+        }
+
+        return text.ToString();
+    }
+
+    private string Sign(object payload)
+    {
+        var signed = $"{Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { alg = "RS256", typ = "JWT" }))}." +
+                     Base64Url(JsonSerializer.SerializeToUtf8Bytes(payload, JsonSerializerOptions.Web));
+        return $"{signed}.{Base64Url(TokenKey.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))}";
+    }
+
+    private static long Expiry(int seconds) => DateTimeOffset.UtcNow.AddSeconds(seconds).ToUnixTimeSeconds();
+
+    private static Version Numeric(string version) =>
+        Version.TryParse(version.Contains('.') ? version : version + ".0", out var parsed) ? parsed : new Version();
+
+    private static string Sha256(string text) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
+
+    private static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    private static byte[] FromBase64Url(string text)
+    {
+        var base64 = text.Replace('-', '+').Replace('_', '/');
+        return Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='));
+    }
+
+    private static JsonElement? Json(Func<byte[]> bytes)
+    {
+        try
+        {
+            return JsonDocument.Parse(bytes()).RootElement;
+        }
+        catch (Exception e) when (e is FormatException or JsonException or IndexOutOfRangeException)
+        {
+            return null;
+        }
+    }
+
+    private static string? Text(JsonElement? json, string name) =>
+        json is { ValueKind: JsonValueKind.Object } element && element.TryGetProperty(name, out var value) &&
+        value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+
+    private static Reject Fail(int status, string message, string? reason = null) => new(status, new { message, reason });
+
+    private sealed class Reject(int status, object body) : Exception
+    {
+        public int Status { get; } = status;
+        public object Body { get; } = body;
+    }
+
+    /// <summary>Leaves Ctrl+C and SIGTERM to the program that hosts the peers.</summary>
+    private sealed class HostedLifetime : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    }
+
+    private record LoginRequest(string? ProviderName, string? Username, string? Password, DeviceRequest? Device, string? OnBoardingCookie, OtpAnswer? Otp);
+
+    private record DeviceRequest(string? DeviceId);
+
+    private record OtpAnswer(string? Otp, string? State);
+
+    private record OtpInitializeRequest(string? UserPassword, string? ProviderId);
+
+    private record OtpRequest(string? ClaimSuffix, string? Otp);
+
+    private record EnterPasswordRequest(string? ClaimSuffix, string? Password);
+
+    private record CsrRequest(string PublicKey);
+}
