@@ -14,13 +14,17 @@ public sealed class PeerHost : IDisposable
 
     public PeerCa Ca { get; } = new();
 
+    public GatewayServer Gateways { get; private set; } = null!;
+
     public static PeerHost Start(PeersConfig config)
     {
         var host = new PeerHost(config);
+        host.Gateways = new GatewayServer(config, host.Ca);
         return host;
     }
 
     public void Dispose()
     {
+        Gateways.Dispose();
     }
 }

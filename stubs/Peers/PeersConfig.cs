@@ -28,6 +28,7 @@ public class PeerSite
     public string Name { get; set; } = "";
     public string? Description { get; set; }
     public List<string> Routes { get; set; } = new();
+    public List<string> ExcludedRoutes { get; set; } = new();
     public List<PeerGateway> Gateways { get; set; } = new();
 }
 
@@ -35,4 +36,8 @@ public class PeerGateway
 {
     public string Name { get; set; } = "";
     public int Port { get; set; }
+
+    /// <summary>When above 0, the gateway reports this app health after connecting.</summary>
+    public uint AppsTotal { get; set; }
+    public uint AppsUnhealthy { get; set; }
 }

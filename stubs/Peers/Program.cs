@@ -7,6 +7,10 @@ if (args.Length != 1)
 }
 
 using var host = PeerHost.Start(PeersConfig.Load(args[0]));
+foreach (var (name, port) in host.Gateways.Ports)
+{
+    Console.WriteLine($"gateway {name} on 127.0.0.1:{port}");
+}
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
 AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();

@@ -1,15 +1,12 @@
 using System;
-using System.IO;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Text.RegularExpressions;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Vpn;
-using Shared.Exception;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Utility;

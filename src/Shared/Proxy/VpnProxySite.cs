@@ -3,12 +3,9 @@ using Shared.Debug;
 using Shared.Extensions;
 using Shared.Ssl;
 using Shared.Utility;
-using Shared.Utility.Url;
 using Shared.Utility.Version;
 using Shared.Vpn;
-using StreamJsonRpc;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -16,7 +13,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Shared.Proxy
@@ -474,7 +470,7 @@ namespace Shared.Proxy
                             break;
                         }
 
-                        _ = _vpnDevice.SendTo(Name, Encoding.UTF8.GetString(data, dpos, plen));
+                        _vpnDevice.SendTo(Name, Encoding.UTF8.GetString(data, dpos, plen));
                     }
                     break;
 
@@ -608,7 +604,7 @@ namespace Shared.Proxy
                     {
                         // A fragment must carry more than its headers. Anything shorter drops any
                         // partial reassembly, so the next fragment is treated as a first fragment.
-                        if (plen <= (CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE))
+                        if (plen <= CTRL_FRAGMENT_HDR_SIZE)
                         {
                             Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Too short fragment"));
                             fragmentPacketPos = 0;
@@ -625,7 +621,7 @@ namespace Shared.Proxy
                         var total = GetUInt32(packet, off);
                         off += 4;
 
-                        var fragl = (uint)(plen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                        var fragl = (uint)(plen - CTRL_FRAGMENT_HDR_SIZE);
                         // The received count is the number of bytes still to come after this
                         // fragment, so adding this fragment's length gives what remains including
                         // it. The sum is done in ulong so a count near uint.MaxValue cannot wrap.
