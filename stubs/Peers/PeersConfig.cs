@@ -32,6 +32,7 @@ public class PeerSite
     public string Name { get; set; } = "";
     public string? Description { get; set; }
     public List<string> Routes { get; set; } = new();
+    public List<string> ExcludedRoutes { get; set; } = new();
     public List<PeerGateway> Gateways { get; set; } = new();
     public List<PeerEntitlement> Entitlements { get; set; } = new();
 }
@@ -41,4 +42,8 @@ public class PeerGateway
     public string Name { get; set; } = "";
     public int Port { get; set; }
     public int Weight { get; set; } = 1;
+
+    /// <summary>When above 0, the gateway reports this app health after connecting.</summary>
+    public uint AppsTotal { get; set; }
+    public uint AppsUnhealthy { get; set; }
 }
