@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Shared.Client.App;
 using Shared.Client.Logic.Components.Controller.Contracts;
 
 namespace Shared.Client.Tokens;
@@ -50,6 +51,7 @@ public class AuthorizationData
 {
     public List<EntitlementToken> Tokens { get; init; } = new();
     public string? MessageOfTheDay { get; init; }
+    public ControllerDefinedClientSettings? ClientSettings { get; init; }
     public ProfileSettingsContract? ProfileSettings { get; init; }
     public string? HelpUrl { get; init; }
     public string? ClientUpdateUrl { get; init; }

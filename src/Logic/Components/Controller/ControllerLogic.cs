@@ -1,70 +1,24 @@
-using Shared.Accounts;
-using Shared.Base.Helpers;
 using Shared.Base.Types;
-using Shared.Client.Accounts;
 using Shared.Client.Constants;
-using Shared.Client.Environment;
-using Shared.Client.Gateway;
-using Shared.Client.Helper;
-using Shared.Client.Logic.Components.Client;
-using Shared.Client.Logic.Components.Client.Types;
-using Shared.Client.Logic.Components.Controller.Serialization;
-using Shared.Client.Logic.Components.Controller.Serialization.EntitlementToken;
 using Shared.Client.Logic.Components.Controller.Types;
-using Shared.Client.Logic.Components.Service;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Notifications;
 using Shared.Client.Logic.Components.Ui.Notifications.Types;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.Components.Utility;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.Provider;
-using Shared.Client.Logic.Provider.Implementation;
 using Shared.Client.Logic.Provider.Interfaces;
-using Shared.Client.Networking;
-using Shared.Client.Networking.Types;
-using Shared.Client.Platform.IO.Interfaces;
 using Shared.Client.Resources;
-using Shared.Client.Resources.Assets;
-using Shared.Client.Tokens;
-using Shared.Client.Version;
 using Shared.Debug;
-using Shared.Debug.Converters;
-using Shared.Environment;
-using Shared.Helper;
-using Shared.Http;
-using Shared.Http.Constants;
 using Shared.Http.Exceptions;
-using Shared.Http.Types;
-using Shared.Json.FileStream;
-using Shared.Metric;
-using Shared.RestApi;
-using Shared.RestApi.Types;
-using Shared.Security.Cryptography;
-using Shared.Service;
-using Shared.SsmpSocket.Client;
-using System.Linq;
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using System.Web;
 using Shared.Client.Logic.IdentityProviders.Handler;
-using IdentityProviderContract = Shared.Client.Gateway.Contracts.PostAuthentication.IdentityProviderContract;
-using LogData = Shared.Helper.CollectiveFailover.Public.LogData;
-using Shared.Client.Logic.Components.Configuration;
 using Shared.Client.Logic.IdentityProviders;
-using Shared.Client.Logic.Components.Controller.Contracts;
-using Shared.Client.Helper.RestApi;
-using Shared.Checksum;
-using System.Security.Cryptography.X509Certificates;
-using Shared.Sso.Types;
 using Shared.Ssl.Exceptions;
-using Shared.Client.Helper.User;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.UserAction;
-using Shared.Client.Logic.Components.UserAction.Interfaces;
-using Shared.Client.Logic.Components.UserAction.Types.Otp;
 
 namespace Shared.Client.Logic.Components.Controller
 {
@@ -160,7 +114,11 @@ namespace Shared.Client.Logic.Components.Controller
 
                 await InternalProcessAsync(currentTime);
 
-                _controllerRetryTimer.Reset();
+                // A claims token update still pending has failed, and keeps its retry count and timeout.
+                if (_tokenUpdateStatus != TokenUpdateStatus.UpdateClaimsToken)
+                {
+                    _controllerRetryTimer.Reset();
+                }
             }
             catch (CertificateInvalidException e) when (e.InvalidCa)
             {
@@ -226,9 +184,18 @@ namespace Shared.Client.Logic.Components.Controller
                     throw new ApiVersionIncompatibleException($"API Version '{Constants.Api.MinimumApiVersion}' required to connect to and use this controller. API Version {controllerAndActiveOtpResponse.ApiVersion} is not supported and isn't compatible with current client.");
                 }
                 _controllerApi.UpdateApiVersion(controllerAndActiveOtpResponse.ApiVersion);
+                InitializeProviderHandler();
                 _providerHandler.InitializeIdpContract(controllerAndActiveOtpResponse.IdentityProvider);
                 _identityProvider.EvsatixVersion = controllerAndActiveOtpResponse.Version;
                 _controllerApi.ClientConnections = controllerAndActiveOtpResponse.ClientConnections;
+            }
+
+            // Tokens running out (or marked so) ask for a claims token refresh or new entitlements.
+            if (_tokenUpdateStatus == TokenUpdateStatus.NoUpdate)
+            {
+                _tokenUpdateStatus = _tokenProvider.ClaimsTokenValidity != TokenValidity.Valid ? TokenUpdateStatus.RefreshClaimsToken
+                    : _tokenProvider.EntitlementTokensValidity != TokenValidity.Valid ? TokenUpdateStatus.UpdateEntitlement
+                    : TokenUpdateStatus.NoUpdate;
             }
 
             // A refresh request becomes either an interactive renewal or a plain claims token
@@ -236,6 +203,19 @@ namespace Shared.Client.Logic.Components.Controller
             if (ShouldRefreshClaimsToken())
             {
                 UpdateOrRenewClaimsToken();
+            }
+
+            // A session on a fallback profile goes back to the preferred one instead of asking the user.
+            if (_tokenUpdateStatus == TokenUpdateStatus.StartTokenRenewal)
+            {
+                if (OnRefreshSelectedProfile?.Invoke() == true)
+                {
+                    _tokenUpdateStatus = TokenUpdateStatus.TokenRenewalOngoing;
+                }
+                else
+                {
+                    await InitiateTokenRenewalAsync();
+                }
             }
 
             if (ShouldUpdateClaimsToken())
@@ -491,6 +471,50 @@ namespace Shared.Client.Logic.Components.Controller
         {
             _tokenUpdateStatus = TokenUpdateStatus.TokenRenewalOngoing;
             await _userActionLifeCycleLogic.ConsumeAsync(new TokenRenewalConsumable(() => _tokenUpdateStatus = TokenUpdateStatus.UpdateClaimsToken));
+        }
+
+        private async Task UpdateEntitlementToken()
+        {
+            var authorizationData = await _controllerApi.UpdateEntitlementTokensAsync();
+            Log.Info($"Entitlement tokens updated: {authorizationData.Tokens.Count} site(s).");
+        }
+
+        private async Task UpdateVpnCertificateAsync()
+        {
+            if (!await Task.Run(_controllerApi.UpdateVpnCertificate))
+            {
+                Log.Warn($"Controller '{_controllerUrl}' issued no VPN certificate.");
+                return;
+            }
+
+            if (_certificateProvider.CertificationForceUpdate == CertificationForceUpdate.VpnCert)
+            {
+                _certificateProvider.CertificationForceUpdate = CertificationForceUpdate.NoUpdate;
+            }
+        }
+
+        /// <summary>
+        /// Keeps the controller's next CA, so that its switch to it can be followed. A check that
+        /// fails throws and is made again on a later pass.
+        /// </summary>
+        private async Task<bool> CheckForNewCaCertificateAsync()
+        {
+            try
+            {
+                Log.Debug(await _controllerApi.UpdateNextCaCertificateAsync() ? "Next CA certificate kept." : "Controller has no next CA certificate.");
+                return false;
+            }
+            catch (HttpNotFoundException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>The session's claims token is refused: the next update signs in afresh instead of refreshing it.</summary>
+        private void ForceReAuthenticate()
+        {
+            _identityProvider.DiscardToken(false);
+            _tokenProvider.ClaimsTokenValidity = TokenValidity.Expired;
         }
 
         /// <summary>

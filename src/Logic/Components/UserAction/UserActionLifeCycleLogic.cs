@@ -1,0 +1,224 @@
+using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Resources;
+using Shared.Debug;
+using Shared.Http.Exceptions;
+
+namespace Shared.Client.Logic.Components.UserAction;
+
+/// <summary>
+/// Turns consumables into pending user actions with ids, which the UI lists and answers by id.
+/// An answer that needs the controller (a one-time code) is checked with it first; a wrong one
+/// stays pending with its error.
+/// </summary>
+public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi controllerApi) : IDisposable
+{
+    /// <summary>How long a one-time code asked for during a renewal may take.</summary>
+    public static readonly TimeSpan MfaTimeout = TimeSpan.FromMinutes(5);
+
+    private readonly List<(ConsumerAction Action, DateTimeOffset Added)> _pending = new();
+
+    public event Action? OnPendingActionsChanged;
+
+    public IReadOnlyList<ConsumerAction> PendingActions
+    {
+        get
+        {
+            lock (_pending)
+            {
+                return _pending.Select(entry => entry.Action).ToList();
+            }
+        }
+    }
+
+    public ConsumerAction? Find(string id) => PendingActions.FirstOrDefault(action => action.Id == id);
+
+    /// <summary>Adds the consumable as a user action, unless an equal one is pending.</summary>
+    public Task ConsumeAsync(IConsumable consumable)
+    {
+        lock (_pending)
+        {
+            if (_pending.Any(entry => Equals(entry.Action.Consumable, consumable)))
+            {
+                return Task.CompletedTask;
+            }
+
+            _pending.Add((CreateAction(consumable), DateTimeOffset.UtcNow));
+        }
+
+        Log.Info($"User action '{consumable.GetType().Name}' added.");
+        OnPendingActionsChanged?.Invoke();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Takes over the consumables gathered before sign-in; the list is emptied.</summary>
+    public async Task ConsumeAsync(List<IConsumable> consumables)
+    {
+        var handedOver = consumables.ToList();
+        consumables.Clear();
+        foreach (var consumable in handedOver)
+        {
+            await ConsumeAsync(consumable);
+        }
+    }
+
+    /// <summary>
+    /// Answers the action with this id; a null answer declines it (for a renewal MFA: signs out).
+    /// False when no such action is pending.
+    /// </summary>
+    public async Task<bool> RespondAsync(string id, string? answer)
+    {
+        var action = Find(id);
+        if (action == null)
+        {
+            return false;
+        }
+
+        switch (action.Consumable)
+        {
+            case RenewalMfaConsumable mfa when answer == null:
+                Remove(action);
+                mfa.OnLogout();
+                break;
+            case RenewalMfaConsumable mfa:
+                await AnswerMfaAsync(action, mfa, answer);
+                break;
+            case TokenRenewalConsumable renewal:
+                Remove(action);
+                if (answer != null)
+                {
+                    renewal.OnRenew();
+                }
+
+                break;
+            default:
+                Remove(action);
+                break;
+        }
+
+        return true;
+    }
+
+    public void RemoveRequests(Type type)
+    {
+        lock (_pending)
+        {
+            if (_pending.RemoveAll(entry => type.IsInstanceOfType(entry.Action) || type.IsInstanceOfType(entry.Action.Consumable)) == 0)
+            {
+                return;
+            }
+        }
+
+        OnPendingActionsChanged?.Invoke();
+    }
+
+    /// <summary>Drops renewal MFA requests that were not answered in time.</summary>
+    public Task ProcessAsync()
+    {
+        List<ConsumerAction> expired;
+        lock (_pending)
+        {
+            expired = _pending.Where(entry => entry.Action.Consumable is RenewalMfaConsumable && DateTimeOffset.UtcNow - entry.Added > MfaTimeout)
+                .Select(entry => entry.Action).ToList();
+        }
+
+        foreach (var action in expired.Where(Remove))
+        {
+            Log.Info("One-time code for the renewal was not given in time.");
+            ((RenewalMfaConsumable)action.Consumable!).OnMfaExpired();
+        }
+
+        return Task.CompletedTask;
+    }
+
+    public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider, bool isLogin) => new(identityProvider, isLogin);
+
+    /// <summary>Ends a pending token renewal: without an error its action goes, with one it shows the error.</summary>
+    public void TokenRenewalResult(ErrorMessage? errorMessage)
+    {
+        var renewals = PendingActions.Where(action => action.Consumable is TokenRenewalConsumable).ToList();
+        foreach (var renewal in renewals)
+        {
+            if (errorMessage == null)
+            {
+                Remove(renewal);
+            }
+            else
+            {
+                renewal.ErrorMessage = errorMessage;
+            }
+        }
+
+        if (errorMessage != null && renewals.Count > 0)
+        {
+            OnPendingActionsChanged?.Invoke();
+        }
+    }
+
+    public void Dispose()
+    {
+        lock (_pending)
+        {
+            _pending.Clear();
+        }
+
+        OnPendingActionsChanged?.Invoke();
+    }
+
+    private async Task AnswerMfaAsync(ConsumerAction action, RenewalMfaConsumable mfa, string otp)
+    {
+        try
+        {
+            var response = await controllerApi.ValidateOnBoardingOtpAsync(loginData.IdentityProvider, loginData.OnBoardingOtpSeed, otp, () => Find(action.Id) == null);
+            if (response != null && Remove(action))
+            {
+                mfa.OnNewToken(response);
+            }
+        }
+        catch (HttpException e)
+        {
+            Log.Warn($"One-time code refused: {e.Message}");
+            action.ErrorMessage = new ErrorMessage(DisplayMessages.LoginFailed, e.StatusCode);
+            OnPendingActionsChanged?.Invoke();
+        }
+        catch (IOException e)
+        {
+            Log.Error($"Controller unreachable while checking the one-time code: {e.Message}");
+            Remove(action);
+            mfa.OnFailover();
+        }
+    }
+
+    private bool Remove(ConsumerAction action)
+    {
+        lock (_pending)
+        {
+            if (_pending.RemoveAll(entry => entry.Action == action) == 0)
+            {
+                return false;
+            }
+        }
+
+        OnPendingActionsChanged?.Invoke();
+        return true;
+    }
+
+    private static ConsumerAction CreateAction(IConsumable consumable)
+    {
+        var name = consumable.GetType().Name.Replace("Consumable", "");
+        var kind = char.ToLowerInvariant(name[0]) + name[1..];
+        return consumable switch
+        {
+            PasswordWarningConsumable warning => new PasswordExpirationAction(warning),
+            MotdConsumable motd => new ConsumerAction(kind) { Message = motd.Message, Consumable = consumable },
+            RenewalMfaConsumable mfa => new ConsumerAction(kind) { Message = mfa.OtpMessage, Consumable = consumable },
+            _ => new ConsumerAction(kind) { Consumable = consumable }
+        };
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Provider.Interfaces;
+
+public interface ISiteStatusProvider
+{
+    bool Suspended { get; }
+}
