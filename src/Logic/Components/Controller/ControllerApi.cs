@@ -15,6 +15,7 @@ using Shared.Client.Tokens;
 using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Debug;
 using Shared.Http.Exceptions;
+using Shared.Ssl.Exceptions;
 using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Controller;
@@ -271,8 +272,14 @@ public class ControllerApi(ITokenProvider tokenProvider, ICertificateProvider ce
         }
     }
 
+    /// <summary>Never without a CA: a connection trusting any server is only for fetching the CA.</summary>
     private void Connect(string? caCert)
     {
+        if (string.IsNullOrEmpty(caCert))
+        {
+            throw new CertificateInvalidException($"No CA certificate is known for '{_controllerUrl}'.", true);
+        }
+
         _fetcher?.Dispose();
         _restFetcher = new RestFetcher(_controllerUrl!.Url, caCert);
         _fetcher = new ControllerFetcher(_restFetcher, _controllerUrl.Url.Host);
