@@ -6,6 +6,7 @@ using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Notifications;
 using Shared.Client.Logic.Components.Ui.Notifications.Types;
 using Shared.Client.Logic.Components.UserAction;
@@ -120,6 +121,33 @@ public sealed class ControllerSignInTests : IDisposable
         Assert.Equal("bob", _tokens.AuthenticationData!.ClaimsToken.UserName);
         Assert.Equal("Lab", _tokens.AuthorizationData!.Tokens.Single().SiteInfo.Name);
         Assert.NotNull(_certificates.VpnCertificate);
+    }
+
+    [Fact]
+    public async Task UserActionsAreListedAndAnsweredById()
+    {
+        var loginData = await SignInAsync("alice", "a-pw");
+        loginData.Consumables.AddRange([MotdConsumable.GetFullScreen("ctl", "Hello"), MotdConsumable.GetFullScreen("ctl", "Hello"), new PasswordWarningConsumable("Soon", DateTime.UtcNow)]);
+        var renewed = false;
+        PostAuthenticationResponse? mfaToken = null;
+        var actions = new UserActionLifeCycleLogic(loginData, _api);
+        await actions.ConsumeAsync(loginData.Consumables);
+        await actions.ConsumeAsync(new TokenRenewalConsumable(() => renewed = true));
+        await actions.ConsumeAsync(new RenewalMfaConsumable("Code?", response => mfaToken = response, () => { }, () => { }, () => { }));
+        Assert.Empty(loginData.Consumables);
+        Assert.Equal(["motd", "passwordExpiration", "tokenRenewal", "renewalMfa"], actions.PendingActions.Select(action => action.Kind));
+
+        actions.RemoveRequests(typeof(PasswordExpirationAction));
+        var mfa = actions.PendingActions[2];
+        Assert.True(await actions.RespondAsync(mfa.Id, "000000"));
+        Assert.Equal(401, mfa.ErrorMessage!.Code);
+        Assert.Null(mfaToken);
+
+        Assert.True(await actions.RespondAsync(actions.PendingActions[1].Id, "new-pw"));
+        Assert.True(renewed);
+        Assert.Equal("new-pw", ((CredentialsProvider)loginData.IdentityProvider).Password);
+        Assert.False(await actions.RespondAsync("unknown", null));
+        Assert.Equal(["motd", "renewalMfa"], actions.PendingActions.Select(action => action.Kind));
     }
 
     private ControllerLogic Upkeep(LoginData loginData) =>

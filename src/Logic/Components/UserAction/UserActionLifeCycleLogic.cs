@@ -1,6 +1,7 @@
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
@@ -13,18 +14,16 @@ using Shared.Http.Exceptions;
 namespace Shared.Client.Logic.Components.UserAction;
 
 /// <summary>
-/// Turns consumables into pending user actions with ids, which the UI lists and answers by id.
-/// An answer that needs the controller (a one-time code) is checked with it first; a wrong one
-/// stays pending with its error.
+/// Turns consumables into pending user actions with ids, shown among the status provider's
+/// pending consumer actions and answered by id. An answer that needs the controller (a one-time
+/// code) is checked with it first; a wrong one stays pending with its error.
 /// </summary>
-public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi controllerApi) : IDisposable
+public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi controllerApi, StatusProvider? statusProvider = null) : IDisposable
 {
     /// <summary>How long a one-time code asked for during a renewal may take.</summary>
     public static readonly TimeSpan MfaTimeout = TimeSpan.FromMinutes(5);
 
     private readonly List<(ConsumerAction Action, DateTimeOffset Added)> _pending = new();
-
-    public event Action? OnPendingActionsChanged;
 
     public IReadOnlyList<ConsumerAction> PendingActions
     {
@@ -42,6 +41,7 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
     /// <summary>Adds the consumable as a user action, unless an equal one is pending.</summary>
     public Task ConsumeAsync(IConsumable consumable)
     {
+        var action = CreateAction(consumable);
         lock (_pending)
         {
             if (_pending.Any(entry => Equals(entry.Action.Consumable, consumable)))
@@ -49,11 +49,11 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
                 return Task.CompletedTask;
             }
 
-            _pending.Add((CreateAction(consumable), DateTimeOffset.UtcNow));
+            _pending.Add((action, DateTimeOffset.UtcNow));
         }
 
-        Log.Info($"User action '{consumable.GetType().Name}' added.");
-        OnPendingActionsChanged?.Invoke();
+        Log.Info($"User action '{action.Kind}' ({action.Id}) added.");
+        statusProvider?.AddPendingConsumerAction(action);
         return Task.CompletedTask;
     }
 
@@ -93,6 +93,12 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
                 Remove(action);
                 if (answer != null)
                 {
+                    // A password provider takes the answer as its (new) password.
+                    if (loginData.IdentityProvider is CredentialsProvider credentials)
+                    {
+                        credentials.Password = answer;
+                    }
+
                     renewal.OnRenew();
                 }
 
@@ -107,15 +113,10 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
 
     public void RemoveRequests(Type type)
     {
-        lock (_pending)
+        foreach (var action in PendingActions.Where(action => type.IsInstanceOfType(action) || type.IsInstanceOfType(action.Consumable)))
         {
-            if (_pending.RemoveAll(entry => type.IsInstanceOfType(entry.Action) || type.IsInstanceOfType(entry.Action.Consumable)) == 0)
-            {
-                return;
-            }
+            Remove(action);
         }
-
-        OnPendingActionsChanged?.Invoke();
     }
 
     /// <summary>Drops renewal MFA requests that were not answered in time.</summary>
@@ -157,18 +158,16 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
 
         if (errorMessage != null && renewals.Count > 0)
         {
-            OnPendingActionsChanged?.Invoke();
+            statusProvider?.SendCurrentState();
         }
     }
 
     public void Dispose()
     {
-        lock (_pending)
+        foreach (var action in PendingActions)
         {
-            _pending.Clear();
+            Remove(action);
         }
-
-        OnPendingActionsChanged?.Invoke();
     }
 
     private async Task AnswerMfaAsync(ConsumerAction action, RenewalMfaConsumable mfa, string otp)
@@ -185,7 +184,7 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
         {
             Log.Warn($"One-time code refused: {e.Message}");
             action.ErrorMessage = new ErrorMessage(DisplayMessages.LoginFailed, e.StatusCode);
-            OnPendingActionsChanged?.Invoke();
+            statusProvider?.SendCurrentState();
         }
         catch (IOException e)
         {
@@ -205,7 +204,7 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
             }
         }
 
-        OnPendingActionsChanged?.Invoke();
+        statusProvider?.RemovePendingConsumerActions(pending => pending == action);
         return true;
     }
 
