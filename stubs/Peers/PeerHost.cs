@@ -21,7 +21,7 @@ public sealed class PeerHost : IDisposable
     {
         var host = new PeerHost(config);
         host.Controller = new ControllerServer(config, host.Ca);
-        host.Gateways = new GatewayServer(config, host.Ca);
+        host.Gateways = new GatewayServer(config, host.Ca, host.Controller);
         return host;
     }
 

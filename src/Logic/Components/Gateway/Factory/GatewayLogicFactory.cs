@@ -1,12 +1,8 @@
 using Shared.Base.Types;
 using Shared.Base.Stream.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
-using Shared.Client.Host;
-using Shared.Client.Logic.Components.Common;
-using Shared.Client.Logic.Components.Connection;
 using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.ControlChannel.Factory;
-using Shared.Client.Logic.Components.ControlChannel.SendWork;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Provider;

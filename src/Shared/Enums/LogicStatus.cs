@@ -1,0 +1,7 @@
+namespace Shared.Enums;
+
+public enum LogicStatus
+{
+    Working,
+    Online
+}
