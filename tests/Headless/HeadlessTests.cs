@@ -1,0 +1,132 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Shared.Base.Types;
+using Shared.Client.App;
+using Shared.Client.App.Configuration;
+using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Service.Configurator;
+using Shared.Service.Headless;
+using Xunit;
+
+namespace Client.Tests.Headless;
+
+public class HeadlessTests
+{
+    private static readonly string Link = $"https://127.0.0.1:8443/?idp=local&ca={new string('c', 64)}&name=Office";
+
+    private class FakeSession(Profile profile) : ISessionLogic
+    {
+        public List<string> Calls { get; } = new();
+        public ConnectionStatus ConnectionStatus { get; set; } = ConnectionStatus.Connected;
+        public bool IsSuspended { get; set; }
+        public Profile Profile { get; } = profile;
+        public DateTimeOffset UnavailableAt { get; set; }
+        public ControllerDefinedClientSettings? ClientSettings => null;
+        public string? HelpUrl => null;
+        public Task ProcessAsync(Time currentTime) => Task.CompletedTask;
+        public Task SuspendAsync(bool byPolicy = false) { Calls.Add("suspend"); IsSuspended = true; return Task.CompletedTask; }
+        public void Resume() { Calls.Add("resume"); IsSuspended = false; }
+        public void Logout(bool removeCredentials, ErrorMessage? errorMessage = null) => Calls.Add($"logout {removeCredentials}");
+        public void ClearLoginErrorMessage() { }
+        public void PortalBannerShown() { }
+        public Task HandleProfileConfigurationChangedAsync(Func<Task> apply) => Task.CompletedTask;
+        public void LogExtraInfo(string systemTempDir) { }
+        public void Dispose() { }
+    }
+
+    private sealed record Service(string Folder, SettingsManager Settings, SecureStorage Storage, ConfiguratorManager Manager,
+        AlwaysOnHeadlessPlatformTools Tools, StatusProvider StatusProvider, ServiceUiHandler Ui, ConfigureParser Parser)
+    {
+        public Task<string> SendAsync(string line) => Parser.HandleAsync(line, Ui);
+    }
+
+    private static Service NewService()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var settings = new SettingsManager(folder, true);
+        var storage = new SecureStorage(folder);
+        var tools = new AlwaysOnHeadlessPlatformTools();
+        var setup = new Setup(settings, storage);
+        var statusProvider = new StatusProvider(new AppSettings(setup) { ClientType = ClientType.Headless },
+            new AppConfiguration(settings, storage, tools));
+        var manager = new ConfiguratorManager(folder, settings, storage);
+        var ui = new ServiceUiHandler(statusProvider, manager, tools);
+        return new Service(folder, settings, storage, manager, tools, statusProvider, ui, new ConfigureParser(manager, setup));
+    }
+
+    [Fact]
+    public async Task ConfigureCommandsChangeTheConfiguration()
+    {
+        var s = NewService();
+        Assert.StartsWith("ok: profile 'Office'", await s.SendAsync($"configure --url {Link} --username alice --password \"a secret\""));
+        Assert.Equal(Link, s.Manager.ControllerUrl!.OriginalString);
+        Assert.Equal("Office", s.StatusProvider.AppSettings.Setup.SelectedProfileName);
+        Assert.Equal(("alice", "a secret"), (s.Manager.GetCredentials()!.UserName, s.Manager.GetCredentials()!.Password));
+
+        var file = Path.Combine(s.Folder, "device.p12");
+        using (var key = RSA.Create(2048))
+        {
+            var request = new CertificateRequest("CN=device-1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
+            File.WriteAllBytes(file, certificate.Export(X509ContentType.Pkcs12, "pin"));
+        }
+
+        Assert.StartsWith("error:", await s.SendAsync($"configure --certificate {file} --certificate-password wrong"));
+        Assert.Null(s.Manager.GetAuthenticationCert());
+        Assert.Equal("ok: certificate 'device-1', preferred certificate 'device 1'",
+            await s.SendAsync($"configure --certificate {file} --certificate-password pin --certificate-name \"device 1\""));
+        Assert.Equal("device-1", new ConfiguratorManager(s.Folder, s.Settings, s.Storage).GetAuthenticationCert()!.Name);
+        Assert.Equal("device 1", s.Manager.PreferredAuthenticationCertificateName);
+
+        s.Storage.StoreCaCertificate("127.0.0.1:8443", "MIIB");
+        s.Settings.ProfilesControlledByAdminCollectives = ["127.0.0.1#" + new string('c', 64)];
+        Assert.StartsWith("ok:", await s.SendAsync("configure --remove-credentials --remove-certificate --remove-certificate-name " +
+                                              "--remove-ca 127.0.0.1:8443 --remove-admin-profiles --remove-url"));
+        Assert.Null(s.Manager.GetCredentials());
+        Assert.Null(s.Manager.GetAuthenticationCert());
+        Assert.Null(s.Manager.PreferredAuthenticationCertificateName);
+        Assert.Null(s.Manager.ControllerUrl);
+        Assert.Equal("", s.Storage.FetchCaCertificate("127.0.0.1:8443", false));
+        Assert.Null(s.Settings.ProfilesControlledByAdminCollectives);
+
+        File.WriteAllText(Path.Combine(s.Folder, "configurator.json"), $"{{\"controllerUrl\": \"{Link}\"}}");
+        Assert.Equal("ok: configuration reloaded", await s.SendAsync("configure --reload"));
+        Assert.Equal(Link, s.Manager.ControllerUrl!.OriginalString);
+    }
+
+    [Fact]
+    public async Task WrongCommandsGetTheUsage()
+    {
+        var s = NewService();
+        foreach (var line in new[] { "", "hello", "status now", "configure", "configure --url", "configure --username bob",
+                     "configure --reload --reload", "configure --colour red" })
+        {
+            Assert.Equal(ConfigureParser.Usage, await s.SendAsync(line));
+        }
+
+        Assert.StartsWith("error: A profile link", await s.SendAsync("configure --url http://example"));
+        Assert.Null(s.Manager.ControllerUrl);
+    }
+
+    [Fact]
+    public async Task PauseStopsTheSessionsWorkAndResumeRestartsIt()
+    {
+        var s = NewService();
+        await s.SendAsync($"configure --url {Link}");
+        var session = new FakeSession(s.StatusProvider.SetupLogic.SelectedProfile!);
+        s.StatusProvider.CurrentSession = session;
+
+        Assert.Equal("ok: paused", await s.SendAsync("pause"));
+        Assert.False(s.Tools.ShouldIBeRunning);
+        Assert.StartsWith("Connected (paused), profile 'Office'", await s.SendAsync("status"));
+        Assert.Equal("ok: resumed", await s.SendAsync("resume"));
+        Assert.True(s.Tools.ShouldIBeRunning);
+        Assert.Equal(["suspend", "resume"], session.Calls);
+    }
+}
