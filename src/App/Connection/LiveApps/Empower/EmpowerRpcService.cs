@@ -812,6 +812,6 @@ public class EmpowerRpcService(
         // RemoteInvocationException back to the caller as a JSON-RPC error with code -10 and
         // message "Not allowed". Every caller runs this check before building a contract, so a
         // refused call never reaches the contract logic.
-        throw new RemoteInvocationException("Not allowed", -10, (Exception?)null);
+        throw new RemoteInvocationException("Not allowed", -10, (object?)null);
     }
 }
