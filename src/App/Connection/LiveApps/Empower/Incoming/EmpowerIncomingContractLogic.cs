@@ -18,13 +18,13 @@ public interface IUiSession
 {
     IActionCenter ActionCenter { get; }
 
+    SessionDetailsHandler SessionDetailsHandler { get; }
+
     /// <summary>
     /// Answers one of the session's user actions; a null answer declines it. False when the
     /// session has no action of that id.
     /// </summary>
     Task<bool> RespondToUserActionAsync(string id, string? answer);
-
-    SessionDetailsHandler SessionDetailsHandler { get; }
 }
 
 /// <summary>
@@ -39,6 +39,7 @@ public class EmpowerIncomingContractLogic(StatusProvider statusProvider, AppConf
     public AppConfiguration AppConfiguration { get; } = appConfiguration;
     public SetupLogic SetupLogic => StatusProvider.SetupLogic;
     public ISessionLogic? Session => StatusProvider.CurrentSession;
+    public IUiSession UiSession => Session as IUiSession ?? throw new InvalidOperationException("No profile is signed in");
 
     /// <summary>
     /// Runs the logic off the caller's synchronization context, so that a logic waiting on the
@@ -56,8 +57,6 @@ public class EmpowerIncomingContractLogic(StatusProvider statusProvider, AppConf
             return ResponseContract.Failed(ex.Message);
         }
     }
-
-    public IUiSession UiSession => Session as IUiSession ?? throw new InvalidOperationException("No profile is signed in");
 
     public ConsumerAction? FindAction(string? id) =>
         StatusProvider.GetPendingConsumerActions().FirstOrDefault(action => action.Id == id);
