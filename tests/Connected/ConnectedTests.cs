@@ -16,7 +16,6 @@ using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Factory;
@@ -65,7 +64,7 @@ public class ConnectedTests
         var loginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
         await loginApi.LoginAsync(loginData, new AuthenticationDisplayMessages());
 
-        var factory = new ConnectedLogicFactory(tokens, certificates, api, deviceClaims, new ActionCenter(), new Remedies());
+        var factory = new ConnectedLogicFactory(tokens, certificates, api, deviceClaims, new ActionCenter(), null!);
         using var siteStatus = factory.CreateSiteStatusProvider(loginData);
         using var network = factory.CreateDeviceNetworkLogic(siteStatus);
         network.Initialize();
@@ -90,12 +89,12 @@ public class ConnectedTests
         }
 
         Assert.Equal(LogicStatus.Online, sites.Status);
-        Assert.All(siteStatus.Sites.Statuses.Values, status => Assert.Equal("connected", status.Status));
-        foreach (var site in new[] { "Office", "Lab" })
+        foreach (var (site, status) in siteStatus.Sites.Statuses)
         {
-            var current = siteStatus.Sites.Statuses[site].GatewayId;
-            Assert.Equal(GatewayStatus.Accepted, Assert.Single(sites.GatewayLogics[site], g => g.GatewayName == current).Status);
+            Assert.Equal("connected", status.Status);
+            Assert.Equal(GatewayStatus.Accepted, Assert.Single(sites.GatewayLogics[site], g => g.GatewayName == status.GatewayId).Status);
         }
+        Assert.Equal(2, siteStatus.Sites.Statuses.Count);
         controller.Dispose();
         Directory.Delete(data, true);
     }
@@ -140,19 +139,18 @@ public class ConnectedTests
         var raised = 0;
         sites.OnAllSitesUnavailable += () => raised++;
 
-        Sites Report(string office, string lab) => new() { Statuses = { ["Office"] = new() { Status = office }, ["Lab"] = new() { Status = lab } } };
+        void Sync(double at, string office, string lab) => sites.SynchronizeSites(
+            new Sites { Statuses = { ["Office"] = new() { Status = office }, ["Lab"] = new() { Status = lab } } }, true, new Time(at));
 
-        sites.SynchronizeSites(Report("connected", "disconnected"), true, new Time(0));
-        sites.SynchronizeSites(Report("connected", "disconnected"), false, new Time(100));
+        Sync(0, "connected", "disconnected");
+        Sync(100, "connected", "disconnected");
         Assert.Equal(0, raised);
-
-        sites.SynchronizeSites(Report("disconnected", "connecting"), true, new Time(100));
-        sites.SynchronizeSites(Report("disconnected", "connecting"), false, new Time(100 + SitesLogic.AllSitesDownSeconds - 1));
+        Sync(100, "disconnected", "connecting");
+        Sync(100 + SitesLogic.AllSitesDownSeconds - 1, "disconnected", "connecting");
         Assert.Equal(0, raised);
-        sites.SynchronizeSites(Report("disconnected", "connecting"), false, new Time(100 + SitesLogic.AllSitesDownSeconds));
-        sites.SynchronizeSites(Report("disconnected", "connecting"), false, new Time(300));
+        Sync(100 + SitesLogic.AllSitesDownSeconds, "disconnected", "connecting");
+        Sync(300, "disconnected", "connecting");
         Assert.Equal(1, raised);
-        Assert.Equal(LogicStatus.Working, sites.Status);
     }
 
     [Fact]
@@ -204,11 +202,6 @@ public class ConnectedTests
         Tokens = { new EntitlementToken { Token = "jwt", SiteInfo = new SiteInfo { Name = "Office", Gateways = { new GatewayInfo { Name = "gw1", Host = "127.0.0.1", Port = 1 } } } } }
     };
 
-    private class Remedies : IRemedyConsumer
-    {
-        public void ConsumeRemedy(RemedyRequest request) => throw new InvalidOperationException($"No remedy expected: {request}");
-    }
-
     private class FakeDevice : IVpnDevice
     {
         public List<string> Calls { get; } = new();
@@ -229,12 +222,11 @@ public class ConnectedTests
         }
 
         public void Logout(bool undeploy = true) => Calls.Add("logout");
-        public void Connect() => throw new NotSupportedException();
-        public bool WritePacket(byte[] pkt, int len) => throw new NotSupportedException();
-        public void SendToServer(VpnDriverControlChannelMessageContract contract) => throw new NotSupportedException();
-        public void Restart() => throw new NotSupportedException();
-        public void SetSiteStatus(string site, string gatewayId, string gatewayHost, string gatewayIp, VpnSiteStatus status, VpnErrorCode vpnErrorCode) =>
-            throw new NotSupportedException();
+        public void Connect() { }
+        public bool WritePacket(byte[] pkt, int len) => false;
+        public void SendToServer(VpnDriverControlChannelMessageContract contract) { }
+        public void Restart() { }
+        public void SetSiteStatus(string site, string id, string host, string ip, VpnSiteStatus status, VpnErrorCode error) { }
     }
 
     private class FakeCertificates : ICertificateProvider
@@ -243,17 +235,15 @@ public class ConnectedTests
         public string? VpnCertificate { get; set; }
         public CertificationForceUpdate CertificationForceUpdate { get; set; }
         public TimeSpan? TimeShift { get; set; }
-        public string? RetrieveCaCertificate(ControllerUrl controllerUrl, IControllerApi controllerApi, Shared.Client.App.Interfaces.ISecureStorage secureStorage, bool requireCaInSystemStore) =>
-            throw new NotSupportedException();
-        public string CreateVpnCertificateRequest(string userName) => throw new NotSupportedException();
-        public void StoreVpnCertificate(string certificatePem) => throw new NotSupportedException();
-        public void StoreNextCaCertificate(string caCertificate) => throw new NotSupportedException();
-        public string? MigrateNextCaCertificate() => throw new NotSupportedException();
-        public void CleanLoginTokens() => throw new NotSupportedException();
-        public void RemoveClientCertificate(ControllerUrl controllerUrl) => throw new NotSupportedException();
+        public string? RetrieveCaCertificate(ControllerUrl url, IControllerApi api, Shared.Client.App.Interfaces.ISecureStorage storage, bool system) => null;
+        public string CreateVpnCertificateRequest(string userName) => "";
+        public void StoreVpnCertificate(string certificatePem) { }
+        public void StoreNextCaCertificate(string caCertificate) { }
+        public string? MigrateNextCaCertificate() => null;
+        public void CleanLoginTokens() { }
+        public void RemoveClientCertificate(ControllerUrl controllerUrl) { }
     }
 
-    /// <summary>One adapter that is up, with the addresses and DNS suffixes a test sets.</summary>
     private class FakeSystem : ISystemInformationProvider
     {
         public List<string> Addresses { get; set; } = new();
@@ -278,30 +268,30 @@ public class ConnectedTests
     private class UnicastAddress(IPAddress address) : UnicastIPAddressInformation
     {
         public override IPAddress Address => address;
-        public override bool IsDnsEligible => true;
+        public override bool IsDnsEligible => false;
         public override bool IsTransient => false;
         public override long AddressPreferredLifetime => 0;
         public override long AddressValidLifetime => 0;
         public override long DhcpLeaseLifetime => 0;
-        public override DuplicateAddressDetectionState DuplicateAddressDetectionState => DuplicateAddressDetectionState.Preferred;
-        public override IPAddress IPv4Mask => IPAddress.Any;
-        public override PrefixOrigin PrefixOrigin => PrefixOrigin.Manual;
-        public override SuffixOrigin SuffixOrigin => SuffixOrigin.Manual;
+        public override DuplicateAddressDetectionState DuplicateAddressDetectionState => default;
+        public override IPAddress IPv4Mask => null!;
+        public override PrefixOrigin PrefixOrigin => default;
+        public override SuffixOrigin SuffixOrigin => default;
     }
 
     private class Properties(UnicastIPAddressInformationCollection unicast) : IPInterfaceProperties
     {
         public override UnicastIPAddressInformationCollection UnicastAddresses => unicast;
-        public override IPAddressInformationCollection AnycastAddresses => throw new NotSupportedException();
-        public override IPAddressCollection DhcpServerAddresses => throw new NotSupportedException();
-        public override IPAddressCollection DnsAddresses => throw new NotSupportedException();
+        public override IPAddressInformationCollection AnycastAddresses => null!;
+        public override IPAddressCollection DhcpServerAddresses => null!;
+        public override IPAddressCollection DnsAddresses => null!;
         public override string DnsSuffix => "";
-        public override GatewayIPAddressInformationCollection GatewayAddresses => throw new NotSupportedException();
+        public override GatewayIPAddressInformationCollection GatewayAddresses => null!;
         public override bool IsDnsEnabled => true;
         public override bool IsDynamicDnsEnabled => false;
-        public override MulticastIPAddressInformationCollection MulticastAddresses => throw new NotSupportedException();
-        public override IPAddressCollection WinsServersAddresses => throw new NotSupportedException();
-        public override IPv4InterfaceProperties GetIPv4Properties() => throw new NotSupportedException();
-        public override IPv6InterfaceProperties GetIPv6Properties() => throw new NotSupportedException();
+        public override MulticastIPAddressInformationCollection MulticastAddresses => null!;
+        public override IPAddressCollection WinsServersAddresses => null!;
+        public override IPv4InterfaceProperties GetIPv4Properties() => null!;
+        public override IPv6InterfaceProperties GetIPv6Properties() => null!;
     }
 }

@@ -18,6 +18,10 @@ public record AuthorizeAnswer(bool Accepted, string? Message, bool RemedyRequest
 /// <summary>
 /// JSON-RPC 2.0 over one site's control channel, on behalf of one gateway. Requests are numbered
 /// across all channels, because every channel of a site sees every reply.
+/// Out: "authorize" {gateway, apiVersion, entitlementToken, claimsToken, untrustedClaimsToken},
+/// answered {accepted, message?, remedy?: {type, message?, claimSuffix?, providerId?}} or an error;
+/// "remedy" {gateway, reason}. In: "uploadLogs" {id}, answered {uploaded: true} or an error;
+/// the notification "clientApps" {apps: [names]}.
 /// </summary>
 public class GatewayControlChannel : IDisposable
 {
