@@ -64,7 +64,7 @@ public class ConnectedTests
         var loginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
         await loginApi.LoginAsync(loginData, new AuthenticationDisplayMessages());
 
-        var factory = new ConnectedLogicFactory(tokens, certificates, api, deviceClaims, new ActionCenter(), null!);
+        var factory = new ConnectedLogicFactory(tokens, certificates, api, deviceClaims, new ActionCenter(), null);
         using var siteStatus = factory.CreateSiteStatusProvider(loginData);
         using var network = factory.CreateDeviceNetworkLogic(siteStatus);
         network.Initialize();

@@ -30,7 +30,7 @@ public class ConnectedLogicFactory
     private readonly ICertificateProvider _certificateProvider;
     private readonly ControllerApi _controllerApi;
     private readonly ActionCenter _actionCenter;
-    private readonly IRemedyConsumer _remedyConsumer;
+    private readonly IRemedyConsumer? _remedyConsumer;
     private readonly IDeviceClaimsTokenConsumer _deviceClaims;
     private readonly StatusProvider? _statusProvider;
     private readonly ISystemInformationProvider _systemInformationProvider;
@@ -38,9 +38,11 @@ public class ConnectedLogicFactory
     private readonly IVpnDevice _vpnDevice;
     private readonly VpnControlChannelCommunicationFactory _controlChannels;
 
+    /// <param name="statusProvider">Shows the user actions of the session; none in a session without a UI.</param>
+    /// <param name="remedyConsumer">Asks the user for what a gateway wants; without one such a request is only logged.</param>
     public ConnectedLogicFactory(ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
         ControllerApi controllerApi, DeviceClaimsHandler deviceClaimsHandler, ActionCenter actionCenter,
-        IRemedyConsumer remedyConsumer, StatusProvider? statusProvider = null, int updateDeviceClaimsFrequencySeconds = 900)
+        StatusProvider? statusProvider, IRemedyConsumer? remedyConsumer = null, int updateDeviceClaimsFrequencySeconds = 900)
     {
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;

@@ -34,7 +34,7 @@ public class GatewayControlChannel : IDisposable
     private readonly string _gatewayName;
     private readonly string _debugName;
     private readonly ITextMessageCommunication _communication;
-    private readonly IRemedyConsumer _remedyConsumer;
+    private readonly IRemedyConsumer? _remedyConsumer;
     private readonly ISiteStatusProvider _siteStatusProvider;
     private readonly ITokenProvider _tokenProvider;
     private readonly ClientAppSource _clientAppSource;
@@ -48,7 +48,7 @@ public class GatewayControlChannel : IDisposable
     public event Action<string>? OnRemedyClaimsToken;
 
     public GatewayControlChannel(string apiVersion, string siteId, string gatewayName, string debugName,
-        ITextMessageCommunication communication, IRemedyConsumer remedyConsumer, ISiteStatusProvider siteStatusProvider,
+        ITextMessageCommunication communication, IRemedyConsumer? remedyConsumer, ISiteStatusProvider siteStatusProvider,
         ITokenProvider tokenProvider, ClientAppSource clientAppSource, LogPackageHandler logPackageHandler)
     {
         _apiVersion = apiVersion;
@@ -156,7 +156,11 @@ public class GatewayControlChannel : IDisposable
         var remedy = result?["remedy"] as JsonObject;
         var answer = new AuthorizeAnswer(result?["accepted"]?.GetValue<bool>() == true, reason, remedy != null);
         OnAuthorizeAnswered?.Invoke(answer);
-        if (remedy != null && !answer.Accepted)
+        if (remedy != null && !answer.Accepted && _remedyConsumer == null)
+        {
+            Log.Warn(_debugName.CreateCallerLog($"Gateway '{_gatewayName}' asks the user for '{remedy["type"]}', which nothing here can ask."));
+        }
+        else if (remedy != null && !answer.Accepted)
         {
             _remedyConsumer.ConsumeRemedy(new RemedyRequest(
                 _siteId,

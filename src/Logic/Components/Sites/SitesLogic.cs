@@ -12,7 +12,7 @@ namespace Shared.Client.Logic.Components.Sites;
 /// Follows the sites the device reports, keeps one gateway logic per gateway of each site, and
 /// tells when every site has been down for <see cref="AllSitesDownSeconds"/>.
 /// </summary>
-public class SitesLogic : IDisposable
+public partial class SitesLogic : IDisposable
 {
     public const double AllSitesDownSeconds = 30;
 

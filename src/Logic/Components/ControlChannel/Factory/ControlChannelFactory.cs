@@ -15,7 +15,7 @@ public class ControlChannelFactory(
     string gatewayName,
     string debugName,
     ITextMessageCommunicationFactory communicationFactory,
-    IRemedyConsumer remedyConsumer,
+    IRemedyConsumer? remedyConsumer,
     ISiteStatusProvider siteStatusProvider,
     ITokenProvider tokenProvider,
     ClientAppSource clientAppSource,
