@@ -22,6 +22,8 @@ public static class DisplayMessages
     public const string LicenseError = "The controller has no user licence left for you.";
     public const string InvalidClaimsToken = "The controller sent an invalid sign-in token.";
     public const string LoginFailed = "Sign-in failed.";
+    public const string WrongPin = "The PIN is wrong.";
+    public const string CertificateNotFound = "The certificate is not in the certificate store.";
 }
 
 /// <summary>The messages of one identity provider's sign-in.</summary>

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Utility.Json;
@@ -61,6 +62,14 @@ public static class TokenParser
     /// <summary>An unsigned JWT (alg "none"): the device vouches for these claims itself.</summary>
     public static string CreateDeviceClaimsToken(DeviceClaimsToken token) =>
         $"{ToBase64Url(new { alg = "none", typ = "JWT" }.ToJson())}.{ToBase64Url(token.ToJson())}.";
+
+    /// <summary>A JWS (RS256) whose header carries the certificate (x5c) of the key that signs it.</summary>
+    public static string CreateSignedJwt(object payload, X509Certificate2 certificate, RSA key)
+    {
+        var signed = $"{ToBase64Url(new { alg = "RS256", x5c = new[] { Convert.ToBase64String(certificate.RawData) } }.ToJson())}.{ToBase64Url(payload.ToJson())}";
+        var signature = key.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        return $"{signed}.{Convert.ToBase64String(signature).TrimEnd('=').Replace('+', '-').Replace('/', '_')}";
+    }
 
     private static string[] Split(string jwt)
     {

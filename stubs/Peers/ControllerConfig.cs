@@ -34,7 +34,10 @@ public class PeerIdentityProvider
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Name { get; set; } = "local";
+    /// <summary>"Credentials", "Radius", "Saml", "Oidc" (external) or "Certificate".</summary>
     public string Type { get; set; } = "Credentials";
+    /// <summary>An external provider's sign-in page signs this user in at once.</summary>
+    public string? User { get; set; }
 }
 
 public class PeerDeviceScript

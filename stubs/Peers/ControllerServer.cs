@@ -16,7 +16,8 @@ namespace Peers;
 
 /// <summary>
 /// Stands in for the controller: its REST API over HTTPS on 127.0.0.1, answering from the
-/// configuration. It signs its JWTs (RS256) with its own key and client certificates with the
+/// configuration; and for the external identity providers it names, whose sign-in page signs their
+/// configured user in at once. It signs its JWTs (RS256) with its own key and client certificates with the
 /// peers' CA, which the gateways trust.
 /// </summary>
 public sealed class ControllerServer : IDisposable
@@ -31,6 +32,7 @@ public sealed class ControllerServer : IDisposable
     private readonly ConcurrentDictionary<string, bool> _otpConfirmed = new();
     private readonly ConcurrentDictionary<string, bool> _signedOut = new();
     private readonly ConcurrentDictionary<string, bool> _licensed = new();
+    private readonly ConcurrentDictionary<string, bool> _usedAssertions = new();
 
     public ControllerServer(PeersConfig config, PeerCa ca)
     {
@@ -107,6 +109,7 @@ public sealed class ControllerServer : IDisposable
         _app.MapGet("/time", () => new { dateTime = DateTime.UtcNow });
         _app.MapGet("/identity-providers/{name}", (string name) => Provider(p => p.Name == name));
         _app.MapGet("/identity-providers/by-id/{id:guid}", (Guid id) => Provider(p => p.Id == id));
+        _app.MapGet("/identity-providers/{name}/sign-in", (string name, string redirect_uri, string? state) => ExternalSignIn(name, redirect_uri, state));
         _app.MapGet("/certificate-authority/ca/", () => new { certificate = _ca.CaPem });
         _app.MapGet("/certificate-authority/ca/next", (HttpContext context) =>
         {
@@ -118,7 +121,7 @@ public sealed class ControllerServer : IDisposable
 
         _app.MapPost("/authentication/", (LoginRequest body) =>
         {
-            var user = CheckPassword(body);
+            var user = CheckLogin(body);
             if (user.Mfa && Text(VerifyToken(body.OnBoardingCookie, "onboarding"), "sub") != user.Name)
             {
                 throw new Reject(412, new
@@ -132,10 +135,10 @@ public sealed class ControllerServer : IDisposable
 
             return Authentication(user, body.OnBoardingCookie, body.Device?.DeviceId);
         });
-        _app.MapPost("/authentication/on-boarding/otp/initialize/", (LoginRequest body) => Seed(CheckPassword(body)));
+        _app.MapPost("/authentication/on-boarding/otp/initialize/", (LoginRequest body) => Seed(CheckLogin(body)));
         _app.MapPost("/authentication/on-boarding/otp/", (LoginRequest body) =>
         {
-            var user = CheckPassword(body);
+            var user = CheckLogin(body);
             CheckOtp(user, body.Otp?.Otp);
             var cookie = Sign(new { typ = "onboarding", sub = user.Name, exp = Expiry(30 * 86400) });
             return Authentication(user, cookie, body.Device?.DeviceId);
@@ -166,9 +169,11 @@ public sealed class ControllerServer : IDisposable
         _app.MapPost("/authentication/enter-password", (EnterPasswordRequest body, HttpContext context) =>
         {
             var user = Bearer(context).User;
-            return body.Password == user.Password
-                ? Authentication(user, null, null, body.ClaimSuffix)
-                : throw Fail(401, "The password is wrong.", "InvalidCredentials");
+            var provider = C.IdentityProviders.Find(p => p.Id.ToString() == body.ProviderId)?.Name;
+            var proven = body.Password != null ? body.Password == user.Password
+                : body.SignedData != null ? CheckSignedData(body.SignedData, provider) == user
+                : CheckAssertion(body.SamlResponse ?? body.IdToken, body.SamlResponse != null ? "saml" : "id", provider) == user;
+            return proven ? Authentication(user, null, null, body.ClaimSuffix) : throw Fail(401, "The answer does not prove the signed-in user.", "InvalidCredentials");
         });
         _app.MapGet("/authentication/refresh-token", (HttpContext context) => Authentication(Bearer(context).User, null, null));
         _app.MapPost("/authentication/logout/", (HttpContext context) =>
@@ -231,16 +236,91 @@ public sealed class ControllerServer : IDisposable
 
     private object Provider(Func<PeerIdentityProvider, bool> match) =>
         C.IdentityProviders.FirstOrDefault(match) is { } p
-            ? new { id = p.Id, name = p.Name, type = p.Type }
+            ? new { id = p.Id, name = p.Name, type = p.Type, authenticationUrl = p.User == null ? null : new Uri(Url, $"/identity-providers/{p.Name}/sign-in") }
             : throw Fail(404, "No such identity provider.");
+
+    /// <summary>The external provider's sign-in page: it signs its configured user in at once and redirects to the callback.</summary>
+    private IResult ExternalSignIn(string name, string callback, string? state)
+    {
+        var provider = C.IdentityProviders.Find(p => p.Name == name && p.User != null) ?? throw Fail(404, "No such external identity provider.");
+        var user = _config.Users.Find(u => u.Name == provider.User) ?? throw Fail(404, $"User '{provider.User}' is unknown.");
+        var answer = provider.Type == "Oidc"
+            ? $"id_token={Assertion("id", user, provider, 300)}&refresh_token={Assertion("refresh", user, provider, 30 * 86400)}"
+            : $"SAMLResponse={Assertion("saml", user, provider, 300)}";
+        return Results.Redirect($"{callback}{(callback.Contains('?') ? '&' : '?')}{answer}&state={Uri.EscapeDataString(state ?? "")}");
+    }
+
+    private string Assertion(string type, PeerUser user, PeerIdentityProvider provider, int seconds) =>
+        Sign(new { typ = type, sub = user.Name, aud = provider.Name, jti = Guid.NewGuid().ToString("N"), exp = Expiry(seconds) });
+
+    /// <summary>The user an assertion of that type names; assertions and ID tokens count once, refresh tokens until they expire.</summary>
+    private PeerUser CheckAssertion(string? token, string type, string? provider)
+    {
+        var assertion = VerifyToken(token, type);
+        if (assertion == null || provider != null && Text(assertion, "aud") != provider ||
+            type != "refresh" && !_usedAssertions.TryAdd(Text(assertion, "jti")!, true))
+        {
+            throw Fail(401, "The identity provider's answer is invalid, expired or used.", "InvalidAssertion");
+        }
+
+        return _config.Users.Find(u => u.Name == Text(assertion, "sub")) ?? throw Fail(401, "The user is unknown.", "UnknownUser");
+    }
+
+    /// <summary>
+    /// The user of the certificate in the compact JWS's x5c header, issued by the peers' CA, whose
+    /// key signed the JWS within the last five minutes for this provider.
+    /// </summary>
+    private PeerUser CheckSignedData(string? signedData, string? provider)
+    {
+        var parts = signedData?.Split('.');
+        var header = parts is { Length: 3 } ? Json(() => FromBase64Url(parts[0])) : null;
+        var payload = parts is { Length: 3 } ? Json(() => FromBase64Url(parts[1])) : null;
+        if (header is not { ValueKind: JsonValueKind.Object } h || !h.TryGetProperty("x5c", out var x5c) || x5c.ValueKind != JsonValueKind.Array ||
+            payload is not { ValueKind: JsonValueKind.Object } p || !p.TryGetProperty("iat", out var iat) || !iat.TryGetInt64(out var issued))
+        {
+            throw Fail(401, "The signed data is not a JWS with a certificate.", "InvalidSignature");
+        }
+
+        try
+        {
+            using var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(x5c[0].GetString()!));
+            using var chain = new X509Chain();
+            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            chain.ChainPolicy.CustomTrustStore.Add(_ca.Certificate);
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            using var key = certificate.GetRSAPublicKey();
+            if (!chain.Build(certificate) || key == null || provider != null && Text(p, "aud") != provider ||
+                Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - issued) > 300 ||
+                !key.VerifyData(Encoding.ASCII.GetBytes($"{parts![0]}.{parts[1]}"), FromBase64Url(parts[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+            {
+                throw Fail(401, "The certificate is not trusted or the signature does not match it.", "InvalidSignature");
+            }
+
+            var name = certificate.GetNameInfo(X509NameType.SimpleName, false);
+            return _config.Users.Find(u => u.Name == name) ?? throw Fail(401, $"User '{name}' is unknown.", "UnknownUser");
+        }
+        catch (Exception e) when (e is CryptographicException or FormatException or IndexOutOfRangeException or InvalidOperationException)
+        {
+            throw Fail(401, $"The signed data is not valid: {e.Message}", "InvalidSignature");
+        }
+    }
+
+    /// <summary>The user a sign-in proves, as its identity provider's type asks.</summary>
+    private PeerUser CheckLogin(LoginRequest login)
+    {
+        var provider = C.IdentityProviders.Find(p => p.Name == login.ProviderName) ??
+                       throw Fail(401, $"Identity provider '{login.ProviderName}' is unknown.", "UnknownProvider");
+        return provider.Type switch
+        {
+            "Saml" => CheckAssertion(login.SamlResponse, "saml", provider.Name),
+            "Oidc" => login.IdToken != null ? CheckAssertion(login.IdToken, "id", provider.Name) : CheckAssertion(login.RefreshToken, "refresh", provider.Name),
+            "Certificate" => CheckSignedData(login.SignedData, provider.Name),
+            _ => CheckPassword(login)
+        };
+    }
 
     private PeerUser CheckPassword(LoginRequest login)
     {
-        if (C.IdentityProviders.All(p => p.Name != login.ProviderName))
-        {
-            throw Fail(401, $"Identity provider '{login.ProviderName}' is unknown.", "UnknownProvider");
-        }
-
         var user = _config.Users.Find(u => u.Name == login.Username) ?? throw Fail(401, $"User '{login.Username}' is unknown.", "UnknownUser");
         return user.Password == login.Password ? user : throw Fail(401, "The password is wrong.", "InvalidCredentials");
     }
@@ -441,7 +521,8 @@ public sealed class ControllerServer : IDisposable
         public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 
-    private record LoginRequest(string? ProviderName, string? Username, string? Password, DeviceRequest? Device, string? OnBoardingCookie, OtpAnswer? Otp);
+    private record LoginRequest(string? ProviderName, string? Username, string? Password, DeviceRequest? Device, string? OnBoardingCookie, OtpAnswer? Otp,
+        string? SamlResponse, string? IdToken, string? RefreshToken, string? SignedData);
 
     private record DeviceRequest(string? DeviceId);
 
@@ -451,7 +532,7 @@ public sealed class ControllerServer : IDisposable
 
     private record OtpRequest(string? ClaimSuffix, string? Otp);
 
-    private record EnterPasswordRequest(string? ClaimSuffix, string? Password);
+    private record EnterPasswordRequest(string? ClaimSuffix, string? Password, string? SamlResponse, string? IdToken, string? SignedData, string? ProviderId);
 
     private record CsrRequest(string PublicKey);
 }

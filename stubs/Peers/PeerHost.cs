@@ -22,6 +22,7 @@ public sealed class PeerHost : IDisposable
         var host = new PeerHost(config);
         host.Gateways = new GatewayServer(config, host.Ca);
         host.Controller = new ControllerServer(config, host.Ca);
+        config.Users.Where(user => user.TokenFile != null).ToList().ForEach(user => host.Ca.WriteUserToken(user.Name, user.TokenPin, user.TokenFile!));
         return host;
     }
 

@@ -25,6 +25,9 @@ public class PeerUser
     /// <summary>Signing in needs a one-time code (TOTP) until the device is on-boarded.</summary>
     public bool Mfa { get; set; }
     public DateTime? PasswordExpires { get; set; }
+    /// <summary>Where the peers write the user's certificate token at start (PKCS#12), its PIN being TokenPin.</summary>
+    public string? TokenFile { get; set; }
+    public string? TokenPin { get; set; }
 }
 
 public class PeerSite

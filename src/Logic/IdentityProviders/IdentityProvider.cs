@@ -8,10 +8,15 @@ public class ProviderNameObject
 {
     public const string CredentialsType = "Credentials";
     public const string RadiusType = "Radius";
+    public const string SamlType = "Saml";
+    public const string OidcType = "Oidc";
+    public const string CertificateType = "Certificate";
 
     public Guid Id { get; set; }
     public string Name { get; set; } = "";
     public string Type { get; set; } = "";
+    /// <summary>An external provider's sign-in page.</summary>
+    public string? AuthenticationUrl { get; set; }
 }
 
 /// <summary>Where a user signs in, and what that sign-in sends to the controller.</summary>
@@ -41,6 +46,8 @@ public abstract class IdentityProvider(ProviderNameObject contract)
         contract.Type switch
         {
             ProviderNameObject.CredentialsType or ProviderNameObject.RadiusType => new CredentialsProvider(contract),
+            ProviderNameObject.SamlType or ProviderNameObject.OidcType => new SamlProvider(contract),
+            ProviderNameObject.CertificateType => new CertificateProvider(contract),
             _ => throw new ArgumentException($"Identity provider '{contract.Name}' has the unsupported type '{contract.Type}'.")
         };
 

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
@@ -26,6 +27,9 @@ public record LoginAnswer
     public bool UseStoredCredentials { get; init; }
     public string? Code { get; init; }
     public bool Cancel { get; init; }
+    /// <summary>The UI instance that starts an external sign-in, and whether it switches the user.</summary>
+    public Guid? LiveAppInstance { get; init; }
+    public bool SwitchUser { get; init; }
 }
 
 /// <summary>
@@ -65,6 +69,19 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
     {
         if (_action == null)
         {
+            try
+            {
+                InitializeController();
+            }
+            catch (ErrorMessageException e)
+            {
+                errorMessage ??= new ErrorMessage(e.Message, e.Code);
+            }
+            catch (Exception e) when (e is not InvalidOperationException)
+            {
+                Log.Warn($"Identity provider of {profile.ToLogString()} not known yet: {e.Message}");
+            }
+
             if (removeCredentials)
             {
                 loginData.IdentityProvider.ForgetSecrets();
@@ -88,6 +105,11 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
             if (_action.Kind == MfaKind)
             {
                 ShowLoginAction(null);
+            }
+            else if (_action.PinRequired)
+            {
+                _action.PinRequired = false;
+                statusProvider.SendCurrentState();
             }
 
             return false;
@@ -155,20 +177,19 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
 
     private async Task<bool> SignInAsync(LoginAnswer answer)
     {
-        var credentials = answer.UseStoredCredentials
+        InitializeController();
+        if (!PrepareProvider(answer))
+        {
+            return false;
+        }
+
+        var credentials = loginData.IdentityProvider is not CredentialsProvider ? null : answer.UseStoredCredentials
             ? StoredCredentials
             : answer.Password == null ? null : new Credentials { UserName = answer.UserName, Password = answer.Password };
         if (answer.UseStoredCredentials && (credentials == null || credentials.IsNullOrEmpty()))
         {
             ShowError(new ErrorMessage(DisplayMessages.LoginFailed, 0));
             return false;
-        }
-
-        if (!controllerLoginApi.IsControllerInitialized())
-        {
-            controllerLoginApi.InitializeController(loginData.ControllerUrl, profile.CaFingerprint, loginData.IdentityProvider.Name, null,
-                out var identityProvider, out _, out _);
-            loginData.IdentityProvider = identityProvider;
         }
 
         if (credentials != null && loginData.IdentityProvider is CredentialsProvider provider)
@@ -193,6 +214,87 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
 
         RememberCredentials();
         return true;
+    }
+
+    /// <summary>Asks the controller for the identity provider, so that the login action asks for what it needs.</summary>
+    private void InitializeController()
+    {
+        if (controllerLoginApi.IsControllerInitialized())
+        {
+            return;
+        }
+
+        controllerLoginApi.InitializeController(loginData.ControllerUrl, profile.CaFingerprint, loginData.IdentityProvider.Name, null,
+            out var identityProvider, out _, out _);
+        (identityProvider as SamlProvider)?.UseStorage(appConfig.SecureStorage);
+        if (identityProvider is CertificateProvider certificate)
+        {
+            certificate.PinCaching = () => statusProvider.AppSettings.PinCaching;
+        }
+
+        loginData.IdentityProvider = profile.IdentityProvider = identityProvider;
+    }
+
+    /// <summary>
+    /// Takes an external or certificate sign-in a step on: starts the browser step, chooses the
+    /// certificate (the answer's user name is its thumbprint), takes the PIN (its password). True
+    /// when the provider can sign in.
+    /// </summary>
+    private bool PrepareProvider(LoginAnswer answer)
+    {
+        switch (loginData.IdentityProvider)
+        {
+            case SamlProvider saml when answer.LiveAppInstance != null || saml.RequireUiAction:
+                StartExternalSignIn(saml, answer.LiveAppInstance ?? Guid.Empty, answer.SwitchUser);
+                return false;
+            case CertificateProvider certificate:
+                if (!string.IsNullOrEmpty(answer.UserName))
+                {
+                    certificate.Select(appConfig.CertificateStore?.Find(answer.UserName) ?? throw new ErrorMessageException(DisplayMessages.CertificateNotFound));
+                }
+
+                try
+                {
+                    if (!string.IsNullOrEmpty(answer.Password))
+                    {
+                        certificate.EnterPin(answer.Password);
+                    }
+                }
+                catch (CryptographicException)
+                {
+                    throw new ErrorMessageException(DisplayMessages.WrongPin);
+                }
+                finally
+                {
+                    _action!.PinRequired = certificate.PinRequired;
+                    statusProvider.SendCurrentState();
+                }
+
+                return certificate.SecureCertificate != null && !certificate.PinRequired;
+            default:
+                return true;
+        }
+    }
+
+    /// <summary>Shows the sign-in URL for the UI instance to open; the provider's callback signs in on the next pass.</summary>
+    private void StartExternalSignIn(SamlProvider saml, Guid liveAppInstance, bool switchUser)
+    {
+        if (switchUser)
+        {
+            appConfig.PlatformTools.ClearCookies();
+        }
+
+        _action!.ExternalSignIn = new ExternalSignIn(saml.StartSignIn(switchUser), liveAppInstance, url =>
+        {
+            if (!saml.AcceptCallback(url))
+            {
+                return false;
+            }
+
+            _request.Answer(new LoginAnswer());
+            return true;
+        });
+        statusProvider.SendCurrentState();
     }
 
     /// <summary>
@@ -226,13 +328,19 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
     {
         var provider = loginData.IdentityProvider;
         var stored = StoredCredentials;
-        Replace(new LoginAction(provider is CredentialsProvider ? IdentityProviderKind.Credentials : IdentityProviderKind.External, provider.Name)
+        var kind = LoginAction.KindOf(provider);
+        Replace(new LoginAction(kind, provider.Name)
         {
+            CertificateStore = kind == IdentityProviderKind.Certificate ? appConfig.CertificateStore : null,
             UserName = stored?.UserName ?? provider.UserName,
             HasStoredCredentials = stored != null && !stored.IsNullOrEmpty(),
             Consumable = _request,
             ErrorMessage = errorMessage
         });
+        if (provider is SamlProvider { RequireUiAction: true } saml && statusProvider.AppSettings.AutoSaml)
+        {
+            StartExternalSignIn(saml, Guid.Empty, false);
+        }
     }
 
     private void ShowError(ErrorMessage errorMessage)

@@ -30,7 +30,8 @@ public partial class Profile
     public string? Group { get; }
     public ControllerUrl ControllerUrl { get; }
     public string IdentityProviderName { get; }
-    public IdentityProvider IdentityProvider { get; }
+    /// <summary>The controller's provider of that name once a sign-in has asked for it.</summary>
+    public IdentityProvider IdentityProvider { get; set; }
     public string CaFingerprint { get; }
 
     /// <summary>

@@ -139,6 +139,10 @@ public class StatusProvider
         }
     }
 
+    /// <summary>Hands an external provider's callback URL to the action whose sign-in it answers; false when none.</summary>
+    public bool CompleteExternalSignIn(string callbackUrl) =>
+        GetPendingConsumerActions().Any(action => action.ExternalSignIn?.Complete(callbackUrl) == true);
+
     public void SetAutoStart(bool autoStart)
     {
         AppSettings.AutoStart = autoStart;

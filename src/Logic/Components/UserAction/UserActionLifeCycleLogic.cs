@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
@@ -89,7 +90,15 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
             case RenewalMfaConsumable mfa:
                 await AnswerMfaAsync(action, mfa, answer);
                 break;
+            case TokenRenewalConsumable renewal when answer != null && loginData.IdentityProvider is SamlProvider saml:
+                StartExternalRenewal(action, renewal, saml);
+                break;
             case TokenRenewalConsumable renewal:
+                if (!string.IsNullOrEmpty(answer) && loginData.IdentityProvider is CertificateProvider certificate && !TryEnterPin(action, certificate, answer))
+                {
+                    break;
+                }
+
                 Remove(action);
                 if (answer != null)
                 {
@@ -194,6 +203,39 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
         }
     }
 
+    /// <summary>The renewal goes on once the UI hands back the external provider's callback.</summary>
+    private void StartExternalRenewal(ConsumerAction action, TokenRenewalConsumable renewal, SamlProvider saml)
+    {
+        action.ExternalSignIn = new ExternalSignIn(saml.StartSignIn(false), Guid.Empty, url =>
+        {
+            if (!saml.AcceptCallback(url) || !Remove(action))
+            {
+                return false;
+            }
+
+            renewal.OnRenew();
+            return true;
+        });
+        statusProvider?.SendCurrentState();
+    }
+
+    /// <summary>A wrong PIN leaves the action pending with its error.</summary>
+    private bool TryEnterPin(ConsumerAction action, CertificateProvider certificate, string pin)
+    {
+        try
+        {
+            certificate.EnterPin(pin);
+            return true;
+        }
+        catch (CryptographicException e)
+        {
+            Log.Warn($"PIN of '{certificate.UserName}' refused: {e.Message}");
+            action.ErrorMessage = new ErrorMessage(DisplayMessages.WrongPin, 0);
+            statusProvider?.SendCurrentState();
+            return false;
+        }
+    }
+
     private bool Remove(ConsumerAction action)
     {
         lock (_pending)
@@ -208,7 +250,7 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
         return true;
     }
 
-    private static ConsumerAction CreateAction(IConsumable consumable)
+    private ConsumerAction CreateAction(IConsumable consumable)
     {
         var name = consumable.GetType().Name.Replace("Consumable", "");
         var kind = char.ToLowerInvariant(name[0]) + name[1..];
@@ -217,6 +259,11 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
             PasswordWarningConsumable warning => new PasswordExpirationAction(warning),
             MotdConsumable motd => new ConsumerAction(kind) { Message = motd.Message, Consumable = consumable },
             RenewalMfaConsumable mfa => new ConsumerAction(kind) { Message = mfa.OtpMessage, Consumable = consumable },
+            TokenRenewalConsumable => new ConsumerAction(kind)
+            {
+                Consumable = consumable, ProviderKind = LoginAction.KindOf(loginData.IdentityProvider),
+                PinRequired = loginData.IdentityProvider is CertificateProvider { PinRequired: true }
+            },
             _ => new ConsumerAction(kind) { Consumable = consumable }
         };
     }

@@ -88,12 +88,19 @@ public class OtpInitializeRequestContract
     public string? ProviderId { get; set; }
 }
 
-/// <summary>What an identity provider sends to sign in.</summary>
+/// <summary>
+/// What an identity provider sends to sign in: a password, an external provider's assertion (SAML
+/// response, ID token, or an OIDC refresh token instead), or data signed with a certificate's key.
+/// </summary>
 public class LoginContract
 {
     public string ProviderName { get; set; } = "";
     public string? Username { get; set; }
     public string? Password { get; set; }
+    public string? SamlResponse { get; set; }
+    public string? IdToken { get; set; }
+    public string? RefreshToken { get; set; }
+    public string? SignedData { get; set; }
     public DeviceInfo? Device { get; set; }
     public string? OnBoardingCookie { get; set; }
     public OnBoardingOtp? Otp { get; set; }

@@ -1,4 +1,6 @@
 using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Components.Ui.Types;
 
@@ -43,12 +45,34 @@ public class ConsumerAction(string kind)
     public string? Message { get; init; }
     public IConsumable? Consumable { get; init; }
     public ErrorMessage? ErrorMessage { get; set; }
+    /// <summary>Answered at this kind of identity provider (sign-in, renewal).</summary>
+    public IdentityProviderKind? ProviderKind { get; init; }
+    /// <summary>The answer is a certificate token's PIN.</summary>
+    public bool PinRequired { get; set; }
+    public ExternalSignIn? ExternalSignIn { get; set; }
 
     public void RemoveErrorMessage() => ErrorMessage = null;
 }
 
+/// <summary>
+/// A sign-in at an external identity provider that an action waits for: the UI instance (any, when
+/// empty) opens Url in a browser and hands back the callback URL the provider redirected to;
+/// Complete takes it and tells whether it answered this sign-in.
+/// </summary>
+public record ExternalSignIn(string Url, Guid LiveAppInstance, Func<string, bool> Complete);
+
 public class LoginAction(IdentityProviderKind identityProviderKind, string identityProviderName) : ConsumerAction("login")
 {
+    public static IdentityProviderKind KindOf(IdentityProvider provider) => provider switch
+    {
+        SamlProvider => IdentityProviderKind.External,
+        CertificateProvider => IdentityProviderKind.Certificate,
+        _ => IdentityProviderKind.Credentials
+    };
+
+    /// <summary>Where a certificate sign-in chooses from; read anew for each state.</summary>
+    public CertificateStore? CertificateStore { get; init; }
+
     public IdentityProviderKind IdentityProviderKind { get; } = identityProviderKind;
     public string IdentityProviderName { get; } = identityProviderName;
     public string? UserName { get; init; }

@@ -44,6 +44,10 @@ public class ConsumerActionContract
     public bool HasStoredCredentials { get; init; }
     public string? ErrorMessage { get; init; }
     public int? ErrorCode { get; init; }
+    public bool PinRequired { get; init; }
+    public string? ExternalSignInUrl { get; init; }
+    public Guid? LiveAppInstance { get; init; }
+    public List<CertificateInfoContract>? Certificates { get; init; }
 
     public static ConsumerActionContract FromAction(ConsumerAction action)
     {
@@ -53,15 +57,21 @@ public class ConsumerActionContract
             Id = action.Id,
             Kind = action.Kind,
             Message = action.Message,
-            IdentityProvider = login?.IdentityProviderKind,
+            IdentityProvider = login?.IdentityProviderKind ?? action.ProviderKind,
             IdentityProviderName = login?.IdentityProviderName,
             UserName = login?.UserName,
             HasStoredCredentials = login?.HasStoredCredentials ?? false,
             ErrorMessage = action.ErrorMessage?.Message,
-            ErrorCode = action.ErrorMessage?.Code
+            ErrorCode = action.ErrorMessage?.Code,
+            PinRequired = action.PinRequired,
+            ExternalSignInUrl = action.ExternalSignIn?.Url,
+            LiveAppInstance = action.ExternalSignIn?.LiveAppInstance,
+            Certificates = login?.CertificateStore?.List().Select(c => new CertificateInfoContract(c.Thumbprint, c.Subject, c.RequiresPin)).ToList()
         };
     }
 }
+
+public record CertificateInfoContract(string Thumbprint, string Subject, bool RequiresPin);
 
 public class AppSettingsContract
 {
