@@ -22,6 +22,14 @@ public static class DisplayMessages
     public const string LicenseError = "The controller has no user licence left for you.";
     public const string InvalidClaimsToken = "The controller sent an invalid sign-in token.";
     public const string LoginFailed = "Sign-in failed.";
+    public const string MfaMethodNotSetUp = "This way of confirming the sign-in is not set up for you.";
+    public const string AddOtpSecret = "Add this key to your authenticator app:";
+    public const string ApprovePush = "Approve the sign-in on your phone.";
+    public const string RegisterSecurityKey = "Register your security key.";
+    public const string UseSecurityKey = "Confirm with your security key.";
+    public const string Fido2PinWrong = "The PIN of the security key is wrong.";
+    public const string Fido2KeyMissing = "No security key answered. Please insert it and try again.";
+    public const string Fido2KeyUnknown = "The security key is not registered for this controller.";
 }
 
 /// <summary>The messages of one identity provider's sign-in.</summary>

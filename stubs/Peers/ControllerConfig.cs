@@ -11,6 +11,10 @@ public class PeerController
     public int ClaimsTokenSeconds { get; set; } = 3600;
     public int EntitlementTokenSeconds { get; set; } = 3600;
     public int VpnCertificateDays { get; set; } = 30;
+    /// <summary>How long an on-boarding holds; after it a sign-in asks for the second factor again.</summary>
+    public int OnBoardingSeconds { get; set; } = 30 * 86400;
+    /// <summary>How long a push waits for the user's phone (the extra time the client gives the request).</summary>
+    public int PushTimeoutSeconds { get; set; } = 30;
     public List<PeerIdentityProvider> IdentityProviders { get; set; } = new() { new() };
     /// <summary>Plays a controller that knows only the GET form of OTP seed initialization.</summary>
     public bool LegacyOtpInitialize { get; set; }

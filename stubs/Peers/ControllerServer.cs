@@ -29,6 +29,8 @@ public sealed class ControllerServer : IDisposable
     private readonly WebApplication _app;
     private readonly ConcurrentDictionary<string, byte[]> _otpSecrets = new();
     private readonly ConcurrentDictionary<string, bool> _otpConfirmed = new();
+    private readonly ConcurrentDictionary<string, (string Challenge, bool Registration)> _fido2Challenges = new();
+    private readonly ConcurrentDictionary<string, byte[]> _fido2Keys = new();
     private readonly ConcurrentDictionary<string, bool> _signedOut = new();
     private readonly ConcurrentDictionary<string, bool> _licensed = new();
 
@@ -133,11 +135,11 @@ public sealed class ControllerServer : IDisposable
             return Authentication(user, body.OnBoardingCookie, body.Device?.DeviceId);
         });
         _app.MapPost("/authentication/on-boarding/otp/initialize/", (LoginRequest body) => Seed(CheckPassword(body)));
-        _app.MapPost("/authentication/on-boarding/otp/", (LoginRequest body) =>
+        _app.MapPost("/authentication/on-boarding/otp/", (LoginRequest body, HttpContext context) =>
         {
             var user = CheckPassword(body);
-            CheckOtp(user, body.Otp?.Otp);
-            var cookie = Sign(new { typ = "onboarding", sub = user.Name, exp = Expiry(30 * 86400) });
+            CheckOtp(user, body.Otp?.Otp, context.Request.Host.Host);
+            var cookie = Sign(new { typ = "onboarding", sub = user.Name, exp = Expiry(C.OnBoardingSeconds) });
             return Authentication(user, cookie, body.Device?.DeviceId);
         });
         _app.MapPost("/authentication/otp/initialize/", (OtpInitializeRequest body, HttpContext context) =>
@@ -160,7 +162,7 @@ public sealed class ControllerServer : IDisposable
         _app.MapPost("/authentication/otp/", (OtpRequest body, HttpContext context) =>
         {
             var user = Bearer(context).User;
-            CheckOtp(user, body.Otp);
+            CheckOtp(user, body.Otp, context.Request.Host.Host);
             return Authentication(user, null, null, body.ClaimSuffix);
         });
         _app.MapPost("/authentication/enter-password", (EnterPasswordRequest body, HttpContext context) =>
@@ -333,9 +335,25 @@ public sealed class ControllerServer : IDisposable
         return certificate.ExportCertificatePem();
     }
 
-    /// <summary>A new TOTP secret until the user has confirmed one with a code.</summary>
+    /// <summary>
+    /// A push, a FIDO2 challenge (registering a key while none is), or a new TOTP secret until the
+    /// user has confirmed one with a code.
+    /// </summary>
     private object Seed(PeerUser user)
     {
+        if (user.MfaType == "Push")
+        {
+            return new { type = "Push", sendPassword = false, timeout = C.PushTimeoutSeconds };
+        }
+
+        if (user.MfaType == "Fido2")
+        {
+            var challenge = Base64Url(RandomNumberGenerator.GetBytes(32));
+            var registration = !_fido2Keys.ContainsKey(user.Name);
+            _fido2Challenges[user.Name] = (challenge, registration);
+            return new { type = "Fido2", challenge, isRegistrationFlow = registration };
+        }
+
         if (_otpConfirmed.ContainsKey(user.Name))
         {
             return new { type = "None", inputType = "Numeric" };
@@ -345,8 +363,25 @@ public sealed class ControllerServer : IDisposable
         return new { type = "Secret", secret, otpAuthUrl = $"otpauth://totp/Peers:{user.Name}?secret={secret}&issuer=Peers", inputType = "Numeric" };
     }
 
-    private void CheckOtp(PeerUser user, string? otp)
+    private void CheckOtp(PeerUser user, string? otp, string rpId)
     {
+        if (user.MfaType == "Push")
+        {
+            Console.WriteLine($"controller: push to {user.Name}'s phone {(user.ApprovesPush ? "approved" : "denied")}");
+            if (!user.ApprovesPush)
+            {
+                throw Fail(401, "The sign-in was denied on the phone.", "PushDenied");
+            }
+
+            return;
+        }
+
+        if (user.MfaType == "Fido2")
+        {
+            CheckFido2(user, otp, rpId);
+            return;
+        }
+
         if (!_otpSecrets.TryGetValue(user.Name, out var secret))
         {
             throw Fail(401, "No one-time code is set up for this user.", "NoOtpSeed");
@@ -359,6 +394,39 @@ public sealed class ControllerServer : IDisposable
         }
 
         _otpConfirmed[user.Name] = true;
+    }
+
+    /// <summary>
+    /// The security key's answer to the pending challenge: its signature over the relying party and
+    /// the challenge, by the registered key or, in the registration flow, by the key it registers.
+    /// </summary>
+    private void CheckFido2(PeerUser user, string? otp, string rpId)
+    {
+        var answer = Json(() => Encoding.UTF8.GetBytes(otp ?? ""));
+        if (!_fido2Challenges.TryRemove(user.Name, out var pending) || answer == null)
+        {
+            throw Fail(401, "No FIDO2 challenge is pending for this answer.", "InvalidOtp");
+        }
+
+        var offered = Text(answer, "publicKey");
+        try
+        {
+            var publicKey = pending.Registration && offered != null ? Convert.FromBase64String(offered)
+                : !pending.Registration && offered == null ? _fido2Keys[user.Name]
+                : throw Fail(401, "The security key answered the wrong flow.", "InvalidOtp");
+            using var key = ECDsa.Create();
+            key.ImportSubjectPublicKeyInfo(publicKey, out _);
+            if (!key.VerifyData(Encoding.UTF8.GetBytes($"{rpId} {pending.Challenge}"), Convert.FromBase64String(Text(answer, "signature") ?? ""), HashAlgorithmName.SHA256))
+            {
+                throw Fail(401, "The security key's signature does not match.", "InvalidOtp");
+            }
+
+            _fido2Keys[user.Name] = publicKey;
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException)
+        {
+            throw Fail(401, $"The security key's answer is not valid: {e.Message}", "InvalidOtp");
+        }
     }
 
     /// <summary>RFC 6238: HMAC-SHA1, 30-second steps, 6 digits.</summary>

@@ -24,6 +24,9 @@ public class PeerUser
     public List<string> Sites { get; set; } = new();
     /// <summary>Signing in needs a one-time code (TOTP) until the device is on-boarded.</summary>
     public bool Mfa { get; set; }
+    /// <summary>The second factor: "Totp", "Push" (approved on the phone when ApprovesPush) or "Fido2" (a security key).</summary>
+    public string MfaType { get; set; } = "Totp";
+    public bool ApprovesPush { get; set; }
     public DateTime? PasswordExpires { get; set; }
 }
 

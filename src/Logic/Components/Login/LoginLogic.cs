@@ -5,6 +5,7 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
@@ -25,6 +26,9 @@ public record LoginAnswer
     public bool RememberMe { get; init; }
     public bool UseStoredCredentials { get; init; }
     public string? Code { get; init; }
+    public bool Push { get; init; }
+    public bool Fido2 { get; init; }
+    public string? Fido2Pin { get; init; }
     public bool Cancel { get; init; }
 }
 
@@ -97,12 +101,13 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
         {
             if (_action.Kind == MfaKind)
             {
-                if (string.IsNullOrEmpty(answer.Code))
+                var otp = OnBoardingOtp(answer);
+                if (string.IsNullOrEmpty(otp))
                 {
                     return false;
                 }
 
-                await controllerLoginApi.LoginWithOnBoardingOtpAsync(loginData, answer.Code, () => _request.CancelPending);
+                await controllerLoginApi.LoginWithOnBoardingOtpAsync(loginData, otp, () => _request.CancelPending);
                 RememberCredentials();
             }
             else if (!await SignInAsync(answer))
@@ -187,12 +192,47 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
         {
             Log.Info($"On-boarding of '{e.Username}' needs a one-time password");
             loginData.OnBoardingOtpSeed = controllerLoginApi.InitializeOnBoardingOtpSeed();
-            Replace(new ConsumerAction(MfaKind) { Message = e.OtpMessage, Consumable = _request });
+            Replace(new ConsumerAction(MfaKind) { Message = OtpAnswer.Describe(e.OtpMessage, loginData.OnBoardingOtpSeed), Consumable = _request });
             return false;
         }
 
         RememberCredentials();
         return true;
+    }
+
+    /// <summary>
+    /// The code typed, or the push's or the security key's answer (for a fresh challenge unless it
+    /// brings the key's PIN); none while the key waits for its PIN, nor after the PIN is cancelled.
+    /// </summary>
+    private string? OnBoardingOtp(LoginAnswer answer)
+    {
+        if (answer.Push)
+        {
+            return OtpAnswer.Push(loginData.OnBoardingOtpSeed, loginData.IdentityProvider);
+        }
+
+        if (!answer.Fido2)
+        {
+            return answer.Code;
+        }
+
+        _action!.PinRequired = false;
+        if (answer.Fido2Pin == "")
+        {
+            Log.Info("FIDO2 attempt cancelled at the PIN.");
+            statusProvider.SendCurrentState();
+            return null;
+        }
+
+        if (answer.Fido2Pin == null)
+        {
+            loginData.OnBoardingOtpSeed = controllerLoginApi.InitializeOnBoardingOtpSeed();
+        }
+
+        var otp = OtpAnswer.Fido2(loginData.OnBoardingOtpSeed, loginData.ControllerUrl.Url.Host, answer.Fido2Pin);
+        _action.PinRequired = otp == null;
+        statusProvider.SendCurrentState();
+        return otp;
     }
 
     /// <summary>

@@ -5,6 +5,8 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
@@ -16,14 +18,19 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// <summary>
 /// Turns consumables into pending user actions with ids, shown among the status provider's
 /// pending consumer actions and answered by id. An answer that needs the controller (a one-time
-/// code) is checked with it first; a wrong one stays pending with its error.
+/// code, a push, a security key's answer) is checked with it first; a wrong one stays pending
+/// with its error.
 /// </summary>
-public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi controllerApi, StatusProvider? statusProvider = null) : IDisposable
+public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi controllerApi, StatusProvider? statusProvider = null, TimeSpan? mfaWindow = null) : IDisposable
 {
-    /// <summary>How long a one-time code asked for during a renewal may take.</summary>
+    /// <summary>How long a one-time code asked for during a renewal may take, unless the window is given.</summary>
     public static readonly TimeSpan MfaTimeout = TimeSpan.FromMinutes(5);
 
     private readonly List<(ConsumerAction Action, DateTimeOffset Added)> _pending = new();
+    private readonly TimeSpan _mfaWindow = mfaWindow ?? MfaTimeout;
+
+    /// <summary>FIDO2 challenges waiting for the security key's PIN, by action id.</summary>
+    private readonly Dictionary<string, IOtpSeed> _fido2Seeds = new();
 
     public IReadOnlyList<ConsumerAction> PendingActions
     {
@@ -87,7 +94,7 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
                 mfa.OnLogout();
                 break;
             case RenewalMfaConsumable mfa:
-                await AnswerMfaAsync(action, mfa, answer);
+                await AnswerMfaAsync(action, mfa, () => Task.FromResult((loginData.OnBoardingOtpSeed, (string?)answer)));
                 break;
             case TokenRenewalConsumable renewal:
                 Remove(action);
@@ -111,6 +118,66 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
         return true;
     }
 
+    /// <summary>Answers a renewal MFA action by a push the controller sends to the user's phone.</summary>
+    public async Task<bool> RespondMfaPushAsync(string id)
+    {
+        if (Find(id) is not { Consumable: RenewalMfaConsumable mfa } action)
+        {
+            return false;
+        }
+
+        await AnswerMfaAsync(action, mfa, async () =>
+        {
+            var seed = await NewSeedAsync();
+            return (seed, OtpAnswer.Push(seed, loginData.IdentityProvider));
+        });
+        return true;
+    }
+
+    /// <summary>
+    /// Answers a renewal MFA action with the security key, for a fresh challenge. When the key wants
+    /// its PIN the action says so (PinRequired) and the PIN comes in a second call; an empty PIN
+    /// cancels the attempt.
+    /// </summary>
+    public async Task<bool> RespondMfaFido2Async(string id, string? pin = null)
+    {
+        if (Find(id) is not { Consumable: RenewalMfaConsumable mfa } action)
+        {
+            return false;
+        }
+
+        await AnswerMfaAsync(action, mfa, async () =>
+        {
+            IOtpSeed? seed;
+            lock (_pending)
+            {
+                _fido2Seeds.Remove(id, out seed);
+            }
+
+            action.PinRequired = false;
+            if (pin == "")
+            {
+                Log.Info("FIDO2 attempt cancelled at the PIN.");
+                return (null, null);
+            }
+
+            seed = pin == null || seed == null ? await NewSeedAsync() : seed;
+            var otp = OtpAnswer.Fido2(seed, loginData.ControllerUrl.Url.Host, pin);
+            if (otp == null)
+            {
+                lock (_pending)
+                {
+                    _fido2Seeds[id] = seed;
+                }
+
+                action.PinRequired = true;
+            }
+
+            return (seed, otp);
+        });
+        return true;
+    }
+
     public void RemoveRequests(Type type)
     {
         foreach (var action in PendingActions.Where(action => type.IsInstanceOfType(action) || type.IsInstanceOfType(action.Consumable)))
@@ -125,7 +192,7 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
         List<ConsumerAction> expired;
         lock (_pending)
         {
-            expired = _pending.Where(entry => entry.Action.Consumable is RenewalMfaConsumable && DateTimeOffset.UtcNow - entry.Added > MfaTimeout)
+            expired = _pending.Where(entry => entry.Action.Consumable is RenewalMfaConsumable && DateTimeOffset.UtcNow - entry.Added >= _mfaWindow)
                 .Select(entry => entry.Action).ToList();
         }
 
@@ -170,15 +237,32 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
         }
     }
 
-    private async Task AnswerMfaAsync(ConsumerAction action, RenewalMfaConsumable mfa, string otp)
+    private Task<IOtpSeed> NewSeedAsync() => Task.Run(() => controllerApi.InitializeOnBoardingOtpSeed(loginData.IdentityProvider));
+
+    /// <summary>Sends the one-time password the answer gives for its seed; none: the action waits on.</summary>
+    private async Task AnswerMfaAsync(ConsumerAction action, RenewalMfaConsumable mfa, Func<Task<(IOtpSeed? Seed, string? Otp)>> answer)
     {
         try
         {
-            var response = await controllerApi.ValidateOnBoardingOtpAsync(loginData.IdentityProvider, loginData.OnBoardingOtpSeed, otp, () => Find(action.Id) == null);
+            action.RemoveErrorMessage();
+            var (seed, otp) = await answer();
+            if (otp == null)
+            {
+                statusProvider?.SendCurrentState();
+                return;
+            }
+
+            var response = await controllerApi.ValidateOnBoardingOtpAsync(loginData.IdentityProvider, seed, otp, () => Find(action.Id) == null);
             if (response != null && Remove(action))
             {
                 mfa.OnNewToken(response);
             }
+        }
+        catch (ErrorMessageException e)
+        {
+            Log.Warn($"Second factor not given: {e.Message}");
+            action.ErrorMessage = new ErrorMessage(e.Message, e.Code);
+            statusProvider?.SendCurrentState();
         }
         catch (HttpException e)
         {
@@ -198,6 +282,7 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
     {
         lock (_pending)
         {
+            _fido2Seeds.Remove(action.Id);
             if (_pending.RemoveAll(entry => entry.Action == action) == 0)
             {
                 return false;

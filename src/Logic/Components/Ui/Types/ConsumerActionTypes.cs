@@ -43,6 +43,7 @@ public class ConsumerAction(string kind)
     public string? Message { get; init; }
     public IConsumable? Consumable { get; init; }
     public ErrorMessage? ErrorMessage { get; set; }
+    public bool PinRequired { get; set; }
 
     public void RemoveErrorMessage() => ErrorMessage = null;
 }

@@ -44,6 +44,7 @@ public class ConsumerActionContract
     public bool HasStoredCredentials { get; init; }
     public string? ErrorMessage { get; init; }
     public int? ErrorCode { get; init; }
+    public bool PinRequired { get; init; }
 
     public static ConsumerActionContract FromAction(ConsumerAction action)
     {
@@ -58,7 +59,8 @@ public class ConsumerActionContract
             UserName = login?.UserName,
             HasStoredCredentials = login?.HasStoredCredentials ?? false,
             ErrorMessage = action.ErrorMessage?.Message,
-            ErrorCode = action.ErrorMessage?.Code
+            ErrorCode = action.ErrorMessage?.Code,
+            PinRequired = action.PinRequired
         };
     }
 }
