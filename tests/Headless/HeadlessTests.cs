@@ -5,6 +5,7 @@ using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
@@ -128,5 +129,27 @@ public class HeadlessTests
         Assert.Equal("ok: resumed", await s.SendAsync("resume"));
         Assert.True(s.Tools.ShouldIBeRunning);
         Assert.Equal(["suspend", "resume"], session.Calls);
+    }
+
+    [Fact]
+    public async Task ConfiguredCredentialsAnswerTheLoginOnceAndAChangeSignsInAgain()
+    {
+        var s = NewService();
+        var request = new LoginRequest();
+        s.StatusProvider.AddPendingConsumerAction(new LoginAction(IdentityProviderKind.Credentials, "local") { Consumable = request });
+        Assert.Null(request.Take());
+
+        await s.SendAsync($"configure --url {Link} --username alice --password one");
+        var answer = request.Take()!;
+        Assert.Equal(("alice", "one"), (answer.UserName, answer.Password));
+        s.StatusProvider.SendCurrentState();
+        Assert.Null(request.Take());
+
+        var session = new FakeSession(s.StatusProvider.SetupLogic.SelectedProfile!);
+        s.StatusProvider.CurrentSession = session;
+        s.StatusProvider.RemovePendingConsumerActions(_ => true);
+        await s.SendAsync("configure --certificate-name other");
+        await s.SendAsync("configure --reload");
+        Assert.Equal(["logout True"], session.Calls);
     }
 }

@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Extensions;
@@ -27,6 +28,8 @@ public sealed class ServiceUiHandler : IDisposable
     private readonly IPlatformTools _platformTools;
     private readonly object _lock = new();
     private bool _paused;
+    private string? _answeredActionId;
+    private string? _signedInWith;
 
     public ServiceUiHandler(StatusProvider statusProvider, IConfiguratorManager configurator, IPlatformTools platformTools)
     {
@@ -35,6 +38,20 @@ public sealed class ServiceUiHandler : IDisposable
         _platformTools = platformTools;
         _statusProvider.OnStateChanged += OnStateChanged;
         SelectConfiguredProfile();
+    }
+
+    /// <summary>
+    /// What the service signs in with; a change of it signs in again.
+    /// </summary>
+    private string SignInKey
+    {
+        get
+        {
+            var credentials = _configurator.GetCredentials();
+            var certificate = _configurator.GetAuthenticationCert();
+            return string.Join("\n", credentials?.UserName, credentials?.Password, certificate?.Path, certificate?.Password,
+                _configurator.PreferredAuthenticationCertificateName);
+        }
     }
 
     public ServiceStatus GetStatus()
@@ -73,14 +90,66 @@ public sealed class ServiceUiHandler : IDisposable
         Log.Info("Service resumed");
     }
 
+    /// <summary>
+    /// The pending login action is answered anew; a session signed in with what changed signs out,
+    /// forgetting its secrets, and signs in again with the new configuration.
+    /// </summary>
     public void OnConfigurationChanged()
     {
-        SelectConfiguredProfile();
+        lock (_lock)
+        {
+            _answeredActionId = null;
+            var pendingLogin = _statusProvider.GetPendingConsumerActions().FindFirstLoginAction() != null;
+            if (!pendingLogin && _signedInWith != null && _signedInWith != SignInKey &&
+                _statusProvider.CurrentSession is { ConnectionStatus: not ConnectionStatus.Disconnected } session)
+            {
+                Log.Info("Sign-in configuration changed, signing in again");
+                _signedInWith = null;
+                session.Logout(true);
+            }
+        }
+
+        OnStateChanged(_statusProvider.GetCurrentState());
     }
 
     public void Dispose() => _statusProvider.OnStateChanged -= OnStateChanged;
 
-    private void OnStateChanged(StateContract state) => SelectConfiguredProfile();
+    private void OnStateChanged(StateContract state)
+    {
+        SelectConfiguredProfile();
+        AnswerLogin();
+    }
+
+    private void AnswerLogin()
+    {
+        lock (_lock)
+        {
+            var action = _statusProvider.GetPendingConsumerActions().FindFirstLoginAction();
+            if (action?.Consumable is not LoginRequest request || action.Id == _answeredActionId)
+            {
+                return;
+            }
+
+            _answeredActionId = action.Id;
+            var answer = CreateAnswer(action);
+            if (answer == null)
+            {
+                Log.Warn($"Sign-in at '{action.IdentityProviderName}' ({action.IdentityProviderKind}) waits for a configuration");
+                return;
+            }
+
+            Log.Info($"Answering the sign-in at '{action.IdentityProviderName}' with the configured {action.IdentityProviderKind}");
+            _signedInWith = SignInKey;
+            request.Answer(answer);
+        }
+    }
+
+    private LoginAnswer? CreateAnswer(LoginAction action) => action.IdentityProviderKind switch
+    {
+        IdentityProviderKind.Credentials when _configurator.GetCredentials() is { } credentials && !credentials.IsNullOrEmpty() =>
+            new LoginAnswer { UserName = credentials.UserName, Password = credentials.Password },
+        _ => null
+    };
 
     private void SelectConfiguredProfile()
     {
