@@ -14,21 +14,21 @@ public sealed class PeerHost : IDisposable
 
     public PeerCa Ca { get; } = new();
 
-    public GatewayServer Gateways { get; private set; } = null!;
     public ControllerServer Controller { get; private set; } = null!;
+    public GatewayServer Gateways { get; private set; } = null!;
 
     public static PeerHost Start(PeersConfig config)
     {
         var host = new PeerHost(config);
-        host.Gateways = new GatewayServer(config, host.Ca);
         host.Controller = new ControllerServer(config, host.Ca);
+        host.Gateways = new GatewayServer(config, host.Ca, host.Controller);
         config.Users.Where(user => user.TokenFile != null).ToList().ForEach(user => host.Ca.WriteUserToken(user.Name, user.TokenPin, user.TokenFile!));
         return host;
     }
 
     public void Dispose()
     {
-        Gateways.Dispose();
         Controller.Dispose();
+        Gateways.Dispose();
     }
 }

@@ -47,7 +47,7 @@ public class ConsumerAction(string kind)
     public ErrorMessage? ErrorMessage { get; set; }
     /// <summary>Answered at this kind of identity provider (sign-in, renewal).</summary>
     public IdentityProviderKind? ProviderKind { get; init; }
-    /// <summary>The answer is a certificate token's PIN.</summary>
+    /// <summary>The answer is a PIN (a certificate token's or a security key's).</summary>
     public bool PinRequired { get; set; }
     public ExternalSignIn? ExternalSignIn { get; set; }
 
