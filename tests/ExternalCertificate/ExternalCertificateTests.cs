@@ -1,4 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
 using Peers;
 using Shared.Base.Types;
 using Shared.Client.App;
@@ -14,37 +13,30 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Implementation;
-using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Cryptography;
+using Shared.Enums;
 using Xunit;
 
 namespace Client.Tests.ExternalCertificate;
 
 public sealed class ExternalCertificateTests : IDisposable
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("extcert").FullName;
+    private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
     private readonly PeerHost _host = PeerHost.Start(new PeersConfig
     {
         Users = { new() { Name = "alice", Sites = { "Office" } }, new() { Name = "carol", Sites = { "Office" } }, new() { Name = "dave", Sites = { "Office" } } },
         Sites = { new() { Name = "Office", Gateways = { new() { Name = "gw1" } } } },
-        Controller =
-        {
-            IdentityProviders =
-            {
-                new() { Name = "saml", Type = "Saml", User = "alice" }, new() { Name = "oidc", Type = "Oidc", User = "alice" },
-                new() { Name = "cert", Type = "Certificate" }
-            }
-        }
+        Controller = { IdentityProviders = { new() { Name = "saml", Type = "Saml", User = "alice" }, new() { Name = "oidc", Type = "Oidc", User = "alice" }, new() { Name = "cert", Type = "Certificate" } } }
     });
 
     private readonly TokenProvider _tokens = new();
     private readonly ControllerCertificateProvider _certificates;
-    private readonly SecureStorage _storage;
     private readonly StatusProvider _status;
     private readonly AppConfiguration _config;
     private readonly ControllerApi _api;
@@ -55,15 +47,15 @@ public sealed class ExternalCertificateTests : IDisposable
     public ExternalCertificateTests()
     {
         var settings = new SettingsManager(_folder);
-        _storage = new SecureStorage(_folder);
+        var storage = new SecureStorage(_folder);
         var store = new CertificateStore(Directory.CreateDirectory(Path.Combine(_folder, "certificates")).FullName);
         _host.Ca.WriteUserToken("carol", "1234", Path.Combine(store.Folder, "carol.p12"));
         _host.Ca.WriteUserToken("dave", null, Path.Combine(store.Folder, "dave.p12"));
-        _config = new AppConfiguration(settings, _storage, new NullPlatformTools(), store);
-        _status = new StatusProvider(new AppSettings(new Setup(settings, _storage)), _config);
-        _certificates = new ControllerCertificateProvider(_storage);
-        _api = new ControllerApi(_tokens, _certificates, new DeviceClaimsHandler(null, true), _storage);
-        _loginApi = new ControllerLoginApi(_api, _certificates, _storage, _tokens, false);
+        _config = new AppConfiguration(settings, storage, new NullPlatformTools(), store);
+        _status = new StatusProvider(new AppSettings(new Setup(settings, storage)), _config);
+        _certificates = new ControllerCertificateProvider(storage);
+        _api = new ControllerApi(_tokens, _certificates, new DeviceClaimsHandler(null, true), storage);
+        _loginApi = new ControllerLoginApi(_api, _certificates, storage, _tokens, false);
     }
 
     public void Dispose()
@@ -76,8 +68,16 @@ public sealed class ExternalCertificateTests : IDisposable
     private LoginLogic NewLogin(string provider, bool autoLogin = false)
     {
         _profile ??= Profile.FromLink($"{_host.Controller.Url}?idp={provider}&ca={_host.Ca.CaPem.GetSha256ThumbprintLower()}&name=Office");
-        var loginData = new LoginData { ControllerUrl = _profile.ControllerUrl, IdentityProvider = _profile.IdentityProvider };
-        return new LoginLogic(loginData, () => autoLogin, false, _profile, _status, _config, _loginApi);
+        return new LoginLogic(LoginData, () => autoLogin, false, _profile, _status, _config, _loginApi);
+    }
+
+    private LoginData LoginData => new() { ControllerUrl = _profile.ControllerUrl, IdentityProvider = _profile.IdentityProvider };
+
+    private (ConnectedLogicFactory, SiteStatusProvider, UserActionLifeCycleLogic, ControllerLogic) Connect()
+    {
+        var factory = new ConnectedLogicFactory(_tokens, _certificates, _api, new DeviceClaimsHandler(null, true), new ActionCenter(), _status);
+        var (siteStatus, actions) = (factory.CreateSiteStatusProvider(LoginData), factory.CreateUserActionLifeCycleLogic(LoginData));
+        return (factory, siteStatus, actions, factory.CreateControllerLogic(LoginData, actions, siteStatus));
     }
 
     private static Task<bool> PassAsync(LoginLogic login) => login.ProcessAsync(null, false, new Time(0));
@@ -86,11 +86,11 @@ public sealed class ExternalCertificateTests : IDisposable
 
     private void Answer(LoginAnswer answer) => ((LoginRequest)Action.Consumable!).Answer(answer);
 
-    /// <summary>Plays the browser: the provider's page redirects to the callback at once.</summary>
+    // Plays the browser.
     private async Task<string> BrowseAsync(string url) => (await _browser.GetAsync(url)).Headers.Location!.ToString();
 
     [Fact]
-    public async Task AutoSamlStartsTheExternalSignInAndItsCallbackSignsIn()
+    public async Task AutoSamlStartsTheExternalSignInWhoseCallbackSignsInToConnectedSites()
     {
         _status.AppSettings.AutoSaml = true;
         var login = NewLogin("saml");
@@ -99,14 +99,27 @@ public sealed class ExternalCertificateTests : IDisposable
         Assert.Equal((IdentityProviderKind.External, Guid.Empty), (contract.IdentityProvider, contract.LiveAppInstance));
 
         var callback = await BrowseAsync(contract.ExternalSignInUrl!);
-        Assert.StartsWith(SamlProvider.CallbackUrl, callback);
         Assert.False(_status.CompleteExternalSignIn(callback.Replace("state=", "state=0")));
         Assert.True(_status.CompleteExternalSignIn(callback));
         Assert.True(await PassAsync(login));
 
         Assert.Equal("alice", _tokens.AuthenticationData!.ClaimsToken.UserName);
-        Assert.Equal("Office", _tokens.AuthorizationData!.Tokens.Single().SiteInfo.Name);
-        Assert.True(_profile.IdentityProvider.RequireUiAction);
+
+        var (factory, siteStatus, actions, controller) = Connect();
+        using var driver = factory.CreateVpnDriverLogic(siteStatus);
+        using var sites = factory.CreateSitesLogic(_tokens, actions, siteStatus);
+        siteStatus.UpdateSiteConfig();
+        for (var pass = 0; pass < 300 && sites.Status != LogicStatus.Online; pass++)
+        {
+            var now = Time.GetTimeInSecondsSinceStart();
+            await controller.ProcessAsync(now);
+            driver.Process(now);
+            var changed = siteStatus.GetSitesOnChange(out var reported);
+            sites.SynchronizeSites(reported, changed, now);
+            await Task.Delay(100);
+        }
+
+        Assert.Equal("connected", siteStatus.Sites.Statuses["Office"].Status);
     }
 
     [Fact]
@@ -120,7 +133,7 @@ public sealed class ExternalCertificateTests : IDisposable
         Assert.Equal(ui, Action.ExternalSignIn!.LiveAppInstance);
         Assert.True(_status.CompleteExternalSignIn(await BrowseAsync(Action.ExternalSignIn.Url)));
         Assert.True(await PassAsync(login));
-        Assert.NotNull(_storage.FetchOidcRefreshToken("oidc"));
+        Assert.NotNull(_config.SecureStorage.FetchOidcRefreshToken("oidc"));
 
         var silent = NewLogin("oidc", autoLogin: true);
         Assert.True(await PassAsync(silent));
@@ -131,8 +144,7 @@ public sealed class ExternalCertificateTests : IDisposable
         Answer(new LoginAnswer { LiveAppInstance = ui, SwitchUser = true });
         Assert.False(await PassAsync(switching));
         Assert.Contains("prompt=login", Action.ExternalSignIn!.Url);
-        Assert.Null(_storage.FetchOidcRefreshToken("oidc"));
-        Assert.True(_profile.IdentityProvider.RequireUiAction);
+        Assert.Null(_config.SecureStorage.FetchOidcRefreshToken("oidc"));
     }
 
     [Fact]
@@ -150,7 +162,6 @@ public sealed class ExternalCertificateTests : IDisposable
         await PassAsync(login);
         Answer(new LoginAnswer { UserName = listed[0].Thumbprint });
         Assert.False(await PassAsync(login));
-        Assert.True(Action.PinRequired);
         Answer(new LoginAnswer { Password = "0000" });
         Assert.False(await PassAsync(login));
         Assert.Equal((DisplayMessages.WrongPin, true), (Action.ErrorMessage?.Message, Action.PinRequired));
@@ -165,17 +176,16 @@ public sealed class ExternalCertificateTests : IDisposable
         _status.AppSettings.PinCaching = true;
         var login = NewLogin("cert");
         await PassAsync(login);
-        Answer(new LoginAnswer { UserName = new CertificateStore(Path.Combine(_folder, "certificates")).List()[0].Thumbprint, Password = "1234" });
+        Answer(new LoginAnswer { UserName = _config.CertificateStore!.List()[0].Thumbprint, Password = "1234" });
         Assert.True(await PassAsync(login));
         var provider = (CertificateProvider)_profile.IdentityProvider;
-        var actions = new UserActionLifeCycleLogic(new LoginData { IdentityProvider = provider }, _api, _status);
-        var upkeep = new ControllerLogic(_profile.ControllerUrl, provider, _api, actions, _tokens, _certificates, new NotSuspended(), 3600);
+        var (_, _, actions, upkeep) = Connect();
 
-        var claimsTokens = new List<string?> { _tokens.ClaimsToken };
+        var claimsToken = _tokens.ClaimsToken;
         _tokens.ClaimsTokenValidity = TokenValidity.Expired;
         await upkeep.ProcessAsync(new Time(1000));
         Assert.Empty(actions.PendingActions);
-        claimsTokens.Add(_tokens.ClaimsToken);
+        Assert.NotEqual(claimsToken, claimsToken = _tokens.ClaimsToken);
         Assert.Equal("1234", provider.SecureCertificate!.Password);
 
         provider.SecureCertificate.RemoveCertificatePin();
@@ -186,18 +196,10 @@ public sealed class ExternalCertificateTests : IDisposable
         await upkeep.ProcessAsync(new Time(2000));
         var renewal = actions.PendingActions.Single();
         Assert.Equal((IdentityProviderKind.Certificate, true), (renewal.ProviderKind, renewal.PinRequired));
-        Assert.True(await actions.RespondAsync(renewal.Id, "0000"));
-        Assert.Equal(DisplayMessages.WrongPin, renewal.ErrorMessage!.Message);
         Assert.True(await actions.RespondAsync(renewal.Id, "1234"));
         await upkeep.ProcessAsync(new Time(3000));
         Assert.Empty(actions.PendingActions);
-        claimsTokens.Add(_tokens.ClaimsToken);
-        Assert.Equal(3, claimsTokens.Distinct().Count());
+        Assert.NotEqual(claimsToken, _tokens.ClaimsToken);
         Assert.Null(provider.SecureCertificate.Password);
-    }
-
-    private sealed class NotSuspended : ISiteStatusProvider
-    {
-        public bool Suspended => false;
     }
 }

@@ -73,13 +73,7 @@ public class LoginSamlContractLogic(LoginSamlContract contract) : LoginAnswerCon
     protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context)
     {
         Log.Info($"External sign-in from UI instance {contract.LiveAppInstance}, switching user: {contract.SwitchUser}");
-        if (contract.SwitchUser && context.AppConfiguration.SettingsManager.Profile is { } profile)
-        {
-            context.AppConfiguration.SecureStorage.RemoveCredentials(profile);
-            context.AppConfiguration.SecureStorage.RemoveOidcRefreshToken(profile);
-        }
-
-        return new LoginAnswer();
+        return new LoginAnswer { LiveAppInstance = contract.LiveAppInstance, SwitchUser = contract.SwitchUser };
     }
 }
 

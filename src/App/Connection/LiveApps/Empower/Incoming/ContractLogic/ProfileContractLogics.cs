@@ -18,12 +18,18 @@ public class RemoveProfileContractLogic(SetProfileContract contract) : IncomingC
 }
 
 /// <summary>
-/// Adds the profile of a link and selects it; with AutoLogin its sign-in starts without the user.
+/// Hands an external identity provider's callback to the sign-in that waits for it; else adds the
+/// profile of a link and selects it, and with AutoLogin its sign-in starts without the user.
 /// </summary>
 public class SetMimeUrlContractLogic(UrlContract contract) : IncomingContractLogic
 {
     public override Task<object> ExecuteAsync(EmpowerIncomingContractLogic context)
     {
+        if (context.StatusProvider.CompleteExternalSignIn(contract.Url))
+        {
+            return Done();
+        }
+
         var profile = context.SetupLogic.AddProfileFromLink(contract.Url);
         context.StatusProvider.ShouldAutoLogin = contract.AutoLogin;
         return Done(profile.Group ?? profile.Name);

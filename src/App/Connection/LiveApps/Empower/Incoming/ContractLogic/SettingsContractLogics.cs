@@ -1,5 +1,6 @@
 using System.Globalization;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
@@ -46,6 +47,11 @@ public class SetPinCachingContractLogic(SetPinCachingContract contract) : Incomi
     public override Task<object> ExecuteAsync(EmpowerIncomingContractLogic context)
     {
         context.StatusProvider.AppSettings.PinCaching = context.AppConfiguration.SettingsManager.PinCaching = contract.PinCaching;
+        if (!contract.PinCaching)
+        {
+            (context.Session?.Profile.IdentityProvider as CertificateProvider)?.ForgetSecrets();
+        }
+
         context.StatusProvider.SendCurrentState();
         return Done();
     }
