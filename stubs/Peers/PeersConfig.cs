@@ -38,6 +38,17 @@ public class PeerSite
     public List<string> ExcludedRoutes { get; set; } = new();
     public List<PeerGateway> Gateways { get; set; } = new();
     public List<PeerEntitlement> Entitlements { get; set; } = new();
+    /// <summary>What the gateways ask the user for before they admit these entitlements.</summary>
+    public List<PeerRemedy> Remedies { get; set; } = new();
+}
+
+/// <summary>A remedy: "message" (only told), "reason", or "password" / "otp" giving ClaimSuffix to the claims token.</summary>
+public class PeerRemedy
+{
+    public string Entitlement { get; set; } = "";
+    public string Type { get; set; } = "message";
+    public string? Message { get; set; }
+    public string? ClaimSuffix { get; set; }
 }
 
 public class PeerGateway

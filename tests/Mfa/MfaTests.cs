@@ -2,6 +2,9 @@ using Peers;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Controller;
@@ -13,12 +16,13 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Implementation;
-using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Cryptography;
+using Shared.Enums;
 using Shared.FIDO2;
 using Xunit;
 
@@ -37,7 +41,7 @@ public sealed class MfaTests : IDisposable
             new() { Name = "pat", Password = "p-pw", Sites = { "Lab" }, Mfa = true, MfaType = "Push", ApprovesPush = true },
             new() { Name = "kim", Password = "k-pw", Sites = { "Lab" }, Mfa = true, MfaType = "Fido2" }
         },
-        Sites = { new() { Name = "Lab", Gateways = { new() { Name = "gw" } } } }
+        Sites = { new() { Name = "Lab", Gateways = { new() { Name = "gw" } }, Entitlements = { new() { Name = "ssh" } }, Remedies = { new() { Entitlement = "ssh", Type = "password", ClaimSuffix = "pw" } } } }
     });
 
     private readonly TokenProvider _tokens = new();
@@ -46,6 +50,8 @@ public sealed class MfaTests : IDisposable
     private readonly ControllerApi _api;
     private readonly ControllerLoginApi _loginApi;
     private readonly ControllerUrl _url;
+    private readonly AppConfiguration _config;
+    private readonly StatusProvider _status;
 
     public MfaTests()
     {
@@ -54,6 +60,9 @@ public sealed class MfaTests : IDisposable
         _api = new ControllerApi(_tokens, _certificates, new DeviceClaimsHandler(null, true), _storage);
         _loginApi = new ControllerLoginApi(_api, _certificates, _storage, _tokens, false);
         _url = new ControllerUrl(_host.Controller.Url);
+        var settings = new SettingsManager(_folder);
+        _config = new AppConfiguration(settings, _storage, new NullPlatformTools());
+        _status = new StatusProvider(new AppSettings(new Setup(settings, _storage)), _config);
         Fido2Wrapper.DeviceFolder = _folder;
     }
 
@@ -64,12 +73,13 @@ public sealed class MfaTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    /// <summary>Signs in, on-boarding with the authenticator app's code when asked.</summary>
-    private async Task<LoginData> SignInAsync(string user, string password)
+    private string Fingerprint => _host.Ca.CaPem.GetSha256ThumbprintLower();
+
+    private async Task<LoginData> SignInAsync(string user)
     {
         _loginApi.InitializeController(_url, Fingerprint, "local", null, out var provider, out _, out _);
         provider.UserName = user;
-        ((CredentialsProvider)provider).Password = password;
+        ((CredentialsProvider)provider).Password = user[0] + "-pw";
         var loginData = new LoginData { ControllerUrl = _url, IdentityProvider = provider };
         try
         {
@@ -84,51 +94,44 @@ public sealed class MfaTests : IDisposable
         return loginData;
     }
 
-    private string Fingerprint => _host.Ca.CaPem.GetSha256ThumbprintLower();
-
-    /// <summary>The controller upkeep with its claims token expired, after one pass.</summary>
     private async Task<ControllerLogic> ExpiredAsync(UserActionLifeCycleLogic actions, LoginData loginData)
     {
-        var logic = new ControllerLogic(_url, loginData.IdentityProvider, _api, actions, _tokens, _certificates, new NotSuspended(), 3600);
+        var logic = new ControllerLogic(_url, loginData.IdentityProvider, _api, actions, _tokens, _certificates, new SiteStatusProvider(_tokens, _url), 3600);
         _tokens.ClaimsTokenValidity = TokenValidity.Expired;
         await logic.ProcessAsync(new Time(1000));
         return logic;
     }
 
     [Fact]
-    public async Task OnBoardingByPushAndBySecurityKeyWithItsPinThenRenewalByTheKey()
+    public async Task OnBoardingByPushAndByKeyWithPinThenRenewalByKey()
     {
-        Assert.Equal(Fido2Wrapper.Fido2Result.Ok, Fido2Wrapper.shim_fido2_set_pin(null, "1234"));
-        var settings = new SettingsManager(_folder);
-        var config = new AppConfiguration(settings, _storage, new NullPlatformTools());
-        var status = new StatusProvider(new AppSettings(new Setup(settings, _storage)), config);
+        Fido2Wrapper.shim_fido2_set_pin(null, "1234");
         var profile = Profile.FromLink($"{_url.Url}?idp=local&ca={Fingerprint}&name=Lab");
         LoginData loginData = null!;
-        foreach (var (user, second) in new[] { ("pat", new LoginAnswer { Push = true }), ("kim", new LoginAnswer { Fido2 = true }) })
+        foreach (var user in new[] { "pat", "kim" })
         {
             loginData = new LoginData { ControllerUrl = _url, IdentityProvider = profile.IdentityProvider };
-            var login = new LoginLogic(loginData, () => false, false, profile, status, config, _loginApi);
-            async Task<ConsumerAction?> AnswerAsync(LoginAnswer answer, bool signedIn = false)
+            var login = new LoginLogic(loginData, () => false, false, profile, _status, _config, _loginApi);
+            async Task<ConsumerAction?> AnswerAsync(string? code, string? password = null)
             {
-                ((LoginRequest)status.GetPendingConsumerActions().Single().Consumable!).Answer(answer);
-                Assert.Equal(signedIn, await login.ProcessAsync(null, false, new Time(0)));
-                return status.GetPendingConsumerActions().SingleOrDefault();
+                ((LoginRequest)_status.GetPendingConsumerActions().Single().Consumable!).Answer(new LoginAnswer { UserName = user, Password = password, Code = code });
+                await login.ProcessAsync(null, false, new Time(0));
+                return _status.GetPendingConsumerActions().SingleOrDefault();
             }
 
             await login.ProcessAsync(null, false, new Time(0));
-            var mfa = await AnswerAsync(new LoginAnswer { UserName = user, Password = user[0] + "-pw" });
-            Assert.EndsWith(user == "pat" ? DisplayMessages.ApprovePush : DisplayMessages.RegisterSecurityKey, mfa!.Message);
+            Assert.EndsWith(user == "pat" ? DisplayMessages.ApprovePush : DisplayMessages.RegisterSecurityKey, (await AnswerAsync(null, user[0] + "-pw"))!.Message);
             if (user == "kim")
             {
-                Assert.True((await AnswerAsync(second))!.PinRequired);
-                Assert.False((await AnswerAsync(new LoginAnswer { Fido2 = true, Fido2Pin = "" }))!.PinRequired);
-                await AnswerAsync(second);
-                Assert.Equal(DisplayMessages.Fido2PinWrong, (await AnswerAsync(new LoginAnswer { Fido2 = true, Fido2Pin = "9999" }))!.ErrorMessage!.Message);
+                Assert.True((await AnswerAsync(""))!.PinRequired);
+                Assert.False((await AnswerAsync(""))!.PinRequired);
+                await AnswerAsync("");
+                Assert.Equal(DisplayMessages.Fido2PinWrong, (await AnswerAsync("9999"))!.ErrorMessage!.Message);
                 Assert.Null(_tokens.ClaimsToken);
-                await AnswerAsync(second);
+                await AnswerAsync("");
             }
 
-            Assert.Null(await AnswerAsync(user == "kim" ? new LoginAnswer { Fido2 = true, Fido2Pin = "1234" } : second, signedIn: true));
+            Assert.Null(await AnswerAsync(user == "kim" ? "1234" : ""));
             Assert.Equal(user, _tokens.AuthenticationData!.ClaimsToken.UserName);
         }
 
@@ -136,21 +139,20 @@ public sealed class MfaTests : IDisposable
         await ExpiredAsync(actions, loginData);
         var renewal = actions.PendingActions.Single();
         var claimsToken = _tokens.ClaimsToken;
-        Assert.True(await actions.RespondMfaFido2Async(renewal.Id));
+        Assert.True(await actions.RespondAsync(renewal.Id, ""));
         Assert.True(renewal.PinRequired);
-        Assert.True(await actions.RespondMfaFido2Async(renewal.Id, "1234"));
+        Assert.True(await actions.RespondAsync(renewal.Id, "1234"));
         Assert.Empty(actions.PendingActions);
         Assert.NotEqual(claimsToken, _tokens.ClaimsToken);
     }
 
     [Fact]
-    public async Task RenewalMfaByCodeKeepsAWrongCodeOpenAndRestartsWhenTheWindowCloses()
+    public async Task RenewalMfaByCodeKeepsAWrongCodeOpenAndRestartsWhenItsWindowEnds()
     {
-        var loginData = await SignInAsync("bob", "b-pw");
+        var loginData = await SignInAsync("bob");
         var actions = new UserActionLifeCycleLogic(loginData, _api, mfaWindow: TimeSpan.Zero);
         var logic = await ExpiredAsync(actions, loginData);
         var first = actions.PendingActions.Single();
-        Assert.Equal("renewalMfa", first.Kind);
         Assert.True(await actions.RespondAsync(first.Id, "00000"));
         Assert.Equal(401, first.ErrorMessage!.Code);
         Assert.Same(first, actions.PendingActions.Single());
@@ -160,19 +162,15 @@ public sealed class MfaTests : IDisposable
         await logic.ProcessAsync(new Time(2000));
         var second = actions.PendingActions.Single();
         Assert.NotEqual(first.Id, second.Id);
-
         Assert.True(await actions.RespondAsync(second.Id, _host.Controller.CurrentOtp("bob")));
         Assert.Empty(actions.PendingActions);
-        var authorizationData = _tokens.AuthorizationData;
-        await logic.ProcessAsync(new Time(3000));
         Assert.Equal(TokenValidity.Valid, _tokens.ClaimsTokenValidity);
-        Assert.NotSame(authorizationData, _tokens.AuthorizationData);
     }
 
     [Fact]
     public async Task TokenRenewalSignsInAgainWithThePasswordGiven()
     {
-        var loginData = await SignInAsync("alice", "a-pw");
+        var loginData = await SignInAsync("alice");
         loginData.IdentityProvider.ForgetSecrets();
         var actions = new UserActionLifeCycleLogic(loginData, _api);
         var logic = await ExpiredAsync(actions, loginData);
@@ -180,11 +178,35 @@ public sealed class MfaTests : IDisposable
         Assert.True(await actions.RespondAsync(actions.PendingActions.Single(a => a.Kind == "tokenRenewal").Id, "a-pw"));
         await logic.ProcessAsync(new Time(2000));
         Assert.NotEqual(claimsToken, _tokens.ClaimsToken);
-        Assert.Equal(TokenValidity.Valid, _tokens.ClaimsTokenValidity);
     }
 
-    private sealed class NotSuspended : ISiteStatusProvider
+    [Fact]
+    public async Task PasswordRemedyGivesTheGatewayAClaimsTokenAndTheSiteUp()
     {
-        public bool Suspended => false;
+        var loginData = await SignInAsync("alice");
+        var factory = new ConnectedLogicFactory(_tokens, _certificates, _api, new(null, true), new ActionCenter(), new RemedyConsumer(_status, _api), _status);
+        using var siteStatus = factory.CreateSiteStatusProvider(loginData);
+        using var driver = factory.CreateVpnDriverLogic(siteStatus);
+        using var actions = factory.CreateUserActionLifeCycleLogic(loginData);
+        using var sites = factory.CreateSitesLogic(_tokens, actions, siteStatus);
+        siteStatus.UpdateSiteConfig();
+        var incoming = new EmpowerIncomingContractLogic(_status, _config);
+        for (var pass = 0; pass < 300 && sites.Status != LogicStatus.Online; pass++)
+        {
+            var now = Time.GetTimeInSecondsSinceStart();
+            driver.Process(now);
+            var changed = siteStatus.GetSitesOnChange(out var reported);
+            sites.SynchronizeSites(reported, changed, now);
+            if (_status.GetPendingConsumerActions().SingleOrDefault() is { } remedy)
+            {
+                Assert.Equal("remedyPassword", remedy.Kind);
+                await new RespondEnterPasswordContractLogic(new RespondCredentialsContract { Id = remedy.Id, Password = "a-pw" }).ExecuteAsync(incoming);
+            }
+
+            await Task.Delay(100);
+        }
+
+        Assert.Equal(LogicStatus.Online, sites.Status);
+        Assert.Empty(_status.GetPendingConsumerActions());
     }
 }

@@ -6,6 +6,7 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
@@ -160,6 +161,12 @@ public class ControllerApi(ITokenProvider tokenProvider, ICertificateProvider ce
         });
 
     public IOtpSeed InitializeOnBoardingOtpSeed(IdentityProvider identityProvider) => Fetcher.InitializeOnBoardingOtpSeed(identityProvider, DeviceInfo);
+
+    /// <summary>A claims token that also carries the claim a gateway's remedy asks for, given the password again.</summary>
+    public Task<string> GetEnterPasswordClaimsTokenAsync(EnterPasswordInfo info) => Task.Run(() => Fetcher.GetEnterPasswordClaimsToken(CurrentClaimsToken, info).Token);
+
+    /// <summary>A claims token that also carries the claim a gateway's remedy asks for, given a one-time code.</summary>
+    public Task<string> GetOtpClaimsTokenAsync(OtpRequestInformation info) => Task.Run(() => Fetcher.GetOtpAuthenticationClaimsToken(CurrentClaimsToken, info).Token);
 
     public AuthorizationData UpdateEntitlementTokens() => UpdateEntitlementTokensAsync().GetAwaiter().GetResult();
 

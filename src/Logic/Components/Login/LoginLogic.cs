@@ -26,9 +26,6 @@ public record LoginAnswer
     public bool RememberMe { get; init; }
     public bool UseStoredCredentials { get; init; }
     public string? Code { get; init; }
-    public bool Push { get; init; }
-    public bool Fido2 { get; init; }
-    public string? Fido2Pin { get; init; }
     public bool Cancel { get; init; }
 }
 
@@ -101,9 +98,10 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
         {
             if (_action.Kind == MfaKind)
             {
-                var otp = OnBoardingOtp(answer);
-                if (string.IsNullOrEmpty(otp))
+                var otp = await OtpAnswer.ForAnswerAsync(answer.Code ?? "", _action, loginData, controllerLoginApi.InitializeOnBoardingOtpSeed);
+                if (otp == null)
                 {
+                    statusProvider.SendCurrentState();
                     return false;
                 }
 
@@ -198,41 +196,6 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
 
         RememberCredentials();
         return true;
-    }
-
-    /// <summary>
-    /// The code typed, or the push's or the security key's answer (for a fresh challenge unless it
-    /// brings the key's PIN); none while the key waits for its PIN, nor after the PIN is cancelled.
-    /// </summary>
-    private string? OnBoardingOtp(LoginAnswer answer)
-    {
-        if (answer.Push)
-        {
-            return OtpAnswer.Push(loginData.OnBoardingOtpSeed, loginData.IdentityProvider);
-        }
-
-        if (!answer.Fido2)
-        {
-            return answer.Code;
-        }
-
-        _action!.PinRequired = false;
-        if (answer.Fido2Pin == "")
-        {
-            Log.Info("FIDO2 attempt cancelled at the PIN.");
-            statusProvider.SendCurrentState();
-            return null;
-        }
-
-        if (answer.Fido2Pin == null)
-        {
-            loginData.OnBoardingOtpSeed = controllerLoginApi.InitializeOnBoardingOtpSeed();
-        }
-
-        var otp = OtpAnswer.Fido2(loginData.OnBoardingOtpSeed, loginData.ControllerUrl.Url.Host, answer.Fido2Pin);
-        _action.PinRequired = otp == null;
-        statusProvider.SendCurrentState();
-        return otp;
     }
 
     /// <summary>

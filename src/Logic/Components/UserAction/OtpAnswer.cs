@@ -1,3 +1,5 @@
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
@@ -17,6 +19,44 @@ public static class OtpAnswer
 {
     /// <summary>What a push sends when the controller does not want the password with it.</summary>
     private const string PushRequest = "push";
+
+    /// <summary>
+    /// The one-time password an MFA action's answer gives: a code as it is; an empty answer uses
+    /// the second factor the controller set up, a push or the security key (for a fresh challenge);
+    /// while the key waits for its PIN (PinRequired) the answer is the PIN, an empty one cancelling
+    /// the attempt. None while the key waits for its PIN, nor after a cancel. The seed answered is
+    /// left in the login data.
+    /// </summary>
+    /// <exception cref="ErrorMessageException">The second factor cannot answer (see Push and Fido2).</exception>
+    public static async Task<string?> ForAnswerAsync(string answer, ConsumerAction action, LoginData loginData, Func<IOtpSeed> newSeed)
+    {
+        var pinAsked = action.PinRequired;
+        action.PinRequired = false;
+        if (!pinAsked && answer != "")
+        {
+            return answer;
+        }
+
+        if (pinAsked && answer == "")
+        {
+            Log.Info("FIDO2 attempt cancelled at the PIN.");
+            return null;
+        }
+
+        if (!pinAsked && loginData.OnBoardingOtpSeed is null or FIDO2Otp)
+        {
+            loginData.OnBoardingOtpSeed = await Task.Run(newSeed);
+        }
+
+        if (loginData.OnBoardingOtpSeed is PushOtp)
+        {
+            return Push(loginData.OnBoardingOtpSeed, loginData.IdentityProvider);
+        }
+
+        var otp = Fido2(loginData.OnBoardingOtpSeed, loginData.ControllerUrl.Url.Host, pinAsked ? answer : null);
+        action.PinRequired = otp == null;
+        return otp;
+    }
 
     /// <exception cref="ErrorMessageException">The controller issued no push for this user.</exception>
     public static string Push(IOtpSeed? seed, IdentityProvider provider) => seed switch

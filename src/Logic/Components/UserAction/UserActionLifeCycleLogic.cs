@@ -5,7 +5,6 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
-using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
@@ -28,9 +27,6 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
 
     private readonly List<(ConsumerAction Action, DateTimeOffset Added)> _pending = new();
     private readonly TimeSpan _mfaWindow = mfaWindow ?? MfaTimeout;
-
-    /// <summary>FIDO2 challenges waiting for the security key's PIN, by action id.</summary>
-    private readonly Dictionary<string, IOtpSeed> _fido2Seeds = new();
 
     public IReadOnlyList<ConsumerAction> PendingActions
     {
@@ -94,7 +90,7 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
                 mfa.OnLogout();
                 break;
             case RenewalMfaConsumable mfa:
-                await AnswerMfaAsync(action, mfa, () => Task.FromResult((loginData.OnBoardingOtpSeed, (string?)answer)));
+                await AnswerMfaAsync(action, mfa, answer);
                 break;
             case TokenRenewalConsumable renewal:
                 Remove(action);
@@ -115,66 +111,6 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
                 break;
         }
 
-        return true;
-    }
-
-    /// <summary>Answers a renewal MFA action by a push the controller sends to the user's phone.</summary>
-    public async Task<bool> RespondMfaPushAsync(string id)
-    {
-        if (Find(id) is not { Consumable: RenewalMfaConsumable mfa } action)
-        {
-            return false;
-        }
-
-        await AnswerMfaAsync(action, mfa, async () =>
-        {
-            var seed = await NewSeedAsync();
-            return (seed, OtpAnswer.Push(seed, loginData.IdentityProvider));
-        });
-        return true;
-    }
-
-    /// <summary>
-    /// Answers a renewal MFA action with the security key, for a fresh challenge. When the key wants
-    /// its PIN the action says so (PinRequired) and the PIN comes in a second call; an empty PIN
-    /// cancels the attempt.
-    /// </summary>
-    public async Task<bool> RespondMfaFido2Async(string id, string? pin = null)
-    {
-        if (Find(id) is not { Consumable: RenewalMfaConsumable mfa } action)
-        {
-            return false;
-        }
-
-        await AnswerMfaAsync(action, mfa, async () =>
-        {
-            IOtpSeed? seed;
-            lock (_pending)
-            {
-                _fido2Seeds.Remove(id, out seed);
-            }
-
-            action.PinRequired = false;
-            if (pin == "")
-            {
-                Log.Info("FIDO2 attempt cancelled at the PIN.");
-                return (null, null);
-            }
-
-            seed = pin == null || seed == null ? await NewSeedAsync() : seed;
-            var otp = OtpAnswer.Fido2(seed, loginData.ControllerUrl.Url.Host, pin);
-            if (otp == null)
-            {
-                lock (_pending)
-                {
-                    _fido2Seeds[id] = seed;
-                }
-
-                action.PinRequired = true;
-            }
-
-            return (seed, otp);
-        });
         return true;
     }
 
@@ -237,22 +173,20 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
         }
     }
 
-    private Task<IOtpSeed> NewSeedAsync() => Task.Run(() => controllerApi.InitializeOnBoardingOtpSeed(loginData.IdentityProvider));
-
-    /// <summary>Sends the one-time password the answer gives for its seed; none: the action waits on.</summary>
-    private async Task AnswerMfaAsync(ConsumerAction action, RenewalMfaConsumable mfa, Func<Task<(IOtpSeed? Seed, string? Otp)>> answer)
+    /// <summary>Sends the one-time password the answer gives (see OtpAnswer.ForAnswerAsync); none: the action waits on.</summary>
+    private async Task AnswerMfaAsync(ConsumerAction action, RenewalMfaConsumable mfa, string answer)
     {
         try
         {
             action.RemoveErrorMessage();
-            var (seed, otp) = await answer();
+            var otp = await OtpAnswer.ForAnswerAsync(answer, action, loginData, () => controllerApi.InitializeOnBoardingOtpSeed(loginData.IdentityProvider));
             if (otp == null)
             {
                 statusProvider?.SendCurrentState();
                 return;
             }
 
-            var response = await controllerApi.ValidateOnBoardingOtpAsync(loginData.IdentityProvider, seed, otp, () => Find(action.Id) == null);
+            var response = await controllerApi.ValidateOnBoardingOtpAsync(loginData.IdentityProvider, loginData.OnBoardingOtpSeed, otp, () => Find(action.Id) == null);
             if (response != null && Remove(action))
             {
                 mfa.OnNewToken(response);
@@ -282,7 +216,6 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
     {
         lock (_pending)
         {
-            _fido2Seeds.Remove(action.Id);
             if (_pending.RemoveAll(entry => entry.Action == action) == 0)
             {
                 return false;

@@ -7,6 +7,7 @@ using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction;
 using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming;
@@ -71,6 +72,12 @@ public class EmpowerIncomingContractLogic(StatusProvider statusProvider, AppConf
         if (action.Consumable is LoginRequest request)
         {
             request.Answer(answer == null ? new LoginAnswer { Cancel = true } : new LoginAnswer { Code = answer });
+            return;
+        }
+
+        if (action.Consumable is IAnsweredConsumable answered)
+        {
+            await answered.AnswerAsync(action, answer);
             return;
         }
 

@@ -1,0 +1,93 @@
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Resources;
+using Shared.Debug;
+using Shared.Http.Exceptions;
+
+namespace Shared.Client.Logic.Components.UserAction;
+
+/// <summary>A consumable that takes the user's answer itself, whichever logic shows its action; a null answer declines.</summary>
+public interface IAnsweredConsumable : IConsumable
+{
+    Task AnswerAsync(ConsumerAction action, string? answer);
+}
+
+/// <summary>
+/// Turns what a gateway asks the user for into a user action ("remedyMessage", "remedyReason",
+/// "remedyPassword", "remedyOtp"): a message to read, a reason sent back to the gateway, or the
+/// password or a one-time code for which the controller issues a claims token carrying the
+/// remedy's claim, sent to the gateway so that it admits the site. The same request from a site's
+/// other gateways joins the pending action.
+/// </summary>
+public class RemedyConsumer(StatusProvider statusProvider, ControllerApi controllerApi) : IRemedyConsumer
+{
+    private readonly object _lock = new();
+
+    public void ConsumeRemedy(RemedyRequest request)
+    {
+        lock (_lock)
+        {
+            if (statusProvider.GetPendingConsumerActions().Select(action => action.Consumable).OfType<RemedyConsumable>().FirstOrDefault(remedy => remedy.Joins(request)) is { } pending)
+            {
+                pending.Requests.Add(request);
+                return;
+            }
+
+            Log.Info($"Gateway '{request.GatewayName}' of site '{request.SiteId}' asks the user for a {request.Kind}.");
+            statusProvider.AddPendingConsumerAction(new ConsumerAction("remedy" + char.ToUpperInvariant(request.Kind[0]) + request.Kind[1..])
+            {
+                Message = request.Message,
+                Consumable = new RemedyConsumable(request, this)
+            });
+        }
+    }
+
+    private async Task AnswerAsync(RemedyConsumable remedy, ConsumerAction action, string? answer)
+    {
+        var first = remedy.Requests[0];
+        var properties = new RemedyProperties(first.ClaimSuffix ?? "", first.ProviderId);
+        try
+        {
+            var claimsToken = answer == null ? null : first.Kind switch
+            {
+                "password" => await controllerApi.GetEnterPasswordClaimsTokenAsync(new EnterPasswordInfo(properties, answer)),
+                "otp" => await controllerApi.GetOtpClaimsTokenAsync(new OtpRequestInformation(answer, properties, 0)),
+                _ => null
+            };
+            foreach (var request in remedy.Requests.ToList())
+            {
+                if (claimsToken != null)
+                {
+                    request.SendClaimsToken(claimsToken);
+                }
+                else if (answer != null && first.Kind == "reason")
+                {
+                    request.SendReason(answer);
+                }
+            }
+        }
+        catch (Exception e) when (e is HttpException or IOException or InvalidClaimsTokenException)
+        {
+            Log.Warn($"Remedy for site '{first.SiteId}' not answered: {e.Message}");
+            action.ErrorMessage = new ErrorMessage(DisplayMessages.LoginFailed, (e as HttpException)?.StatusCode ?? 0);
+            statusProvider.SendCurrentState();
+            return;
+        }
+
+        statusProvider.RemovePendingConsumerActions(pending => pending == action);
+    }
+
+    private sealed class RemedyConsumable(RemedyRequest request, RemedyConsumer consumer) : IAnsweredConsumable
+    {
+        public List<RemedyRequest> Requests { get; } = [request];
+
+        public bool Joins(RemedyRequest other) => (other.SiteId, other.Kind, other.ClaimSuffix) == (request.SiteId, request.Kind, request.ClaimSuffix);
+
+        public Task AnswerAsync(ConsumerAction action, string? answer) => consumer.AnswerAsync(this, action, answer);
+    }
+}
