@@ -16,7 +16,8 @@ namespace Peers;
 
 /// <summary>
 /// Stands in for the controller: its REST API over HTTPS on 127.0.0.1, answering from the
-/// configuration. It signs its JWTs (RS256) with its own key and client certificates with the
+/// configuration; and for the external identity providers it names, whose sign-in page signs their
+/// configured user in at once. It signs its JWTs (RS256) with its own key and client certificates with the
 /// peers' CA, which the gateways trust.
 /// </summary>
 public sealed class ControllerServer : IDisposable
@@ -29,8 +30,11 @@ public sealed class ControllerServer : IDisposable
     private readonly WebApplication _app;
     private readonly ConcurrentDictionary<string, byte[]> _otpSecrets = new();
     private readonly ConcurrentDictionary<string, bool> _otpConfirmed = new();
+    private readonly ConcurrentDictionary<string, (string Challenge, bool Registration)> _fido2Challenges = new();
+    private readonly ConcurrentDictionary<string, byte[]> _fido2Keys = new();
     private readonly ConcurrentDictionary<string, bool> _signedOut = new();
     private readonly ConcurrentDictionary<string, bool> _licensed = new();
+    private readonly ConcurrentDictionary<string, bool> _usedAssertions = new();
 
     public ControllerServer(PeersConfig config, PeerCa ca)
     {
@@ -107,6 +111,7 @@ public sealed class ControllerServer : IDisposable
         _app.MapGet("/time", () => new { dateTime = DateTime.UtcNow });
         _app.MapGet("/identity-providers/{name}", (string name) => Provider(p => p.Name == name));
         _app.MapGet("/identity-providers/by-id/{id:guid}", (Guid id) => Provider(p => p.Id == id));
+        _app.MapGet("/identity-providers/{name}/sign-in", (string name, string redirect_uri, string? state) => ExternalSignIn(name, redirect_uri, state));
         _app.MapGet("/certificate-authority/ca/", () => new { certificate = _ca.CaPem });
         _app.MapGet("/certificate-authority/ca/next", (HttpContext context) =>
         {
@@ -118,7 +123,7 @@ public sealed class ControllerServer : IDisposable
 
         _app.MapPost("/authentication/", (LoginRequest body) =>
         {
-            var user = CheckPassword(body);
+            var user = CheckLogin(body);
             if (user.Mfa && Text(VerifyToken(body.OnBoardingCookie, "onboarding"), "sub") != user.Name)
             {
                 throw new Reject(412, new
@@ -132,12 +137,12 @@ public sealed class ControllerServer : IDisposable
 
             return Authentication(user, body.OnBoardingCookie, body.Device?.DeviceId);
         });
-        _app.MapPost("/authentication/on-boarding/otp/initialize/", (LoginRequest body) => Seed(CheckPassword(body)));
-        _app.MapPost("/authentication/on-boarding/otp/", (LoginRequest body) =>
+        _app.MapPost("/authentication/on-boarding/otp/initialize/", (LoginRequest body) => Seed(CheckLogin(body)));
+        _app.MapPost("/authentication/on-boarding/otp/", (LoginRequest body, HttpContext context) =>
         {
-            var user = CheckPassword(body);
-            CheckOtp(user, body.Otp?.Otp);
-            var cookie = Sign(new { typ = "onboarding", sub = user.Name, exp = Expiry(30 * 86400) });
+            var user = CheckLogin(body);
+            CheckOtp(user, body.Otp?.Otp, context.Request.Host.Host);
+            var cookie = Sign(new { typ = "onboarding", sub = user.Name, exp = Expiry(C.OnBoardingSeconds) });
             return Authentication(user, cookie, body.Device?.DeviceId);
         });
         _app.MapPost("/authentication/otp/initialize/", (OtpInitializeRequest body, HttpContext context) =>
@@ -160,15 +165,17 @@ public sealed class ControllerServer : IDisposable
         _app.MapPost("/authentication/otp/", (OtpRequest body, HttpContext context) =>
         {
             var user = Bearer(context).User;
-            CheckOtp(user, body.Otp);
+            CheckOtp(user, body.Otp, context.Request.Host.Host);
             return Authentication(user, null, null, body.ClaimSuffix);
         });
         _app.MapPost("/authentication/enter-password", (EnterPasswordRequest body, HttpContext context) =>
         {
             var user = Bearer(context).User;
-            return body.Password == user.Password
-                ? Authentication(user, null, null, body.ClaimSuffix)
-                : throw Fail(401, "The password is wrong.", "InvalidCredentials");
+            var provider = C.IdentityProviders.Find(p => p.Id.ToString() == body.ProviderId)?.Name;
+            var proven = body.Password != null ? body.Password == user.Password
+                : body.SignedData != null ? CheckSignedData(body.SignedData, provider) == user
+                : CheckAssertion(body.SamlResponse ?? body.IdToken, body.SamlResponse != null ? "saml" : "id", provider) == user;
+            return proven ? Authentication(user, null, null, body.ClaimSuffix) : throw Fail(401, "The answer does not prove the signed-in user.", "InvalidCredentials");
         });
         _app.MapGet("/authentication/refresh-token", (HttpContext context) => Authentication(Bearer(context).User, null, null));
         _app.MapPost("/authentication/logout/", (HttpContext context) =>
@@ -231,16 +238,91 @@ public sealed class ControllerServer : IDisposable
 
     private object Provider(Func<PeerIdentityProvider, bool> match) =>
         C.IdentityProviders.FirstOrDefault(match) is { } p
-            ? new { id = p.Id, name = p.Name, type = p.Type }
+            ? new { id = p.Id, name = p.Name, type = p.Type, authenticationUrl = p.User == null ? null : new Uri(Url, $"/identity-providers/{p.Name}/sign-in") }
             : throw Fail(404, "No such identity provider.");
+
+    /// <summary>The external provider's sign-in page: it signs its configured user in at once and redirects to the callback.</summary>
+    private IResult ExternalSignIn(string name, string callback, string? state)
+    {
+        var provider = C.IdentityProviders.Find(p => p.Name == name && p.User != null) ?? throw Fail(404, "No such external identity provider.");
+        var user = _config.Users.Find(u => u.Name == provider.User) ?? throw Fail(404, $"User '{provider.User}' is unknown.");
+        var answer = provider.Type == "Oidc"
+            ? $"id_token={Assertion("id", user, provider, 300)}&refresh_token={Assertion("refresh", user, provider, 30 * 86400)}"
+            : $"SAMLResponse={Assertion("saml", user, provider, 300)}";
+        return Results.Redirect($"{callback}{(callback.Contains('?') ? '&' : '?')}{answer}&state={Uri.EscapeDataString(state ?? "")}");
+    }
+
+    private string Assertion(string type, PeerUser user, PeerIdentityProvider provider, int seconds) =>
+        Sign(new { typ = type, sub = user.Name, aud = provider.Name, jti = Guid.NewGuid().ToString("N"), exp = Expiry(seconds) });
+
+    /// <summary>The user an assertion of that type names; assertions and ID tokens count once, refresh tokens until they expire.</summary>
+    private PeerUser CheckAssertion(string? token, string type, string? provider)
+    {
+        var assertion = VerifyToken(token, type);
+        if (assertion == null || provider != null && Text(assertion, "aud") != provider ||
+            type != "refresh" && !_usedAssertions.TryAdd(Text(assertion, "jti")!, true))
+        {
+            throw Fail(401, "The identity provider's answer is invalid, expired or used.", "InvalidAssertion");
+        }
+
+        return _config.Users.Find(u => u.Name == Text(assertion, "sub")) ?? throw Fail(401, "The user is unknown.", "UnknownUser");
+    }
+
+    /// <summary>
+    /// The user of the certificate in the compact JWS's x5c header, issued by the peers' CA, whose
+    /// key signed the JWS within the last five minutes for this provider.
+    /// </summary>
+    private PeerUser CheckSignedData(string? signedData, string? provider)
+    {
+        var parts = signedData?.Split('.');
+        var header = parts is { Length: 3 } ? Json(() => FromBase64Url(parts[0])) : null;
+        var payload = parts is { Length: 3 } ? Json(() => FromBase64Url(parts[1])) : null;
+        if (header is not { ValueKind: JsonValueKind.Object } h || !h.TryGetProperty("x5c", out var x5c) || x5c.ValueKind != JsonValueKind.Array ||
+            payload is not { ValueKind: JsonValueKind.Object } p || !p.TryGetProperty("iat", out var iat) || !iat.TryGetInt64(out var issued))
+        {
+            throw Fail(401, "The signed data is not a JWS with a certificate.", "InvalidSignature");
+        }
+
+        try
+        {
+            using var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(x5c[0].GetString()!));
+            using var chain = new X509Chain();
+            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            chain.ChainPolicy.CustomTrustStore.Add(_ca.Certificate);
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            using var key = certificate.GetRSAPublicKey();
+            if (!chain.Build(certificate) || key == null || provider != null && Text(p, "aud") != provider ||
+                Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - issued) > 300 ||
+                !key.VerifyData(Encoding.ASCII.GetBytes($"{parts![0]}.{parts[1]}"), FromBase64Url(parts[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+            {
+                throw Fail(401, "The certificate is not trusted or the signature does not match it.", "InvalidSignature");
+            }
+
+            var name = certificate.GetNameInfo(X509NameType.SimpleName, false);
+            return _config.Users.Find(u => u.Name == name) ?? throw Fail(401, $"User '{name}' is unknown.", "UnknownUser");
+        }
+        catch (Exception e) when (e is CryptographicException or FormatException or IndexOutOfRangeException or InvalidOperationException)
+        {
+            throw Fail(401, $"The signed data is not valid: {e.Message}", "InvalidSignature");
+        }
+    }
+
+    /// <summary>The user a sign-in proves, as its identity provider's type asks.</summary>
+    private PeerUser CheckLogin(LoginRequest login)
+    {
+        var provider = C.IdentityProviders.Find(p => p.Name == login.ProviderName) ??
+                       throw Fail(401, $"Identity provider '{login.ProviderName}' is unknown.", "UnknownProvider");
+        return provider.Type switch
+        {
+            "Saml" => CheckAssertion(login.SamlResponse, "saml", provider.Name),
+            "Oidc" => login.IdToken != null ? CheckAssertion(login.IdToken, "id", provider.Name) : CheckAssertion(login.RefreshToken, "refresh", provider.Name),
+            "Certificate" => CheckSignedData(login.SignedData, provider.Name),
+            _ => CheckPassword(login)
+        };
+    }
 
     private PeerUser CheckPassword(LoginRequest login)
     {
-        if (C.IdentityProviders.All(p => p.Name != login.ProviderName))
-        {
-            throw Fail(401, $"Identity provider '{login.ProviderName}' is unknown.", "UnknownProvider");
-        }
-
         var user = _config.Users.Find(u => u.Name == login.Username) ?? throw Fail(401, $"User '{login.Username}' is unknown.", "UnknownUser");
         return user.Password == login.Password ? user : throw Fail(401, "The password is wrong.", "InvalidCredentials");
     }
@@ -333,9 +415,25 @@ public sealed class ControllerServer : IDisposable
         return certificate.ExportCertificatePem();
     }
 
-    /// <summary>A new TOTP secret until the user has confirmed one with a code.</summary>
+    /// <summary>
+    /// A push, a FIDO2 challenge (registering a key while none is), or a new TOTP secret until the
+    /// user has confirmed one with a code.
+    /// </summary>
     private object Seed(PeerUser user)
     {
+        if (user.MfaType == "Push")
+        {
+            return new { type = "Push", sendPassword = false, timeout = C.PushTimeoutSeconds };
+        }
+
+        if (user.MfaType == "Fido2")
+        {
+            var challenge = Base64Url(RandomNumberGenerator.GetBytes(32));
+            var registration = !_fido2Keys.ContainsKey(user.Name);
+            _fido2Challenges[user.Name] = (challenge, registration);
+            return new { type = "Fido2", challenge, isRegistrationFlow = registration };
+        }
+
         if (_otpConfirmed.ContainsKey(user.Name))
         {
             return new { type = "None", inputType = "Numeric" };
@@ -345,8 +443,25 @@ public sealed class ControllerServer : IDisposable
         return new { type = "Secret", secret, otpAuthUrl = $"otpauth://totp/Peers:{user.Name}?secret={secret}&issuer=Peers", inputType = "Numeric" };
     }
 
-    private void CheckOtp(PeerUser user, string? otp)
+    private void CheckOtp(PeerUser user, string? otp, string rpId)
     {
+        if (user.MfaType == "Push")
+        {
+            Console.WriteLine($"controller: push to {user.Name}'s phone {(user.ApprovesPush ? "approved" : "denied")}");
+            if (!user.ApprovesPush)
+            {
+                throw Fail(401, "The sign-in was denied on the phone.", "PushDenied");
+            }
+
+            return;
+        }
+
+        if (user.MfaType == "Fido2")
+        {
+            CheckFido2(user, otp, rpId);
+            return;
+        }
+
         if (!_otpSecrets.TryGetValue(user.Name, out var secret))
         {
             throw Fail(401, "No one-time code is set up for this user.", "NoOtpSeed");
@@ -359,6 +474,39 @@ public sealed class ControllerServer : IDisposable
         }
 
         _otpConfirmed[user.Name] = true;
+    }
+
+    /// <summary>
+    /// The security key's answer to the pending challenge: its signature over the relying party and
+    /// the challenge, by the registered key or, in the registration flow, by the key it registers.
+    /// </summary>
+    private void CheckFido2(PeerUser user, string? otp, string rpId)
+    {
+        var answer = Json(() => Encoding.UTF8.GetBytes(otp ?? ""));
+        if (!_fido2Challenges.TryRemove(user.Name, out var pending) || answer == null)
+        {
+            throw Fail(401, "No FIDO2 challenge is pending for this answer.", "InvalidOtp");
+        }
+
+        var offered = Text(answer, "publicKey");
+        try
+        {
+            var publicKey = pending.Registration && offered != null ? Convert.FromBase64String(offered)
+                : !pending.Registration && offered == null ? _fido2Keys[user.Name]
+                : throw Fail(401, "The security key answered the wrong flow.", "InvalidOtp");
+            using var key = ECDsa.Create();
+            key.ImportSubjectPublicKeyInfo(publicKey, out _);
+            if (!key.VerifyData(Encoding.UTF8.GetBytes($"{rpId} {pending.Challenge}"), Convert.FromBase64String(Text(answer, "signature") ?? ""), HashAlgorithmName.SHA256))
+            {
+                throw Fail(401, "The security key's signature does not match.", "InvalidOtp");
+            }
+
+            _fido2Keys[user.Name] = publicKey;
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException)
+        {
+            throw Fail(401, $"The security key's answer is not valid: {e.Message}", "InvalidOtp");
+        }
     }
 
     /// <summary>RFC 6238: HMAC-SHA1, 30-second steps, 6 digits.</summary>
@@ -441,7 +589,8 @@ public sealed class ControllerServer : IDisposable
         public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 
-    private record LoginRequest(string? ProviderName, string? Username, string? Password, DeviceRequest? Device, string? OnBoardingCookie, OtpAnswer? Otp);
+    private record LoginRequest(string? ProviderName, string? Username, string? Password, DeviceRequest? Device, string? OnBoardingCookie, OtpAnswer? Otp,
+        string? SamlResponse, string? IdToken, string? RefreshToken, string? SignedData);
 
     private record DeviceRequest(string? DeviceId);
 
@@ -451,7 +600,7 @@ public sealed class ControllerServer : IDisposable
 
     private record OtpRequest(string? ClaimSuffix, string? Otp);
 
-    private record EnterPasswordRequest(string? ClaimSuffix, string? Password);
+    private record EnterPasswordRequest(string? ClaimSuffix, string? Password, string? SamlResponse, string? IdToken, string? SignedData, string? ProviderId);
 
     private record CsrRequest(string PublicKey);
 }
