@@ -1,7 +1,6 @@
 using System.Net.Sockets;
 using System.Text.Json;
 using Nerdbank.Streams;
-using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection.LiveApps.Empower;
@@ -9,11 +8,8 @@ using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Login;
-using Shared.Client.Logic.Components.Profiles;
-using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Service;
 using StreamJsonRpc;
@@ -23,34 +19,6 @@ namespace Client.Tests.Ui;
 
 public class RpcTests
 {
-    private sealed class FakeSession(Profile profile) : ISessionLogic, IUiSession
-    {
-        public List<(string Id, string? Answer)> Answers { get; } = new();
-        public ConnectionStatus ConnectionStatus => ConnectionStatus.Connected;
-        public bool IsSuspended => false;
-        public Profile Profile { get; } = profile;
-        public DateTimeOffset UnavailableAt { get; set; }
-        public ControllerDefinedClientSettings? ClientSettings => null;
-        public string? HelpUrl => null;
-        public IActionCenter ActionCenter { get; } = new ActionCenter();
-        public SessionDetailsHandler SessionDetailsHandler { get; } = new();
-        public Task ProcessAsync(Time currentTime) => Task.CompletedTask;
-        public Task SuspendAsync(bool byPolicy = false) => Task.CompletedTask;
-        public void Resume() { }
-        public void Logout(bool removeCredentials, ErrorMessage? errorMessage = null) { }
-        public void ClearLoginErrorMessage() { }
-        public void PortalBannerShown() { }
-        public Task HandleProfileConfigurationChangedAsync(Func<Task> apply) => Task.CompletedTask;
-        public void LogExtraInfo(string systemTempDir) { }
-        public void Dispose() { }
-
-        public Task<bool> RespondToUserActionAsync(string id, string? answer)
-        {
-            Answers.Add((id, answer));
-            return Task.FromResult(true);
-        }
-    }
-
     private static (StatusProvider, EmpowerIncomingContractLogic) NewApp(ClientType clientType = ClientType.Desktop)
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
@@ -58,7 +26,7 @@ public class RpcTests
         var storage = new SecureStorage(folder);
         var config = new AppConfiguration(settings, storage, new NullPlatformTools());
         var statusProvider = new StatusProvider(new AppSettings(new Setup(settings, storage)) { ClientType = clientType }, config);
-        return (statusProvider, new EmpowerIncomingContractLogic(statusProvider, config));
+        return (statusProvider, new EmpowerIncomingContractLogic(statusProvider, config, new ActionCenter()));
     }
 
     private static async Task<JsonRpc> ConnectAsync(string folder, List<JsonElement> states)
@@ -100,10 +68,8 @@ public class RpcTests
     {
         var (statusProvider, incoming) = NewApp();
         var folder = Directory.CreateTempSubdirectory().FullName;
-        var profile = statusProvider.SetupLogic.AddProfileFromLink($"https://127.0.0.1:1/?idp=local&ca={new string('c', 64)}&name=Office");
-        var session = new FakeSession(profile);
-        statusProvider.CurrentSession = session;
-        var action = new ConsumerAction("enterPasswordCertificate");
+        var request = new LoginRequest();
+        var action = new ConsumerAction(LoginLogic.MfaKind) { Consumable = request };
         statusProvider.AddPendingConsumerAction(action);
         var states = new List<JsonElement>();
         var shutdowns = 0;
@@ -116,9 +82,11 @@ public class RpcTests
         Assert.False(unknown.GetProperty("success").GetBoolean());
         Assert.Contains("no-such-id", unknown.GetProperty("error").GetString());
         await rpc.InvokeAsync<JsonElement>("respondEnterPasswordCertificate", action.Id);
+        Assert.Equal(new LoginAnswer { Code = "" }, request.Take());
         await rpc.InvokeAsync<JsonElement>("respondEnterPasswordCertificate", action.Id, "1234");
+        Assert.Equal(new LoginAnswer { Code = "1234" }, request.Take());
         await rpc.InvokeAsync<JsonElement>("deactivateUserAction", action.Id);
-        Assert.Equal([(action.Id, ""), (action.Id, "1234"), (action.Id, null)], session.Answers);
+        Assert.Equal(new LoginAnswer { Cancel = true }, request.Take());
 
         Assert.True(await listener.PingAsync(1000));
         lock (states)

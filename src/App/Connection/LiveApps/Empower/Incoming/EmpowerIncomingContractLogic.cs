@@ -5,8 +5,8 @@ using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction;
 using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming;
@@ -16,30 +16,29 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 /// </summary>
 public interface IUiSession
 {
-    IActionCenter ActionCenter { get; }
-
     SessionDetailsHandler SessionDetailsHandler { get; }
 
     /// <summary>
-    /// Answers one of the session's user actions; a null answer declines it. False when the
-    /// session has no action of that id.
+    /// The session's user actions while signed in; null before.
     /// </summary>
-    Task<bool> RespondToUserActionAsync(string id, string? answer);
+    UserActionLifeCycleLogic? UserActionLifeCycleLogic { get; }
 }
 
 /// <summary>
 /// Carries out the UI's requests: each is a contract logic acting on the status provider, the
 /// setup or the current session. One instance serves every UI connection.
 /// </summary>
-public class EmpowerIncomingContractLogic(StatusProvider statusProvider, AppConfiguration appConfiguration)
+public class EmpowerIncomingContractLogic(StatusProvider statusProvider, AppConfiguration appConfiguration, ActionCenter actionCenter)
 {
     public event Action? OnShutdown;
 
     public StatusProvider StatusProvider { get; } = statusProvider;
     public AppConfiguration AppConfiguration { get; } = appConfiguration;
+    public ActionCenter ActionCenter { get; } = actionCenter;
     public SetupLogic SetupLogic => StatusProvider.SetupLogic;
     public ISessionLogic? Session => StatusProvider.CurrentSession;
-    public IUiSession UiSession => Session as IUiSession ?? throw new InvalidOperationException("No profile is signed in");
+    public IUiSession UiSession => Session as IUiSession ?? throw new InvalidOperationException("No profile is selected");
+    public UserActionLifeCycleLogic? UserActions => (Session as IUiSession)?.UserActionLifeCycleLogic;
 
     /// <summary>
     /// Runs the logic off the caller's synchronization context, so that a logic waiting on the
@@ -74,7 +73,7 @@ public class EmpowerIncomingContractLogic(StatusProvider statusProvider, AppConf
             return;
         }
 
-        if (Session is IUiSession session && await session.RespondToUserActionAsync(action.Id, answer))
+        if (UserActions is { } userActions && await userActions.RespondAsync(action.Id, answer))
         {
             return;
         }

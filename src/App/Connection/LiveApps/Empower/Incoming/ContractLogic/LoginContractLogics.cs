@@ -122,7 +122,7 @@ public class LoginMfaCodeContractLogic(LoginMfaCodeContract contract) : LoginAns
 }
 
 /// <summary>
-/// The push was approved on the phone; the controller is asked without a code.
+/// The controller sends a push to the user's phone and waits for its approval.
 /// </summary>
 public class LoginMfaPushContractLogic : LoginAnswerContractLogic
 {
@@ -130,11 +130,12 @@ public class LoginMfaPushContractLogic : LoginAnswerContractLogic
     {
     }
 
-    protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context) => new() { Code = "" };
+    protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context) => new() { Push = true };
 }
 
 /// <summary>
-/// Signs the controller's challenge with a FIDO2 key that needs no PIN.
+/// The security key signs the controller's challenge; when it wants its PIN, the action says so
+/// and the PIN comes through loginMfaFido2Pin (an empty PIN cancels).
 /// </summary>
 public class LoginMfaFido2ContractLogic : LoginAnswerContractLogic
 {
@@ -142,12 +143,12 @@ public class LoginMfaFido2ContractLogic : LoginAnswerContractLogic
     {
     }
 
-    protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context) => new() { Code = "" };
+    protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context) => new() { Fido2 = true };
 }
 
 public class LoginMfaFido2PinContractLogic(LoginMfaCodeContract contract) : LoginAnswerContractLogic(true)
 {
-    protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context) => new() { Code = contract.Pin };
+    protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context) => new() { Fido2 = true, Fido2Pin = contract.Pin };
 }
 
 /// <summary>

@@ -2,7 +2,6 @@ using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Profiles;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 
@@ -23,9 +22,9 @@ public class RespondMotdContractLogic(MessageOfTheDayContract contract) : Answer
 {
     protected override Task BeforeAnswerAsync(EmpowerIncomingContractLogic context, ConsumerAction action)
     {
-        if (action.Consumable is MotdConsumable motd && context.UiSession.ActionCenter is ActionCenter actionCenter)
+        if (action.Consumable is MotdConsumable motd)
         {
-            actionCenter.ConfirmMessageOfTheDay(motd.Host, motd.Message);
+            context.ActionCenter.ConfirmMessageOfTheDay(motd.Host, motd.Message);
         }
 
         return Task.CompletedTask;
@@ -86,7 +85,7 @@ public class AppTriggeredContractLogic(AppTriggeredContract contract) : Incoming
 {
     public override Task<object> ExecuteAsync(EmpowerIncomingContractLogic context)
     {
-        (context.UiSession.ActionCenter as ActionCenter)?.AppShortcutFinished(contract.Id, true);
+        context.ActionCenter.AppShortcutFinished(contract.Id, true);
         return Done();
     }
 }
@@ -95,7 +94,7 @@ public class AppCancelledContractLogic(AppCancelledContract contract) : Incoming
 {
     public override Task<object> ExecuteAsync(EmpowerIncomingContractLogic context)
     {
-        (context.UiSession.ActionCenter as ActionCenter)?.AppShortcutCancelled(contract.Id);
+        context.ActionCenter.AppShortcutCancelled(contract.Id);
         return Done();
     }
 }
