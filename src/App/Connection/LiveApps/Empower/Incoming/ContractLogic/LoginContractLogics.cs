@@ -122,7 +122,7 @@ public class LoginMfaCodeContractLogic(LoginMfaCodeContract contract) : LoginAns
 }
 
 /// <summary>
-/// The controller sends a push to the user's phone and waits for its approval.
+/// The push was approved on the phone; the controller is asked without a code.
 /// </summary>
 public class LoginMfaPushContractLogic : LoginAnswerContractLogic
 {
@@ -130,12 +130,11 @@ public class LoginMfaPushContractLogic : LoginAnswerContractLogic
     {
     }
 
-    protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context) => new() { Push = true };
+    protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context) => new() { Code = "" };
 }
 
 /// <summary>
-/// The security key signs the controller's challenge; when it wants its PIN, the action says so
-/// and the PIN comes through loginMfaFido2Pin (an empty PIN cancels).
+/// Signs the controller's challenge with a FIDO2 key that needs no PIN.
 /// </summary>
 public class LoginMfaFido2ContractLogic : LoginAnswerContractLogic
 {
@@ -143,12 +142,12 @@ public class LoginMfaFido2ContractLogic : LoginAnswerContractLogic
     {
     }
 
-    protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context) => new() { Fido2 = true };
+    protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context) => new() { Code = "" };
 }
 
 public class LoginMfaFido2PinContractLogic(LoginMfaCodeContract contract) : LoginAnswerContractLogic(true)
 {
-    protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context) => new() { Fido2 = true, Fido2Pin = contract.Pin };
+    protected override LoginAnswer CreateAnswer(EmpowerIncomingContractLogic context) => new() { Code = contract.Pin };
 }
 
 /// <summary>

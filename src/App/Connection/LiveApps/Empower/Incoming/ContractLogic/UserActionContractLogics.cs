@@ -2,6 +2,7 @@ using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 
@@ -22,9 +23,9 @@ public class RespondMotdContractLogic(MessageOfTheDayContract contract) : Answer
 {
     protected override Task BeforeAnswerAsync(EmpowerIncomingContractLogic context, ConsumerAction action)
     {
-        if (action.Consumable is MotdConsumable motd)
+        if (action.Consumable is MotdConsumable motd && context.UiSession.ActionCenter is ActionCenter actionCenter)
         {
-            context.ActionCenter.ConfirmMessageOfTheDay(motd.Host, motd.Message);
+            actionCenter.ConfirmMessageOfTheDay(motd.Host, motd.Message);
         }
 
         return Task.CompletedTask;
@@ -85,7 +86,7 @@ public class AppTriggeredContractLogic(AppTriggeredContract contract) : Incoming
 {
     public override Task<object> ExecuteAsync(EmpowerIncomingContractLogic context)
     {
-        context.ActionCenter.AppShortcutFinished(contract.Id, true);
+        (context.UiSession.ActionCenter as ActionCenter)?.AppShortcutFinished(contract.Id, true);
         return Done();
     }
 }
@@ -94,7 +95,7 @@ public class AppCancelledContractLogic(AppCancelledContract contract) : Incoming
 {
     public override Task<object> ExecuteAsync(EmpowerIncomingContractLogic context)
     {
-        context.ActionCenter.AppShortcutCancelled(contract.Id);
+        (context.UiSession.ActionCenter as ActionCenter)?.AppShortcutCancelled(contract.Id);
         return Done();
     }
 }
