@@ -11,6 +11,7 @@ using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Tokens;
 using Shared.Service.Configurator;
 using Shared.Service.Headless;
 using Xunit;
@@ -41,7 +42,7 @@ public class HeadlessTests
         public void Dispose() { }
     }
 
-    private sealed record Service(string Folder, SettingsManager Settings, SecureStorage Storage, ConfiguratorManager Manager,
+    private sealed record Service(string Folder, SettingsManager Settings, SecureStorage Storage, AppConfiguration Config, ConfiguratorManager Manager,
         AlwaysOnHeadlessPlatformTools Tools, StatusProvider StatusProvider, ServiceUiHandler Ui, ConfigureParser Parser)
     {
         public Task<string> SendAsync(string line) => Parser.HandleAsync(line, Ui);
@@ -54,11 +55,21 @@ public class HeadlessTests
         var storage = new SecureStorage(folder);
         var tools = new AlwaysOnHeadlessPlatformTools();
         var setup = new Setup(settings, storage);
-        var statusProvider = new StatusProvider(new AppSettings(setup) { ClientType = ClientType.Headless },
-            new AppConfiguration(settings, storage, tools));
-        var manager = new ConfiguratorManager(folder, settings, storage);
+        var config = new AppConfiguration(settings, storage, tools, new CertificateStore(Path.Combine(folder, "certificates")));
+        var statusProvider = new StatusProvider(new AppSettings(setup) { ClientType = ClientType.Headless }, config);
+        var manager = new ConfiguratorManager(folder, config);
         var ui = new ServiceUiHandler(statusProvider, manager, tools);
-        return new Service(folder, settings, storage, manager, tools, statusProvider, ui, new ConfigureParser(manager, setup));
+        return new Service(folder, settings, storage, config, manager, tools, statusProvider, ui, new ConfigureParser(manager, setup));
+    }
+
+    private static string CertificateFile(string folder)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=device-1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
+        var file = Path.Combine(folder, "device.p12");
+        File.WriteAllBytes(file, certificate.Export(X509ContentType.Pkcs12, "pin"));
+        return file;
     }
 
     [Fact]
@@ -70,19 +81,14 @@ public class HeadlessTests
         Assert.Equal("Office", s.StatusProvider.AppSettings.Setup.SelectedProfileName);
         Assert.Equal(("alice", "a secret"), (s.Manager.GetCredentials()!.UserName, s.Manager.GetCredentials()!.Password));
 
-        var file = Path.Combine(s.Folder, "device.p12");
-        using (var key = RSA.Create(2048))
-        {
-            var request = new CertificateRequest("CN=device-1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
-            File.WriteAllBytes(file, certificate.Export(X509ContentType.Pkcs12, "pin"));
-        }
+        var file = CertificateFile(s.Folder);
 
         Assert.StartsWith("error:", await s.SendAsync($"configure --certificate {file} --certificate-password wrong"));
         Assert.Null(s.Manager.GetAuthenticationCert());
         Assert.Equal("ok: certificate 'device-1', preferred certificate 'device 1'",
             await s.SendAsync($"configure --certificate {file} --certificate-password pin --certificate-name \"device 1\""));
-        Assert.Equal("device-1", new ConfiguratorManager(s.Folder, s.Settings, s.Storage).GetAuthenticationCert()!.Name);
+        var stored = new ConfiguratorManager(s.Folder, s.Config).GetAuthenticationCert()!;
+        Assert.Equal(("device-1", "pin"), (stored.Subject, stored.Password));
         Assert.Equal("device 1", s.Manager.PreferredAuthenticationCertificateName);
 
         s.Storage.StoreCaCertificate("127.0.0.1:8443", "MIIB");
@@ -91,6 +97,7 @@ public class HeadlessTests
                                               "--remove-ca 127.0.0.1:8443 --remove-admin-profiles --remove-url"));
         Assert.Null(s.Manager.GetCredentials());
         Assert.Null(s.Manager.GetAuthenticationCert());
+        Assert.Empty(s.Manager.GetLocalComputerCertificates());
         Assert.Null(s.Manager.PreferredAuthenticationCertificateName);
         Assert.Null(s.Manager.ControllerUrl);
         Assert.Equal("", s.Storage.FetchCaCertificate("127.0.0.1:8443", false));
@@ -145,9 +152,21 @@ public class HeadlessTests
         s.StatusProvider.SendCurrentState();
         Assert.Null(request.Take());
 
+        await s.SendAsync($"configure --certificate {CertificateFile(s.Folder)} --certificate-password pin");
+        var certificateRequest = new LoginRequest();
+        s.StatusProvider.RemovePendingConsumerActions(_ => true);
+        s.StatusProvider.AddPendingConsumerAction(new LoginAction(IdentityProviderKind.Certificate, "cert") { Consumable = certificateRequest });
+        answer = certificateRequest.Take()!;
+        Assert.Equal((s.Manager.GetLocalComputerCertificates()[0].Thumbprint, "pin"), (answer.UserName!, answer.Password));
+
         var session = new FakeSession(s.StatusProvider.SetupLogic.SelectedProfile!);
         s.StatusProvider.CurrentSession = session;
         s.StatusProvider.RemovePendingConsumerActions(_ => true);
+        var applied = 0;
+        s.StatusProvider.AddPendingConsumerAction(new ConsumerAction("update")
+            { Consumable = new ProfileConfigurationUpdateConsumable(() => Task.FromResult(applied++)) });
+        Assert.Equal((1, 0), (applied, s.StatusProvider.GetPendingConsumerActions().Count));
+
         await s.SendAsync("configure --certificate-name other");
         await s.SendAsync("configure --reload");
         Assert.Equal(["logout True"], session.Calls);

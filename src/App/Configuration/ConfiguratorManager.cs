@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Debug;
@@ -8,7 +9,8 @@ namespace Shared.Client.App.Configuration;
 /// <summary>
 /// What the headless service signs in with: the profile link, the authentication certificate's file
 /// and the preferred certificate name in configurator.json under the data folder; the credentials
-/// and the certificate's password through ISecureStorage.
+/// and the certificate's password through ISecureStorage. An authentication certificate is copied
+/// into the certificate store, where a certificate sign-in finds it by its thumbprint.
 /// </summary>
 public class ConfiguratorManager : IConfiguratorManager
 {
@@ -18,15 +20,17 @@ public class ConfiguratorManager : IConfiguratorManager
     private readonly string _path;
     private readonly ISettingsManager _settings;
     private readonly ISecureStorage _storage;
+    private readonly CertificateStore _certificateStore;
     private readonly object _lock = new();
     private Values _values;
 
-    public ConfiguratorManager(string dataFolder, ISettingsManager settings, ISecureStorage storage)
+    public ConfiguratorManager(string dataFolder, AppConfiguration appConfig)
     {
         Directory.CreateDirectory(dataFolder);
         _path = Path.Combine(dataFolder, "configurator.json");
-        _settings = settings;
-        _storage = storage;
+        _settings = appConfig.SettingsManager;
+        _storage = appConfig.SecureStorage;
+        _certificateStore = appConfig.CertificateStore ?? new CertificateStore(Path.Combine(dataFolder, "certificates"));
         _values = Load();
     }
 
@@ -78,22 +82,48 @@ public class ConfiguratorManager : IConfiguratorManager
     /// <exception cref="System.Security.Cryptography.CryptographicException">The file is no PKCS#12 or the password is wrong.</exception>
     public string? StoreAuthenticationCert(string authenticationCertificatePath, string authenticationCertificatePassword)
     {
+        RemoveStoredCertificate();
         if (string.IsNullOrEmpty(authenticationCertificatePath))
         {
-            _storage.RemoveCredentials(CertificateKey);
-            Update(v => v.AuthenticationCertificatePath = null);
             return null;
         }
 
-        var path = Path.GetFullPath(authenticationCertificatePath);
-        var name = new SecureCertificate(path, authenticationCertificatePassword).Name;
-        _storage.StoreCredentials(new Credentials { UserName = name, Password = authenticationCertificatePassword }, CertificateKey);
-        Update(v => v.AuthenticationCertificatePath = path);
-        return name;
+        using var certificate = X509CertificateLoader.LoadPkcs12FromFile(authenticationCertificatePath, authenticationCertificatePassword,
+            X509KeyStorageFlags.EphemeralKeySet);
+        var stored = Path.Combine(_certificateStore.Folder, certificate.Thumbprint + ".p12");
+        Directory.CreateDirectory(_certificateStore.Folder);
+        File.Copy(authenticationCertificatePath, stored, true);
+        File.WriteAllText(Path.ChangeExtension(stored, ".pem"), certificate.ExportCertificatePem());
+        _storage.StoreCredentials(new Credentials { UserName = certificate.Thumbprint, Password = authenticationCertificatePassword }, CertificateKey);
+        Update(v => v.AuthenticationCertificatePath = stored);
+        return certificate.GetNameInfo(X509NameType.SimpleName, false);
     }
 
-    public SecureCertificate? GetAuthenticationCert() =>
-        _values.AuthenticationCertificatePath is { } path ? new SecureCertificate(path, _storage.FetchCredentials(CertificateKey)?.Password) : null;
+    public SecureCertificate? GetAuthenticationCert()
+    {
+        var certificate = _values.AuthenticationCertificatePath is { } path ? _certificateStore.List().Find(c => c.Path == path) : null;
+        if (certificate != null)
+        {
+            certificate.Password = _storage.FetchCredentials(CertificateKey)?.Password;
+        }
+
+        return certificate;
+    }
+
+    public List<SecureCertificate> GetLocalComputerCertificates() => _certificateStore.List();
+
+    private void RemoveStoredCertificate()
+    {
+        if (_values.AuthenticationCertificatePath is not { } path)
+        {
+            return;
+        }
+
+        File.Delete(path);
+        File.Delete(Path.ChangeExtension(path, ".pem"));
+        _storage.RemoveCredentials(CertificateKey);
+        Update(v => v.AuthenticationCertificatePath = null);
+    }
 
     private Values Load()
     {

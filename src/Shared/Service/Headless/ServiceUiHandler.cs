@@ -1,3 +1,4 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Login;
@@ -5,6 +6,7 @@ using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Tokens;
 using Shared.Debug;
 
 namespace Shared.Service.Headless;
@@ -19,7 +21,8 @@ public record ServiceStatus(ConnectionStatus ConnectionStatus, bool Paused, stri
 /// Plays the UI for the headless service: on every state change it keeps the configured profile
 /// (added from the configured link) selected and answers the pending login action with the
 /// configured credentials or certificate, once per action; a configuration change answers again,
-/// or signs in again when the session was signed in with what changed.
+/// or signs in again when the session was signed in with what changed. Pushed profile
+/// configurations are applied without asking.
 /// </summary>
 public sealed class ServiceUiHandler : IDisposable
 {
@@ -30,6 +33,7 @@ public sealed class ServiceUiHandler : IDisposable
     private bool _paused;
     private string? _answeredActionId;
     private string? _signedInWith;
+    private readonly HashSet<string> _appliedActionIds = new();
 
     public ServiceUiHandler(StatusProvider statusProvider, IConfiguratorManager configurator, IPlatformTools platformTools)
     {
@@ -118,6 +122,44 @@ public sealed class ServiceUiHandler : IDisposable
     {
         SelectConfiguredProfile();
         AnswerLogin();
+        ApplyProfileConfigurations();
+    }
+
+    private void ApplyProfileConfigurations()
+    {
+        foreach (var action in _statusProvider.GetPendingConsumerActions())
+        {
+            bool isNew;
+            lock (_lock)
+            {
+                isNew = action.Consumable is ProfileConfigurationUpdateConsumable && _appliedActionIds.Add(action.Id);
+            }
+
+            if (isNew)
+            {
+                _ = ApplyAsync(action, (ProfileConfigurationUpdateConsumable)action.Consumable!);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Applies the configuration and answers its action as the UI would.
+    /// </summary>
+    private async Task ApplyAsync(ConsumerAction action, ProfileConfigurationUpdateConsumable update)
+    {
+        try
+        {
+            Log.Info("Applying a pushed profile configuration");
+            await update.ApplyAsync();
+            if (_statusProvider.CurrentSession is not IUiSession session || !await session.RespondToUserActionAsync(action.Id, ""))
+            {
+                _statusProvider.RemovePendingConsumerActions(a => a == action);
+            }
+        }
+        catch (Exception e) when (e is IOException or InvalidOperationException)
+        {
+            Log.Error($"Applying a pushed profile configuration failed: {e.Message}");
+        }
     }
 
     private void AnswerLogin()
@@ -148,8 +190,20 @@ public sealed class ServiceUiHandler : IDisposable
     {
         IdentityProviderKind.Credentials when _configurator.GetCredentials() is { } credentials && !credentials.IsNullOrEmpty() =>
             new LoginAnswer { UserName = credentials.UserName, Password = credentials.Password },
+        IdentityProviderKind.Certificate when ChooseCertificate() is { } certificate =>
+            new LoginAnswer { UserName = certificate.Thumbprint, Password = certificate.Password },
         _ => null
     };
+
+    /// <summary>
+    /// The certificate of the preferred name when the store has one, else the configured one.
+    /// </summary>
+    private SecureCertificate? ChooseCertificate()
+    {
+        var configured = _configurator.GetAuthenticationCert();
+        var named = _configurator.GetLocalComputerCertificates().Find(c => c.Subject == _configurator.PreferredAuthenticationCertificateName);
+        return named == null || named.Thumbprint == configured?.Thumbprint ? configured : named;
+    }
 
     private void SelectConfiguredProfile()
     {
