@@ -2,14 +2,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Shared.Base.Types;
-using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Client.Vpn;
 using Shared.Debug;
 using Shared.Enums;
-using Shared.Proxy;
 using Shared.Utility.Json;
 using Shared.Vpn;
 
