@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
@@ -9,7 +8,6 @@ using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
-using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Profiles;
