@@ -22,6 +22,8 @@ public static class DisplayMessages
     public const string LicenseError = "The controller has no user licence left for you.";
     public const string InvalidClaimsToken = "The controller sent an invalid sign-in token.";
     public const string LoginFailed = "Sign-in failed.";
+    public const string WrongPin = "The PIN is wrong.";
+    public const string CertificateNotFound = "The certificate is not in the certificate store.";
     public const string MfaMethodNotSetUp = "This way of confirming the sign-in is not set up for you.";
     public const string AddOtpSecret = "Add this key to your authenticator app:";
     public const string ApprovePush = "Approve the sign-in on your phone.";

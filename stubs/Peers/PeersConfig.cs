@@ -28,6 +28,9 @@ public class PeerUser
     public string MfaType { get; set; } = "Totp";
     public bool ApprovesPush { get; set; }
     public DateTime? PasswordExpires { get; set; }
+    /// <summary>Where the peers write the user's certificate token at start (PKCS#12), its PIN being TokenPin.</summary>
+    public string? TokenFile { get; set; }
+    public string? TokenPin { get; set; }
 }
 
 public class PeerSite
