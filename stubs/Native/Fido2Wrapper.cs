@@ -30,8 +30,8 @@ public static class Fido2Wrapper
     private static readonly object Lock = new();
     private static LogCallback? _log;
 
-    /// <summary>The authenticator's folder (the client's data folder); without it no device is attached.</summary>
-    public static string? DeviceFolder { get; set; }
+    /// <summary>The authenticator's folder, the client's data folder (by default the default one); without it no device is attached.</summary>
+    public static string? DeviceFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "client");
 
     /// <summary>
     /// As the native shim does, confirms the new log sink through it.

@@ -96,6 +96,9 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
             case TokenRenewalConsumable renewal when answer != null && loginData.IdentityProvider is SamlProvider saml:
                 StartExternalRenewal(action, renewal, saml);
                 break;
+            case TokenRenewalConsumable when answer == "" && loginData.IdentityProvider is CredentialsProvider:
+                // Opening the action renews nothing: a password provider renews with the password given.
+                break;
             case TokenRenewalConsumable renewal:
                 if (!string.IsNullOrEmpty(answer) && loginData.IdentityProvider is CertificateProvider certificate && !TryEnterPin(action, certificate, answer))
                 {
