@@ -1,7 +1,6 @@
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Factory;
-using Shared.Client.Logic.RemoteUi.Ui;
 using Shared.Client.Service;
 using Shared.Debug;
 using Shared.Extensions;

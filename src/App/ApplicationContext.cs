@@ -1,12 +1,8 @@
 using System.Net;
 using Microsoft.VisualStudio.Threading;
-using Shared.Client.Connection.Nrpt;
 using Shared.Client.DeviceClaims;
-using Shared.Client.Extensions;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Factory;
-using Shared.Client.Logic.RemoteUi.Ui;
-using Shared.Client.Logic.RemoteUi.Ui.Components.Closed;
 using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.FIDO2;

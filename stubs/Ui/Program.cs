@@ -65,9 +65,9 @@ static object?[] ParseArguments(string text)
 {
     var values = new List<object?>();
     var reader = new Utf8JsonReader(Encoding.UTF8.GetBytes(text), new JsonReaderOptions { AllowMultipleValues = true });
-    while (JsonDocument.TryParseValue(ref reader, out var document))
+    while (reader.Read())
     {
-        values.Add(document!.RootElement.Clone());
+        values.Add(JsonElement.ParseValue(ref reader));
     }
     return values.ToArray();
 }

@@ -1,6 +1,7 @@
 using System.Net.Sockets;
 using System.Text.Json;
 using Nerdbank.Streams;
+using Peers;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
@@ -15,6 +16,7 @@ using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Cryptography;
 using Shared.Service;
 using StreamJsonRpc;
 using Xunit;
@@ -70,6 +72,57 @@ public class RpcTests
         rpc.AddLocalRpcMethod("state", (JsonElement state) => { lock (states) states.Add(state); });
         rpc.StartListening();
         return rpc;
+    }
+
+    private static async Task WaitForStateAsync(List<JsonElement> states, Func<JsonElement, bool> match)
+    {
+        for (var waited = 0; waited < 200; waited++)
+        {
+            lock (states)
+            {
+                if (states.Any(match))
+                {
+                    return;
+                }
+            }
+
+            await Task.Delay(100);
+        }
+
+        Assert.Fail("No such state was pushed");
+    }
+
+    [Fact]
+    public async Task SignsInFromTheUiUntilTheSitesAreConnected()
+    {
+        using var peers = PeerHost.Start(new PeersConfig
+        {
+            Users = { new() { Name = "alice", Password = "a-pw", Sites = { "Lab" } } },
+            Sites = { new() { Name = "Lab", Routes = { "10.20.0.0/16" }, Gateways = { new() { Name = "gw" } } } }
+        });
+        var folder = Directory.CreateTempSubdirectory("ui").FullName;
+        var (app, _) = Shared.Client.App.Program.CreateApp(folder, 0);
+        using (app)
+        {
+            var run = Task.Run(app.RunUntilExit);
+            for (var waited = 0; !File.Exists(Path.Combine(folder, "endpoint")) && waited < 100; waited++)
+            {
+                await Task.Delay(100);
+            }
+
+            var states = new List<JsonElement>();
+            using var rpc = await ConnectAsync(folder, states);
+            await rpc.InvokeAsync("ready", false);
+            var link = $"{peers.Controller.Url}?idp=local&ca={peers.Ca.CaPem.GetSha256ThumbprintLower()}&name=Lab";
+            Assert.True((await rpc.InvokeAsync<JsonElement>("setMimeUrl", link, false)).GetProperty("success").GetBoolean());
+            await WaitForStateAsync(states, s => s.GetProperty("pendingActions").EnumerateArray().Any(a => a.GetProperty("kind").GetString() == "login"));
+
+            Assert.True((await rpc.InvokeAsync<JsonElement>("loginCredentials", "alice", "a-pw")).GetProperty("success").GetBoolean());
+            await WaitForStateAsync(states, s => s.GetProperty("connectionStatus").GetString() == "Connected");
+
+            await rpc.InvokeAsync("quit");
+            await run.WaitAsync(TimeSpan.FromSeconds(10));
+        }
     }
 
     [Fact]
