@@ -129,7 +129,7 @@ public sealed class ControllerServer : IDisposable
                 throw new Reject(412, new
                 {
                     otpRequired = true,
-                    otpMessage = "Enter the code your authenticator app shows.",
+                    otpMessage = user.MfaType == "Totp" ? "Enter the code your authenticator app shows." : "Confirm the sign-in.",
                     username = user.Name,
                     message = "This device is not on-boarded yet."
                 });

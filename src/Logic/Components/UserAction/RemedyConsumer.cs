@@ -22,24 +22,42 @@ public interface IAnsweredConsumable : IConsumable
 /// "remedyPassword", "remedyOtp"): a message to read, a reason sent back to the gateway, or the
 /// password or a one-time code for which the controller issues a claims token carrying the
 /// remedy's claim, sent to the gateway so that it admits the site. The same request from a site's
-/// other gateways joins the pending action.
+/// other gateways joins the pending action; they go when the session disconnects.
 /// </summary>
-public class RemedyConsumer(StatusProvider statusProvider, ControllerApi controllerApi) : IRemedyConsumer
+public class RemedyConsumer : IRemedyConsumer
 {
     private readonly object _lock = new();
+    private readonly StatusProvider _statusProvider;
+    private readonly ControllerApi _controllerApi;
+    private bool _sessionUp;
+
+    public RemedyConsumer(StatusProvider statusProvider, ControllerApi controllerApi)
+    {
+        _statusProvider = statusProvider;
+        _controllerApi = controllerApi;
+        statusProvider.OnStateChanged += state =>
+        {
+            var wasUp = _sessionUp;
+            _sessionUp = state.ConnectionStatus != ConnectionStatus.Disconnected;
+            if (wasUp && !_sessionUp)
+            {
+                statusProvider.RemovePendingConsumerActions(action => action.Consumable is RemedyConsumable);
+            }
+        };
+    }
 
     public void ConsumeRemedy(RemedyRequest request)
     {
         lock (_lock)
         {
-            if (statusProvider.GetPendingConsumerActions().Select(action => action.Consumable).OfType<RemedyConsumable>().FirstOrDefault(remedy => remedy.Joins(request)) is { } pending)
+            if (_statusProvider.GetPendingConsumerActions().Select(action => action.Consumable).OfType<RemedyConsumable>().FirstOrDefault(remedy => remedy.Joins(request)) is { } pending)
             {
                 pending.Requests.Add(request);
                 return;
             }
 
             Log.Info($"Gateway '{request.GatewayName}' of site '{request.SiteId}' asks the user for a {request.Kind}.");
-            statusProvider.AddPendingConsumerAction(new ConsumerAction("remedy" + char.ToUpperInvariant(request.Kind[0]) + request.Kind[1..])
+            _statusProvider.AddPendingConsumerAction(new ConsumerAction("remedy" + char.ToUpperInvariant(request.Kind[0]) + request.Kind[1..])
             {
                 Message = request.Message,
                 Consumable = new RemedyConsumable(request, this)
@@ -55,8 +73,8 @@ public class RemedyConsumer(StatusProvider statusProvider, ControllerApi control
         {
             var claimsToken = answer == null ? null : first.Kind switch
             {
-                "password" => await controllerApi.GetEnterPasswordClaimsTokenAsync(new EnterPasswordInfo(properties, answer)),
-                "otp" => await controllerApi.GetOtpClaimsTokenAsync(new OtpRequestInformation(answer, properties, 0)),
+                "password" => await _controllerApi.GetEnterPasswordClaimsTokenAsync(new EnterPasswordInfo(properties, answer)),
+                "otp" => await _controllerApi.GetOtpClaimsTokenAsync(new OtpRequestInformation(answer, properties, 0)),
                 _ => null
             };
             foreach (var request in remedy.Requests.ToList())
@@ -75,11 +93,11 @@ public class RemedyConsumer(StatusProvider statusProvider, ControllerApi control
         {
             Log.Warn($"Remedy for site '{first.SiteId}' not answered: {e.Message}");
             action.ErrorMessage = new ErrorMessage(DisplayMessages.LoginFailed, (e as HttpException)?.StatusCode ?? 0);
-            statusProvider.SendCurrentState();
+            _statusProvider.SendCurrentState();
             return;
         }
 
-        statusProvider.RemovePendingConsumerActions(pending => pending == action);
+        _statusProvider.RemovePendingConsumerActions(pending => pending == action);
     }
 
     private sealed class RemedyConsumable(RemedyRequest request, RemedyConsumer consumer) : IAnsweredConsumable
