@@ -24,7 +24,13 @@ public class PeerUser
     public List<string> Sites { get; set; } = new();
     /// <summary>Signing in needs a one-time code (TOTP) until the device is on-boarded.</summary>
     public bool Mfa { get; set; }
+    /// <summary>The second factor: "Totp", "Push" (approved on the phone when ApprovesPush) or "Fido2" (a security key).</summary>
+    public string MfaType { get; set; } = "Totp";
+    public bool ApprovesPush { get; set; }
     public DateTime? PasswordExpires { get; set; }
+    /// <summary>Where the peers write the user's certificate token at start (PKCS#12), its PIN being TokenPin.</summary>
+    public string? TokenFile { get; set; }
+    public string? TokenPin { get; set; }
 }
 
 public class PeerSite
@@ -35,6 +41,17 @@ public class PeerSite
     public List<string> ExcludedRoutes { get; set; } = new();
     public List<PeerGateway> Gateways { get; set; } = new();
     public List<PeerEntitlement> Entitlements { get; set; } = new();
+    /// <summary>What the gateways ask the user for before they admit these entitlements.</summary>
+    public List<PeerRemedy> Remedies { get; set; } = new();
+}
+
+/// <summary>A remedy: "message" (only told), "reason", or "password" / "otp" giving ClaimSuffix to the claims token.</summary>
+public class PeerRemedy
+{
+    public string Entitlement { get; set; } = "";
+    public string Type { get; set; } = "message";
+    public string? Message { get; set; }
+    public string? ClaimSuffix { get; set; }
 }
 
 public class PeerGateway

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
@@ -5,6 +6,7 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
@@ -16,14 +18,16 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// <summary>
 /// Turns consumables into pending user actions with ids, shown among the status provider's
 /// pending consumer actions and answered by id. An answer that needs the controller (a one-time
-/// code) is checked with it first; a wrong one stays pending with its error.
+/// code, a push, a security key's answer) is checked with it first; a wrong one stays pending
+/// with its error.
 /// </summary>
-public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi controllerApi, StatusProvider? statusProvider = null) : IDisposable
+public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi controllerApi, StatusProvider? statusProvider = null, TimeSpan? mfaWindow = null) : IDisposable
 {
-    /// <summary>How long a one-time code asked for during a renewal may take.</summary>
+    /// <summary>How long a one-time code asked for during a renewal may take, unless the window is given.</summary>
     public static readonly TimeSpan MfaTimeout = TimeSpan.FromMinutes(5);
 
     private readonly List<(ConsumerAction Action, DateTimeOffset Added)> _pending = new();
+    private readonly TimeSpan _mfaWindow = mfaWindow ?? MfaTimeout;
 
     public IReadOnlyList<ConsumerAction> PendingActions
     {
@@ -89,7 +93,15 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
             case RenewalMfaConsumable mfa:
                 await AnswerMfaAsync(action, mfa, answer);
                 break;
+            case TokenRenewalConsumable renewal when answer != null && loginData.IdentityProvider is SamlProvider saml:
+                StartExternalRenewal(action, renewal, saml);
+                break;
             case TokenRenewalConsumable renewal:
+                if (!string.IsNullOrEmpty(answer) && loginData.IdentityProvider is CertificateProvider certificate && !TryEnterPin(action, certificate, answer))
+                {
+                    break;
+                }
+
                 Remove(action);
                 if (answer != null)
                 {
@@ -125,7 +137,7 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
         List<ConsumerAction> expired;
         lock (_pending)
         {
-            expired = _pending.Where(entry => entry.Action.Consumable is RenewalMfaConsumable && DateTimeOffset.UtcNow - entry.Added > MfaTimeout)
+            expired = _pending.Where(entry => entry.Action.Consumable is RenewalMfaConsumable && DateTimeOffset.UtcNow - entry.Added >= _mfaWindow)
                 .Select(entry => entry.Action).ToList();
         }
 
@@ -170,15 +182,30 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
         }
     }
 
-    private async Task AnswerMfaAsync(ConsumerAction action, RenewalMfaConsumable mfa, string otp)
+    /// <summary>Sends the one-time password the answer gives (see OtpAnswer.ForAnswerAsync); none: the action waits on.</summary>
+    private async Task AnswerMfaAsync(ConsumerAction action, RenewalMfaConsumable mfa, string answer)
     {
         try
         {
+            action.RemoveErrorMessage();
+            var otp = await OtpAnswer.ForAnswerAsync(answer, action, loginData, () => controllerApi.InitializeOnBoardingOtpSeed(loginData.IdentityProvider));
+            if (otp == null)
+            {
+                statusProvider?.SendCurrentState();
+                return;
+            }
+
             var response = await controllerApi.ValidateOnBoardingOtpAsync(loginData.IdentityProvider, loginData.OnBoardingOtpSeed, otp, () => Find(action.Id) == null);
             if (response != null && Remove(action))
             {
                 mfa.OnNewToken(response);
             }
+        }
+        catch (ErrorMessageException e)
+        {
+            Log.Warn($"Second factor not given: {e.Message}");
+            action.ErrorMessage = new ErrorMessage(e.Message, e.Code);
+            statusProvider?.SendCurrentState();
         }
         catch (HttpException e)
         {
@@ -191,6 +218,39 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
             Log.Error($"Controller unreachable while checking the one-time code: {e.Message}");
             Remove(action);
             mfa.OnFailover();
+        }
+    }
+
+    /// <summary>The renewal goes on once the UI hands back the external provider's callback.</summary>
+    private void StartExternalRenewal(ConsumerAction action, TokenRenewalConsumable renewal, SamlProvider saml)
+    {
+        action.ExternalSignIn = new ExternalSignIn(saml.StartSignIn(false), Guid.Empty, url =>
+        {
+            if (!saml.AcceptCallback(url) || !Remove(action))
+            {
+                return false;
+            }
+
+            renewal.OnRenew();
+            return true;
+        });
+        statusProvider?.SendCurrentState();
+    }
+
+    /// <summary>A wrong PIN leaves the action pending with its error.</summary>
+    private bool TryEnterPin(ConsumerAction action, CertificateProvider certificate, string pin)
+    {
+        try
+        {
+            certificate.EnterPin(pin);
+            return true;
+        }
+        catch (CryptographicException e)
+        {
+            Log.Warn($"PIN of '{certificate.UserName}' refused: {e.Message}");
+            action.ErrorMessage = new ErrorMessage(DisplayMessages.WrongPin, 0);
+            statusProvider?.SendCurrentState();
+            return false;
         }
     }
 
@@ -208,7 +268,7 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
         return true;
     }
 
-    private static ConsumerAction CreateAction(IConsumable consumable)
+    private ConsumerAction CreateAction(IConsumable consumable)
     {
         var name = consumable.GetType().Name.Replace("Consumable", "");
         var kind = char.ToLowerInvariant(name[0]) + name[1..];
@@ -217,6 +277,11 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
             PasswordWarningConsumable warning => new PasswordExpirationAction(warning),
             MotdConsumable motd => new ConsumerAction(kind) { Message = motd.Message, Consumable = consumable },
             RenewalMfaConsumable mfa => new ConsumerAction(kind) { Message = mfa.OtpMessage, Consumable = consumable },
+            TokenRenewalConsumable => new ConsumerAction(kind)
+            {
+                Consumable = consumable, ProviderKind = LoginAction.KindOf(loginData.IdentityProvider),
+                PinRequired = loginData.IdentityProvider is CertificateProvider { PinRequired: true }
+            },
             _ => new ConsumerAction(kind) { Consumable = consumable }
         };
     }
