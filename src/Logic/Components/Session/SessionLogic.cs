@@ -2,6 +2,7 @@ using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.AutoUpdate;
@@ -40,7 +41,7 @@ namespace Shared.Client.Logic.Components.Session
     /// requested from event handlers are parked in _queuedState and applied at the start of the
     /// next ProcessAsync, so a state change never happens in the middle of a handler.
     /// </summary>
-    public class SessionLogic : IStateLogic, ISessionLogic
+    public class SessionLogic : IStateLogic, ISessionLogic, IUiSession
     {
         private ControllerDefinedClientSettings? _clientSettings;
 
@@ -290,6 +291,9 @@ namespace Shared.Client.Logic.Components.Session
         {
             await AddConsumableAsync(new ProfileConfigurationUpdateConsumable(applyProfileConfiguration));
         }
+
+        public async Task<bool> RespondToUserActionAsync(string id, string? answer) =>
+            _userActionLifeCycleLogic != null && await _userActionLifeCycleLogic.RespondAsync(id, answer);
 
         public void AbortPendingUserActions(Type type)
         {
