@@ -184,7 +184,7 @@ public sealed class MfaTests : IDisposable
     public async Task PasswordRemedyGivesTheGatewayAClaimsTokenAndTheSiteUp()
     {
         var loginData = await SignInAsync("alice");
-        var factory = new ConnectedLogicFactory(_tokens, _certificates, _api, new(null, true), new ActionCenter(), new RemedyConsumer(_status, _api), _status);
+        var factory = new ConnectedLogicFactory(_tokens, _certificates, _api, new(null, true), new ActionCenter(), _status, new RemedyConsumer(_status, _api));
         using var siteStatus = factory.CreateSiteStatusProvider(loginData);
         using var driver = factory.CreateVpnDriverLogic(siteStatus);
         using var actions = factory.CreateUserActionLifeCycleLogic(loginData);

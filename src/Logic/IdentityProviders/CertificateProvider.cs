@@ -50,9 +50,17 @@ public class CertificateProvider(ProviderNameObject contract) : IdentityProvider
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) =>
         new() { ProviderName = Name, Username = UserName, SignedData = Sign(null), Device = deviceInfo };
 
-    /// <summary>The answer to a remedy's enter-password request, signed for its claim.</summary>
-    public EnterPasswordInfo CreateEnterPasswordInfo(RemedyProperties remedyProperties) =>
-        new(remedyProperties, null, signedData: Sign(remedyProperties.ClaimSuffix));
+    /// <summary>The answer to a remedy's enter-password request, signed for its claim; a token's PIN comes with it unless cached.</summary>
+    /// <exception cref="System.Security.Cryptography.CryptographicException">The PIN is missing or wrong.</exception>
+    public EnterPasswordInfo CreateEnterPasswordInfo(RemedyProperties remedyProperties, string? pin = null)
+    {
+        if (!string.IsNullOrEmpty(pin))
+        {
+            EnterPin(pin);
+        }
+
+        return new EnterPasswordInfo(remedyProperties, null, signedData: Sign(remedyProperties.ClaimSuffix));
+    }
 
     public override void ForgetSecrets() => SecureCertificate?.RemoveCertificatePin();
 

@@ -29,7 +29,9 @@ public class SamlProvider(ProviderNameObject contract) : IdentityProvider(contra
 
     public bool RememberMe => _refreshToken != null;
 
-    public override bool RequireUiAction => _samlResponse == null && _idToken == null && _refreshToken == null;
+    public override bool RequireUiAction => !HasAssertion && _refreshToken == null;
+
+    public bool HasAssertion => _samlResponse != null || _idToken != null;
 
     /// <summary>Takes the refresh token kept in the storage, and keeps the ones to come there.</summary>
     public void UseStorage(ISecureStorage storage)

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -5,6 +6,7 @@ using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Debug;
 using Shared.Http.Exceptions;
@@ -51,11 +53,16 @@ public class RemedyConsumer(StatusProvider statusProvider, ControllerApi control
     {
         var first = remedy.Requests[0];
         var properties = new RemedyProperties(first.ClaimSuffix ?? "", first.ProviderId);
+        if (answer != null && first.Kind == "password" && WaitsForExternalSignIn(remedy, action, answer))
+        {
+            return;
+        }
+
         try
         {
             var claimsToken = answer == null ? null : first.Kind switch
             {
-                "password" => await controllerApi.GetEnterPasswordClaimsTokenAsync(new EnterPasswordInfo(properties, answer)),
+                "password" => await controllerApi.GetEnterPasswordClaimsTokenAsync(EnterPassword(properties, answer)),
                 "otp" => await controllerApi.GetOtpClaimsTokenAsync(new OtpRequestInformation(answer, properties, 0)),
                 _ => null
             };
@@ -71,16 +78,51 @@ public class RemedyConsumer(StatusProvider statusProvider, ControllerApi control
                 }
             }
         }
-        catch (Exception e) when (e is HttpException or IOException or InvalidClaimsTokenException)
+        catch (Exception e) when (e is HttpException or IOException or InvalidClaimsTokenException or CryptographicException)
         {
             Log.Warn($"Remedy for site '{first.SiteId}' not answered: {e.Message}");
-            action.ErrorMessage = new ErrorMessage(DisplayMessages.LoginFailed, (e as HttpException)?.StatusCode ?? 0);
+            action.ErrorMessage = new ErrorMessage(e is CryptographicException ? DisplayMessages.WrongPin : DisplayMessages.LoginFailed, (e as HttpException)?.StatusCode ?? 0);
             statusProvider.SendCurrentState();
             return;
         }
 
         statusProvider.RemovePendingConsumerActions(pending => pending == action);
     }
+
+    private IdentityProvider? SignInProvider => statusProvider.CurrentSession?.Profile.IdentityProvider;
+
+    /// <summary>
+    /// At an external provider the password is re-entered in the browser: the action waits for the
+    /// callback of the sign-in it starts, which answers it again.
+    /// </summary>
+    private bool WaitsForExternalSignIn(RemedyConsumable remedy, ConsumerAction action, string answer)
+    {
+        if (SignInProvider is not SamlProvider { HasAssertion: false } saml)
+        {
+            return false;
+        }
+
+        action.ExternalSignIn = new ExternalSignIn(saml.StartSignIn(false), Guid.Empty, url =>
+        {
+            if (!saml.AcceptCallback(url))
+            {
+                return false;
+            }
+
+            _ = AnswerAsync(remedy, action, answer);
+            return true;
+        });
+        statusProvider.SendCurrentState();
+        return true;
+    }
+
+    /// <summary>The password typed, the external provider's assertion, or data signed with the certificate's key (the answer is its PIN, if any).</summary>
+    private EnterPasswordInfo EnterPassword(RemedyProperties properties, string answer) => SignInProvider switch
+    {
+        SamlProvider saml => saml.CreateEnterPasswordInfo(properties),
+        CertificateProvider certificate => certificate.CreateEnterPasswordInfo(properties, answer),
+        _ => new EnterPasswordInfo(properties, answer)
+    };
 
     private sealed class RemedyConsumable(RemedyRequest request, RemedyConsumer consumer) : IAnsweredConsumable
     {
