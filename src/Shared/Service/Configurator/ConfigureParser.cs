@@ -153,8 +153,8 @@ public partial class ConfigureParser(IConfiguratorManager configurator, Setup se
         var state = uiHandler.GetStatus();
         var profile = setup.Created ? $"profile '{state.Profile ?? "(none)"}'" : "no profile";
         var login = state.LoginError is { } error ? $", sign-in failed: {error}" : state.WaitingForLogin ? ", waiting for sign-in" : "";
-        var sites = state.Sites.Count == 0 ? "none" : string.Join(", ", state.Sites.Select(s => $"{s.Name} {s.Status}"));
-        return $"{state.ConnectionStatus}{(state.Paused ? " (paused)" : "")}, {profile}{login}; sites: {sites}";
+        var sites = state.Sites.Count == 0 ? "sites: none" : $"sites {state.SitesUp.ToString().ToLowerInvariant()} up: {string.Join(", ", state.Sites)}";
+        return $"{state.ConnectionStatus}{(state.Paused ? " (paused)" : "")}, {profile}{login}; {sites}";
     }
 
     [GeneratedRegex("\"([^\"]*)\"|\\S+")]

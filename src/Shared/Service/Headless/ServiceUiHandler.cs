@@ -3,6 +3,7 @@ using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -15,7 +16,7 @@ namespace Shared.Service.Headless;
 /// Where the headless service stands, as the status command tells it.
 /// </summary>
 public record ServiceStatus(ConnectionStatus ConnectionStatus, bool Paused, string? Profile, bool WaitingForLogin,
-    string? LoginError, IReadOnlyList<(string Name, string Status)> Sites);
+    string? LoginError, IReadOnlyList<string> Sites, SessionLogic.ConnectedSitesStatus SitesUp);
 
 /// <summary>
 /// Plays the UI for the headless service: on every state change it keeps the configured profile
@@ -30,7 +31,6 @@ public sealed class ServiceUiHandler : IDisposable
     private readonly IConfiguratorManager _configurator;
     private readonly IPlatformTools _platformTools;
     private readonly object _lock = new();
-    private bool _paused;
     private string? _answeredActionId;
     private string? _signedInWith;
     private readonly HashSet<string> _appliedActionIds = new();
@@ -62,8 +62,13 @@ public sealed class ServiceUiHandler : IDisposable
     {
         var state = _statusProvider.GetCurrentState();
         var login = _statusProvider.GetPendingConsumerActions().FindFirstLoginAction();
-        return new ServiceStatus(state.ConnectionStatus, _paused, state.ActiveProfile ?? state.SelectedProfile, login != null,
-            login?.ErrorMessage?.ToString(), []);
+        var session = _statusProvider.CurrentSession as SessionLogic;
+        var sites = session?.SessionDetailsHandler.Sites.Select(site => site.Name).Order().ToList() ?? [];
+        var up = session is { ConnectionStatus: ConnectionStatus.Connected } && sites.Count > 0
+            ? session.GetConnectedSites()
+            : SessionLogic.ConnectedSitesStatus.None;
+        return new ServiceStatus(state.ConnectionStatus, !_platformTools.ShouldIBeRunning, state.ActiveProfile ?? state.SelectedProfile,
+            login != null, login?.ErrorMessage?.ToString(), sites, up);
     }
 
     /// <summary>
@@ -72,7 +77,6 @@ public sealed class ServiceUiHandler : IDisposable
     /// </summary>
     public async Task PauseAsync()
     {
-        _paused = true;
         _platformTools.Pause = true;
         if (_statusProvider.CurrentSession is { ConnectionStatus: ConnectionStatus.Connected, IsSuspended: false } session)
         {
@@ -89,7 +93,6 @@ public sealed class ServiceUiHandler : IDisposable
             session.Resume();
         }
 
-        _paused = false;
         _platformTools.Pause = false;
         Log.Info("Service resumed");
     }
