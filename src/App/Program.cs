@@ -3,9 +3,11 @@ using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection.LiveApps.Empower;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Factory;
+using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.FIDO2;
 using Shared.Service;
@@ -14,7 +16,8 @@ namespace Shared.Client.App;
 
 /// <summary>
 /// client [--data DIR] [--port N]: runs the client for a UI that connects to 127.0.0.1 on the port
-/// until the UI quits or the process is asked to stop (Ctrl+C, SIGTERM).
+/// until the UI quits or the process is asked to stop (Ctrl+C, SIGTERM). With --service it runs
+/// headless instead, configured by text commands on that port.
 /// </summary>
 public static class Program
 {
@@ -27,10 +30,14 @@ public static class Program
     {
         var dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), typeof(Program).Assembly.GetName().Name!);
         var port = TcpServerCommunicationFactory.DefaultPort;
+        var service = false;
         for (var i = 0; i < args.Length; i++)
         {
             switch (args[i])
             {
+                case "--service":
+                    service = true;
+                    break;
                 case "--data" when i + 1 < args.Length:
                     dataFolder = args[++i];
                     break;
@@ -38,7 +45,7 @@ public static class Program
                     i++;
                     break;
                 default:
-                    Console.Error.WriteLine("usage: client [--data DIR] [--port N]");
+                    Console.Error.WriteLine("usage: client [--service] [--data DIR] [--port N]");
                     return 2;
             }
         }
@@ -47,6 +54,23 @@ public static class Program
         Log.FilePath = Path.Combine(dataFolder, "client.log");
         Fido2Wrapper.DeviceFolder = dataFolder;
         App.RegisterAppExceptionHandler();
+
+        if (service)
+        {
+            var (serviceApp, serviceStatusProvider) = CreateService(dataFolder, port);
+            using var disposeService = serviceApp;
+            void StopService(PosixSignalContext context)
+            {
+                context.Cancel = true;
+                Log.Info($"{context.Signal} received, shutting down the service");
+                serviceStatusProvider.Shutdown();
+            }
+
+            using var serviceInterrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, StopService);
+            using var serviceTerminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, StopService);
+            await serviceApp.StartService(blocking: true);
+            return 0;
+        }
 
         var (app, statusProvider) = CreateApp(dataFolder, port);
         using var disposeApp = app;
@@ -81,6 +105,22 @@ public static class Program
         var connections = new EmpowerConnectionFactory(statusProvider, new EmpowerIncomingContractLogic(statusProvider, appConfiguration));
         var listeners = new EmpowerServiceListenerFactory(new TcpServerCommunicationFactory(port), connections, dataFolder);
         return (new App(new LogicFactory(statusProvider, appConfiguration, dataFolder), listeners), statusProvider);
+    }
+
+    /// <summary>
+    /// The headless service: one platform tools object that both the logic and the console's pause
+    /// and resume act on, the configurator in the data folder, and the console's listener.
+    /// </summary>
+    public static (ServiceApp Service, StatusProvider StatusProvider) CreateService(string dataFolder, int port)
+    {
+        var settings = new SettingsManager(dataFolder, isService: true);
+        var storage = new SecureStorage(dataFolder);
+        var platformTools = new AlwaysOnHeadlessPlatformTools();
+        var appConfiguration = new AppConfiguration(settings, storage, platformTools, new CertificateStore(Path.Combine(dataFolder, "certificates")));
+        var statusProvider = new StatusProvider(new AppSettings(new Setup(settings, storage)) { ClientType = ClientType.Headless }, appConfiguration);
+        var service = new ServiceApp(statusProvider, new TcpServerCommunicationFactory(port), new ConfiguratorManager(dataFolder, appConfiguration),
+            platformTools, new LogicFactory(statusProvider, appConfiguration, dataFolder), dataFolder);
+        return (service, statusProvider);
     }
 
     private static async Task KeepListenerAnsweringAsync(App app, CancellationToken cancellationToken)

@@ -2,7 +2,6 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Factory;
-using Shared.Client.Logic.RemoteUi.Ui;
 using Shared.Service;
 using Shared.Service.Configurator;
 using Shared.Service.Headless;

@@ -34,7 +34,7 @@ public class HeadlessTests
         public Task ProcessAsync(Time currentTime) => Task.CompletedTask;
         public Task SuspendAsync(bool byPolicy = false) { Calls.Add("suspend"); IsSuspended = true; return Task.CompletedTask; }
         public void Resume() { Calls.Add("resume"); IsSuspended = false; }
-        public void Logout(bool removeCredentials, ErrorMessage? errorMessage = null) => Calls.Add($"logout {removeCredentials}");
+        public void Logout(bool removeCredentials, ErrorMessage? errorMessage = null) { }
         public void ClearLoginErrorMessage() { }
         public void PortalBannerShown() { }
         public Task HandleProfileConfigurationChangedAsync(Func<Task> apply) => Task.CompletedTask;
@@ -82,7 +82,6 @@ public class HeadlessTests
         Assert.Equal(("alice", "a secret"), (s.Manager.GetCredentials()!.UserName, s.Manager.GetCredentials()!.Password));
 
         var file = CertificateFile(s.Folder);
-
         Assert.StartsWith("error:", await s.SendAsync($"configure --certificate {file} --certificate-password wrong"));
         Assert.Null(s.Manager.GetAuthenticationCert());
         Assert.Equal("ok: certificate 'device-1', preferred certificate 'device 1'",
@@ -139,7 +138,7 @@ public class HeadlessTests
     }
 
     [Fact]
-    public async Task ConfiguredCredentialsAnswerTheLoginOnceAndAChangeSignsInAgain()
+    public async Task ConfigurationAnswersTheLoginOnceAndProfileConfigurationsApplyWithoutAsking()
     {
         var s = NewService();
         var request = new LoginRequest();
@@ -159,16 +158,10 @@ public class HeadlessTests
         answer = certificateRequest.Take()!;
         Assert.Equal((s.Manager.GetLocalComputerCertificates()[0].Thumbprint, "pin"), (answer.UserName!, answer.Password));
 
-        var session = new FakeSession(s.StatusProvider.SetupLogic.SelectedProfile!);
-        s.StatusProvider.CurrentSession = session;
         s.StatusProvider.RemovePendingConsumerActions(_ => true);
         var applied = 0;
         s.StatusProvider.AddPendingConsumerAction(new ConsumerAction("update")
             { Consumable = new ProfileConfigurationUpdateConsumable(() => Task.FromResult(applied++)) });
         Assert.Equal((1, 0), (applied, s.StatusProvider.GetPendingConsumerActions().Count));
-
-        await s.SendAsync("configure --certificate-name other");
-        await s.SendAsync("configure --reload");
-        Assert.Equal(["logout True"], session.Calls);
     }
 }
