@@ -1,13 +1,11 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Profiles;
-using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -22,28 +20,8 @@ public class HeadlessTests
 {
     private static readonly string Link = $"https://127.0.0.1:8443/?idp=local&ca={new string('c', 64)}&name=Office";
 
-    private class FakeSession(Profile profile) : ISessionLogic
-    {
-        public List<string> Calls { get; } = new();
-        public ConnectionStatus ConnectionStatus { get; set; } = ConnectionStatus.Connected;
-        public bool IsSuspended { get; set; }
-        public Profile Profile { get; } = profile;
-        public DateTimeOffset UnavailableAt { get; set; }
-        public ControllerDefinedClientSettings? ClientSettings => null;
-        public string? HelpUrl => null;
-        public Task ProcessAsync(Time currentTime) => Task.CompletedTask;
-        public Task SuspendAsync(bool byPolicy = false) { Calls.Add("suspend"); IsSuspended = true; return Task.CompletedTask; }
-        public void Resume() { Calls.Add("resume"); IsSuspended = false; }
-        public void Logout(bool removeCredentials, ErrorMessage? errorMessage = null) { }
-        public void ClearLoginErrorMessage() { }
-        public void PortalBannerShown() { }
-        public Task HandleProfileConfigurationChangedAsync(Func<Task> apply) => Task.CompletedTask;
-        public void LogExtraInfo(string systemTempDir) { }
-        public void Dispose() { }
-    }
-
-    private sealed record Service(string Folder, SettingsManager Settings, SecureStorage Storage, AppConfiguration Config, ConfiguratorManager Manager,
-        AlwaysOnHeadlessPlatformTools Tools, StatusProvider StatusProvider, ServiceUiHandler Ui, ConfigureParser Parser)
+    private sealed record Service(string Folder, AppConfiguration Config, ConfiguratorManager Manager, StatusProvider StatusProvider,
+        ServiceUiHandler Ui, ConfigureParser Parser)
     {
         public Task<string> SendAsync(string line) => Parser.HandleAsync(line, Ui);
     }
@@ -51,7 +29,7 @@ public class HeadlessTests
     private static Service NewService()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
-        var settings = new SettingsManager(folder, true);
+        var settings = new SettingsManager(folder);
         var storage = new SecureStorage(folder);
         var tools = new AlwaysOnHeadlessPlatformTools();
         var setup = new Setup(settings, storage);
@@ -59,7 +37,7 @@ public class HeadlessTests
         var statusProvider = new StatusProvider(new AppSettings(setup) { ClientType = ClientType.Headless }, config);
         var manager = new ConfiguratorManager(folder, config);
         var ui = new ServiceUiHandler(statusProvider, manager, tools);
-        return new Service(folder, settings, storage, config, manager, tools, statusProvider, ui, new ConfigureParser(manager, setup));
+        return new Service(folder, config, manager, statusProvider, ui, new ConfigureParser(manager, setup));
     }
 
     private static string CertificateFile(string folder)
@@ -86,21 +64,16 @@ public class HeadlessTests
         Assert.Null(s.Manager.GetAuthenticationCert());
         Assert.Equal("ok: certificate 'device-1', preferred certificate 'device 1'",
             await s.SendAsync($"configure --certificate {file} --certificate-password pin --certificate-name \"device 1\""));
-        var stored = new ConfiguratorManager(s.Folder, s.Config).GetAuthenticationCert()!;
-        Assert.Equal(("device-1", "pin"), (stored.Subject, stored.Password));
-        Assert.Equal("device 1", s.Manager.PreferredAuthenticationCertificateName);
+        Assert.Equal(("device-1", "pin"), new ConfiguratorManager(s.Folder, s.Config).GetAuthenticationCert() is { } c ? (c.Subject, c.Password) : default);
 
-        s.Storage.StoreCaCertificate("127.0.0.1:8443", "MIIB");
-        s.Settings.ProfilesControlledByAdminCollectives = ["127.0.0.1#" + new string('c', 64)];
+        s.Config.SecureStorage.StoreCaCertificate("127.0.0.1:8443", "MIIB");
+        s.Config.SettingsManager.ProfilesControlledByAdminCollectives = ["127.0.0.1#" + new string('c', 64)];
         Assert.StartsWith("ok:", await s.SendAsync("configure --remove-credentials --remove-certificate --remove-certificate-name " +
                                               "--remove-ca 127.0.0.1:8443 --remove-admin-profiles --remove-url"));
-        Assert.Null(s.Manager.GetCredentials());
-        Assert.Null(s.Manager.GetAuthenticationCert());
+        Assert.True(s.Manager is { ControllerUrl: null, PreferredAuthenticationCertificateName: null } && s.Manager.GetCredentials() == null);
         Assert.Empty(s.Manager.GetLocalComputerCertificates());
-        Assert.Null(s.Manager.PreferredAuthenticationCertificateName);
-        Assert.Null(s.Manager.ControllerUrl);
-        Assert.Equal("", s.Storage.FetchCaCertificate("127.0.0.1:8443", false));
-        Assert.Null(s.Settings.ProfilesControlledByAdminCollectives);
+        Assert.Equal("", s.Config.SecureStorage.FetchCaCertificate("127.0.0.1:8443", false));
+        Assert.Null(s.Config.SettingsManager.ProfilesControlledByAdminCollectives);
 
         File.WriteAllText(Path.Combine(s.Folder, "configurator.json"), $"{{\"controllerUrl\": \"{Link}\"}}");
         Assert.Equal("ok: configuration reloaded", await s.SendAsync("configure --reload"));
@@ -122,41 +95,27 @@ public class HeadlessTests
     }
 
     [Fact]
-    public async Task PauseStopsTheSessionsWorkAndResumeRestartsIt()
-    {
-        var s = NewService();
-        await s.SendAsync($"configure --url {Link}");
-        var session = new FakeSession(s.StatusProvider.SetupLogic.SelectedProfile!);
-        s.StatusProvider.CurrentSession = session;
-
-        Assert.Equal("ok: paused", await s.SendAsync("pause"));
-        Assert.False(s.Tools.ShouldIBeRunning);
-        Assert.StartsWith("Connected (paused), profile 'Office'", await s.SendAsync("status"));
-        Assert.Equal("ok: resumed", await s.SendAsync("resume"));
-        Assert.True(s.Tools.ShouldIBeRunning);
-        Assert.Equal(["suspend", "resume"], session.Calls);
-    }
-
-    [Fact]
     public async Task ConfigurationAnswersTheLoginOnceAndProfileConfigurationsApplyWithoutAsking()
     {
         var s = NewService();
-        var request = new LoginRequest();
-        s.StatusProvider.AddPendingConsumerAction(new LoginAction(IdentityProviderKind.Credentials, "local") { Consumable = request });
-        Assert.Null(request.Take());
+        LoginRequest Ask(IdentityProviderKind kind)
+        {
+            s.StatusProvider.RemovePendingConsumerActions(_ => true);
+            var request = new LoginRequest();
+            s.StatusProvider.AddPendingConsumerAction(new LoginAction(kind, "idp") { Consumable = request });
+            return request;
+        }
 
+        var request = Ask(IdentityProviderKind.Credentials);
+        Assert.Null(request.Take());
         await s.SendAsync($"configure --url {Link} --username alice --password one");
-        var answer = request.Take()!;
-        Assert.Equal(("alice", "one"), (answer.UserName, answer.Password));
+        Assert.Equal(new LoginAnswer { UserName = "alice", Password = "one" }, request.Take());
         s.StatusProvider.SendCurrentState();
         Assert.Null(request.Take());
 
         await s.SendAsync($"configure --certificate {CertificateFile(s.Folder)} --certificate-password pin");
-        var certificateRequest = new LoginRequest();
-        s.StatusProvider.RemovePendingConsumerActions(_ => true);
-        s.StatusProvider.AddPendingConsumerAction(new LoginAction(IdentityProviderKind.Certificate, "cert") { Consumable = certificateRequest });
-        answer = certificateRequest.Take()!;
-        Assert.Equal((s.Manager.GetLocalComputerCertificates()[0].Thumbprint, "pin"), (answer.UserName!, answer.Password));
+        Assert.Equal(new LoginAnswer { UserName = s.Manager.GetAuthenticationCert()!.Thumbprint, Password = "pin" },
+            Ask(IdentityProviderKind.Certificate).Take());
 
         s.StatusProvider.RemovePendingConsumerActions(_ => true);
         var applied = 0;

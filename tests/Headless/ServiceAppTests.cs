@@ -9,7 +9,7 @@ namespace Client.Tests.Headless;
 public class ServiceAppTests
 {
     [Fact]
-    public async Task ServiceSignsInFromItsConsoleAndAgainAfterACredentialsChange()
+    public async Task ServiceSignsInFromItsConsolePausesResumesAndSignsInAgainAfterACredentialsChange()
     {
         using var peers = PeerHost.Start(new PeersConfig
         {
@@ -17,8 +17,7 @@ public class ServiceAppTests
             Sites = { new() { Name = "Office", Gateways = { new() { Name = "gw1" } } }, new() { Name = "Lab", Gateways = { new() { Name = "gw2" } } } }
         });
         var folder = Directory.CreateTempSubdirectory("headless").FullName;
-        var (service, _) = Shared.Client.App.Program.CreateService(folder, 0);
-        using (service)
+        using (var service = Shared.Client.App.Program.CreateService(folder, 0).Service)
         {
             await service.StartService();
             using var client = new TcpClient();
@@ -45,6 +44,10 @@ public class ServiceAppTests
             var link = $"{peers.Controller.Url}?idp=local&ca={peers.Ca.CaPem.GetSha256ThumbprintLower()}&name=Office";
             Assert.Equal("Disconnected, no profile; sites: none", await SendAsync("status"));
             Assert.StartsWith("ok:", await SendAsync($"configure --url {link} --username alice --password a-pw"));
+            await StatusBecomesAsync("Connected, profile 'Office'; sites all up: Lab, Office");
+            Assert.Equal("ok: paused", await SendAsync("pause"));
+            await StatusBecomesAsync("Disconnected (paused), profile 'Office'; sites none up: Lab, Office");
+            Assert.Equal("ok: resumed", await SendAsync("resume"));
             await StatusBecomesAsync("Connected, profile 'Office'; sites all up: Lab, Office");
             Assert.StartsWith("ok:", await SendAsync("configure --username bob --password b-pw"));
             await StatusBecomesAsync("Connected, profile 'Office'; sites all up: Lab");
