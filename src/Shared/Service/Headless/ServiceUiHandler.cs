@@ -31,9 +31,9 @@ public sealed class ServiceUiHandler : IDisposable
     private readonly IConfiguratorManager _configurator;
     private readonly IPlatformTools _platformTools;
     private readonly object _lock = new();
+    private readonly HashSet<string> _appliedActionIds = new();
     private string? _answeredActionId;
     private string? _signedInWith;
-    private readonly HashSet<string> _appliedActionIds = new();
 
     public ServiceUiHandler(StatusProvider statusProvider, IConfiguratorManager configurator, IPlatformTools platformTools)
     {
