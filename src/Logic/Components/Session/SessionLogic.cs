@@ -877,7 +877,7 @@ namespace Shared.Client.Logic.Components.Session
                 ClearLoginSettings();
                 _platformTools.ClearCookies();
                 _statusProvider.AppSettings.Setup.ClearRememberMe();
-                (Profile.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+                (Profile.IdentityProvider as CertificateProvider)?.SecureCertificate?.RemoveCertificatePin();
             }
             Logout();
 
