@@ -4,7 +4,9 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders.Interfaces;
+using Shared.Client.Resources;
 
 namespace Shared.Client.Logic.IdentityProviders;
 
@@ -44,11 +46,12 @@ public class SamlProvider(ProviderNameObject contract) : IdentityProvider(contra
     /// A new sign-in URL for the browser. A user switch first forgets the previous user and asks the
     /// provider to prompt for the user rather than reuse its own session.
     /// </summary>
+    /// <exception cref="ErrorMessageException">The controller names no sign-in page for the provider.</exception>
     public string StartSignIn(bool switchUser)
     {
         if (string.IsNullOrEmpty(_authenticationUrl))
         {
-            throw new InvalidOperationException($"The controller names no sign-in page for '{Name}'.");
+            throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
         }
 
         if (switchUser)

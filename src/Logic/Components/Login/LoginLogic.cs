@@ -159,12 +159,24 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
     private Credentials? StoredCredentials => CredentialsKey == null ? null : appConfig.SecureStorage.FetchCredentials(CredentialsKey);
 
     /// <summary>
-    /// With auto-login (or single sign-on) the first pass signs in without the user when the stored
-    /// credentials, or the secrets the identity provider still holds, suffice.
+    /// With AutoSaml the first pass starts the external sign-in. With auto-login (or single sign-on)
+    /// it signs in without the user when the stored credentials, or the secrets the identity provider
+    /// still holds, suffice.
     /// </summary>
     private LoginAnswer? AutoLoginAnswer()
     {
-        if (_autoLoginTried || _action?.Kind == MfaKind || !(shouldAutoLogin() || isSso))
+        if (_autoLoginTried || _action?.Kind == MfaKind)
+        {
+            return null;
+        }
+
+        if (loginData.IdentityProvider is SamlProvider { RequireUiAction: true } && statusProvider.AppSettings.AutoSaml)
+        {
+            _autoLoginTried = true;
+            return new LoginAnswer { LiveAppInstance = Guid.Empty };
+        }
+
+        if (!(shouldAutoLogin() || isSso))
         {
             return null;
         }
@@ -340,10 +352,6 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
             Consumable = _request,
             ErrorMessage = errorMessage
         });
-        if (provider is SamlProvider { RequireUiAction: true } saml && statusProvider.AppSettings.AutoSaml)
-        {
-            StartExternalSignIn(saml, Guid.Empty, false);
-        }
     }
 
     private void ShowError(ErrorMessage errorMessage)
