@@ -6,6 +6,7 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Factory;
+using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.FIDO2;
 using Shared.Service;
@@ -76,7 +77,7 @@ public static class Program
     {
         var settings = new SettingsManager(dataFolder);
         var storage = new SecureStorage(dataFolder);
-        var appConfiguration = new AppConfiguration(settings, storage, new NullPlatformTools());
+        var appConfiguration = new AppConfiguration(settings, storage, new NullPlatformTools(), new CertificateStore(Path.Combine(dataFolder, "certificates")));
         var statusProvider = new StatusProvider(new AppSettings(new Setup(settings, storage)), appConfiguration);
         var connections = new EmpowerConnectionFactory(statusProvider, new EmpowerIncomingContractLogic(statusProvider, appConfiguration));
         var listeners = new EmpowerServiceListenerFactory(new TcpServerCommunicationFactory(port), connections, dataFolder);
