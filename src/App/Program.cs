@@ -100,7 +100,7 @@ public static class Program
     {
         var settings = new SettingsManager(dataFolder);
         var storage = new SecureStorage(dataFolder);
-        var appConfiguration = new AppConfiguration(settings, storage, new NullPlatformTools());
+        var appConfiguration = new AppConfiguration(settings, storage, new NullPlatformTools(), new CertificateStore(Path.Combine(dataFolder, "certificates")));
         var statusProvider = new StatusProvider(new AppSettings(new Setup(settings, storage)), appConfiguration);
         var connections = new EmpowerConnectionFactory(statusProvider, new EmpowerIncomingContractLogic(statusProvider, appConfiguration));
         var listeners = new EmpowerServiceListenerFactory(new TcpServerCommunicationFactory(port), connections, dataFolder);
