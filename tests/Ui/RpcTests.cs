@@ -118,7 +118,7 @@ public class RpcTests
             await WaitForStateAsync(states, s => s.GetProperty("pendingActions").EnumerateArray().Any(a => a.GetProperty("kind").GetString() == "login"));
 
             Assert.True((await rpc.InvokeAsync<JsonElement>("loginCredentials", "alice", "a-pw")).GetProperty("success").GetBoolean());
-            await WaitForStateAsync(states, s => s.GetProperty("connectionStatus").GetString() == "Connected");
+            await WaitForStateAsync(states, s => s.GetProperty("sites").EnumerateArray().Any(site => site.GetProperty("status").GetString() == "connected"));
 
             await rpc.InvokeAsync("quit");
             await run.WaitAsync(TimeSpan.FromSeconds(10));

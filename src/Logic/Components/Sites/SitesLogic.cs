@@ -86,7 +86,7 @@ public partial class SitesLogic : IDisposable
     public List<Site>? GetSites() =>
         _statuses.Count == 0
             ? null
-            : _statuses.Keys.Select(name => new Site { Name = name }).ToList();
+            : _statuses.Select(status => new Site { Name = status.Key, Status = status.Value.Status }).ToList();
 
     private static bool IsUp(SiteStatus status) => status.Status == "connected";
 

@@ -98,6 +98,7 @@ public class StatusProvider
             ConnectionStatus = session?.ConnectionStatus ?? ConnectionStatus.Disconnected,
             Suspended = session?.IsSuspended ?? false,
             PendingActions = GetPendingConsumerActions().Select(ConsumerActionContract.FromAction).ToList(),
+            Sites = (session as SessionLogic)?.SessionDetailsHandler.Sites ?? [],
             Settings = AppSettingsContract.FromAppSettings(AppSettings),
             ControllerSettings = session?.ClientSettings is { } clientSettings
                 ? UiControllerSettingsContract.FromControllerSettings(clientSettings)

@@ -25,4 +25,5 @@ public class Site
     public string Name { get; set; } = "";
     public string? Description { get; set; }
     public int EntitlementCount { get; set; }
+    public string Status { get; set; } = "disconnected";
 }

@@ -1,4 +1,5 @@
 using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui.Types;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
@@ -16,6 +17,7 @@ public class StateContract
     public ConnectionStatus ConnectionStatus { get; init; }
     public bool Suspended { get; init; }
     public List<ConsumerActionContract> PendingActions { get; init; } = new();
+    public IReadOnlyList<Site> Sites { get; init; } = [];
     public AppSettingsContract Settings { get; init; } = new();
     public UiControllerSettingsContract? ControllerSettings { get; init; }
     public string? HelpUrl { get; init; }
