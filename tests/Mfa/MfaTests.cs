@@ -180,9 +180,12 @@ public sealed class MfaTests : IDisposable
         Assert.NotEqual(claimsToken, _tokens.ClaimsToken);
     }
 
-    [Fact]
-    public async Task PasswordRemedyGivesTheGatewayAClaimsTokenAndTheSiteUp()
+    [Theory]
+    [InlineData("password")]
+    [InlineData("reason")]
+    public async Task PasswordOrReasonRemedyBringsTheSiteUp(string remedyType)
     {
+        _host.Config.Sites[0].Remedies[0].Type = remedyType;
         var loginData = await SignInAsync("alice");
         var factory = new ConnectedLogicFactory(_tokens, _certificates, _api, new(null, true), new ActionCenter(), _status, new RemedyConsumer(_status, _api));
         using var siteStatus = factory.CreateSiteStatusProvider(loginData);
@@ -199,8 +202,10 @@ public sealed class MfaTests : IDisposable
             sites.SynchronizeSites(reported, changed, now);
             if (_status.GetPendingConsumerActions().SingleOrDefault() is { } remedy)
             {
-                Assert.Equal("remedyPassword", remedy.Kind);
-                await new RespondEnterPasswordContractLogic(new RespondCredentialsContract { Id = remedy.Id, Password = "a-pw" }).ExecuteAsync(incoming);
+                await (remedyType == "password"
+                    ? new RespondEnterPasswordContractLogic(new RespondCredentialsContract { Id = remedy.Id, Password = "a-pw" }).ExecuteAsync(incoming)
+                    : new RespondReasonContractLogic(new RespondReasonContract { Id = remedy.Id, Reason = "maintenance" }).ExecuteAsync(incoming));
+                Assert.Equal("remedy" + char.ToUpperInvariant(remedyType[0]) + remedyType[1..], remedy.Kind);
             }
 
             await Task.Delay(100);

@@ -47,6 +47,9 @@ public class GatewayControlChannel : IDisposable
     /// <summary>Raised with the claims token the user obtained for a remedy.</summary>
     public event Action<string>? OnRemedyClaimsToken;
 
+    /// <summary>Raised once a reason the user gave has gone to the gateway.</summary>
+    public event Action? OnRemedyReasonSent;
+
     public GatewayControlChannel(string apiVersion, string siteId, string gatewayName, string debugName,
         ITextMessageCommunication communication, IRemedyConsumer? remedyConsumer, ISiteStatusProvider siteStatusProvider,
         ITokenProvider tokenProvider, ClientAppSource clientAppSource, LogPackageHandler logPackageHandler)
@@ -105,6 +108,7 @@ public class GatewayControlChannel : IDisposable
             ["method"] = "remedy",
             ["params"] = new JsonObject { ["gateway"] = _gatewayName, ["reason"] = reason }
         });
+        OnRemedyReasonSent?.Invoke();
     }
 
     private void Send(JsonObject message)

@@ -92,6 +92,7 @@ public class GatewayLogic : IGatewayLogic
                 _channel.OnAuthorizeAnswered += HandleAuthorizeAnswer;
                 _channel.OnError += HandleError;
                 _channel.OnRemedyClaimsToken += SetRemedyClaimsToken;
+                _channel.OnRemedyReasonSent += HandleRemedyReasonSent;
             }
 
             if (_channel.Authorize(entitlementToken, _deviceClaimsTokenConsumer.DeviceClaimsToken, _remedyClaimsToken))
@@ -132,6 +133,15 @@ public class GatewayLogic : IGatewayLogic
         }
     }
 
+    /// <summary>The gateway takes the token once it has the reason, so it is sent again.</summary>
+    private void HandleRemedyReasonSent()
+    {
+        lock (_lock)
+        {
+            _status = GatewayStatus.Rejected;
+        }
+    }
+
     private void HandleError(string message)
     {
         lock (_lock)
@@ -163,6 +173,7 @@ public class GatewayLogic : IGatewayLogic
             _channel.OnAuthorizeAnswered -= HandleAuthorizeAnswer;
             _channel.OnError -= HandleError;
             _channel.OnRemedyClaimsToken -= SetRemedyClaimsToken;
+            _channel.OnRemedyReasonSent -= HandleRemedyReasonSent;
             _channel.Dispose();
             _channel = null;
         }
