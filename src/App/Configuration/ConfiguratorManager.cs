@@ -1,7 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
-using Shared.Debug;
 using Shared.Utility.Json;
 
 namespace Shared.Client.App.Configuration;
@@ -17,42 +16,33 @@ public class ConfiguratorManager : IConfiguratorManager
     private const string CredentialsKey = "configurator";
     private const string CertificateKey = "configurator-certificate";
 
-    private readonly string _path;
+    private readonly JsonFile<Values> _file;
     private readonly ISettingsManager _settings;
     private readonly ISecureStorage _storage;
     private readonly CertificateStore _certificateStore;
-    private readonly object _lock = new();
-    private Values _values;
 
     public ConfiguratorManager(string dataFolder, AppConfiguration appConfig)
     {
         Directory.CreateDirectory(dataFolder);
-        _path = Path.Combine(dataFolder, "configurator.json");
+        _file = new JsonFile<Values>(Path.Combine(dataFolder, "configurator.json"));
         _settings = appConfig.SettingsManager;
         _storage = appConfig.SecureStorage;
         _certificateStore = appConfig.CertificateStore ?? new CertificateStore(Path.Combine(dataFolder, "certificates"));
-        _values = Load();
     }
 
     public Uri? ControllerUrl
     {
-        get => _values.ControllerUrl;
-        set => Update(v => v.ControllerUrl = value);
+        get => _file.Value.ControllerUrl;
+        set => _file.Update(v => v.ControllerUrl = value);
     }
 
     public string? PreferredAuthenticationCertificateName
     {
-        get => _values.PreferredAuthenticationCertificateName;
-        set => Update(v => v.PreferredAuthenticationCertificateName = value);
+        get => _file.Value.PreferredAuthenticationCertificateName;
+        set => _file.Update(v => v.PreferredAuthenticationCertificateName = value);
     }
 
-    public void ReloadConfiguration()
-    {
-        lock (_lock)
-        {
-            _values = Load();
-        }
-    }
+    public void ReloadConfiguration() => _file.Reload();
 
     public void RemoveControllerUrl() => ControllerUrl = null;
 
@@ -95,13 +85,13 @@ public class ConfiguratorManager : IConfiguratorManager
         File.Copy(authenticationCertificatePath, stored, true);
         File.WriteAllText(Path.ChangeExtension(stored, ".pem"), certificate.ExportCertificatePem());
         _storage.StoreCredentials(new Credentials { UserName = certificate.Thumbprint, Password = authenticationCertificatePassword }, CertificateKey);
-        Update(v => v.AuthenticationCertificatePath = stored);
+        _file.Update(v => v.AuthenticationCertificatePath = stored);
         return certificate.GetNameInfo(X509NameType.SimpleName, false);
     }
 
     public SecureCertificate? GetAuthenticationCert()
     {
-        var certificate = _values.AuthenticationCertificatePath is { } path ? _certificateStore.List().Find(c => c.Path == path) : null;
+        var certificate = _file.Value.AuthenticationCertificatePath is { } path ? _certificateStore.List().Find(c => c.Path == path) : null;
         if (certificate != null)
         {
             certificate.Password = _storage.FetchCredentials(CertificateKey)?.Password;
@@ -114,7 +104,7 @@ public class ConfiguratorManager : IConfiguratorManager
 
     private void RemoveStoredCertificate()
     {
-        if (_values.AuthenticationCertificatePath is not { } path)
+        if (_file.Value.AuthenticationCertificatePath is not { } path)
         {
             return;
         }
@@ -122,31 +112,7 @@ public class ConfiguratorManager : IConfiguratorManager
         File.Delete(path);
         File.Delete(Path.ChangeExtension(path, ".pem"));
         _storage.RemoveCredentials(CertificateKey);
-        Update(v => v.AuthenticationCertificatePath = null);
-    }
-
-    private Values Load()
-    {
-        try
-        {
-            return File.Exists(_path) ? File.ReadAllText(_path).ToObject<Values>() : new Values();
-        }
-        catch (FormatException e)
-        {
-            Log.Error($"Configuration file '{_path}' is unreadable, starting empty: {e.Message}");
-            return new Values();
-        }
-    }
-
-    private void Update(Action<Values> change)
-    {
-        lock (_lock)
-        {
-            change(_values);
-            var temporary = _path + ".tmp";
-            File.WriteAllText(temporary, _values.ToJson(Serializer.IndentedJson));
-            File.Move(temporary, _path, true);
-        }
+        _file.Update(v => v.AuthenticationCertificatePath = null);
     }
 
     private sealed class Values
