@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
@@ -280,6 +281,7 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
             PasswordWarningConsumable warning => new PasswordExpirationAction(warning),
             MotdConsumable motd => new ConsumerAction(kind) { Message = motd.Message, Consumable = consumable },
             RenewalMfaConsumable mfa => new ConsumerAction(kind) { Message = mfa.OtpMessage, Consumable = consumable },
+            UpdateClientConsumable update => new ConsumerAction(kind) { Message = update.Result.FilePath ?? update.Result.Error, Consumable = consumable },
             TokenRenewalConsumable => new ConsumerAction(kind)
             {
                 Consumable = consumable, ProviderKind = LoginAction.KindOf(loginData.IdentityProvider),
