@@ -39,6 +39,14 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
                 return;
             }
             _suspended = value;
+            if (!value)
+            {
+                // The sites dropped at suspension come back even when the device reports nothing new.
+                lock (_lock)
+                {
+                    _sitesChanged = true;
+                }
+            }
             UpdateSiteConfig();
         }
     }
