@@ -55,35 +55,25 @@ public static class Program
         Fido2Wrapper.DeviceFolder = dataFolder;
         App.RegisterAppExceptionHandler();
 
-        if (service)
-        {
-            var (serviceApp, serviceStatusProvider) = CreateService(dataFolder, port);
-            using var disposeService = serviceApp;
-            void StopService(PosixSignalContext context)
-            {
-                context.Cancel = true;
-                Log.Info($"{context.Signal} received, shutting down the service");
-                serviceStatusProvider.Shutdown();
-            }
-
-            using var serviceInterrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, StopService);
-            using var serviceTerminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, StopService);
-            await serviceApp.StartService(blocking: true);
-            return 0;
-        }
-
-        var (app, statusProvider) = CreateApp(dataFolder, port);
-        using var disposeApp = app;
+        (ApplicationContext Context, StatusProvider StatusProvider) created = service ? CreateService(dataFolder, port) : CreateApp(dataFolder, port);
+        using var disposeContext = created.Context;
 
         void Stop(PosixSignalContext context)
         {
             context.Cancel = true;
             Log.Info($"{context.Signal} received, shutting down");
-            statusProvider.Shutdown();
+            created.StatusProvider.Shutdown();
         }
 
         using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
         using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
+        if (created.Context is ServiceApp serviceApp)
+        {
+            await serviceApp.StartService(blocking: true);
+            return 0;
+        }
+
+        var app = (App)created.Context;
         using var stopChecks = new CancellationTokenSource();
         var checks = KeepListenerAnsweringAsync(app, stopChecks.Token);
         await app.RunUntilExit();
