@@ -46,9 +46,9 @@ public class SessionTests
     private static string Link(string name, int port, string? group = null) =>
         $"https://127.0.0.1:{port}/?idp=local&ca={Ca}&name={name}" + (group == null ? "" : $"&group={group}");
 
-    private static (StatusProvider, ISettingsManager, SessionCollectionLogic, List<FakeSession>) NewApp(ClientType clientType = ClientType.Desktop)
+    private static (StatusProvider, ISettingsManager, SessionCollectionLogic, List<FakeSession>) NewApp(ClientType clientType = ClientType.Desktop, string? folder = null)
     {
-        var folder = Directory.CreateTempSubdirectory().FullName;
+        folder ??= Directory.CreateTempSubdirectory().FullName;
         var settings = new SettingsManager(folder);
         var storage = new SecureStorage(folder);
         var config = new AppConfiguration(settings, storage, new NullPlatformTools());
@@ -202,7 +202,7 @@ public class SessionTests
         settings.ProcessManagedAppConfig(config);
         Assert.Equal(2, settings.DefaultProfiles.Count);
         Assert.True(settings.UseSafariForAuthentication);
-        Assert.Null(settings.ControllerUrl);
+        Assert.NotNull(settings.ControllerUrl);
         Assert.Equal(new Dictionary<string, object> { ["department"] = "sales" }, settings.ManagedAppConfigDeviceClaims());
 
         settings.DefaultProfiles = new List<string>();
@@ -219,6 +219,13 @@ public class SessionTests
         Assert.False(statusProvider.SetupLogic.WillMigrate);
         Assert.Equal(new[] { "Old", "First", "Second" }, statusProvider.AppSettings.Setup.Names);
         Assert.Equal("Old", statusProvider.SetupLogic.SelectedProfile!.Name);
+        Assert.True(statusProvider.SetupLogic.RemoveProfile("First") && statusProvider.SetupLogic.Process(new Time(0)));
+        Assert.Equal(new[] { "Old", "Second" }, statusProvider.AppSettings.Setup.Names);
+        settings.DefaultProfiles = new List<string>();
+        settings.ControllerUrl = new Uri(Link("Older", 6443));
+        var (started, _, _, _) = NewApp(folder: Path.GetDirectoryName(settings.ScriptsPath));
+        Assert.True(started.SetupLogic.Process(new Time(0)));
+        Assert.Equal(new[] { "First", "Old", "Older", "Second" }, started.AppSettings.Setup.Names.Order());
 
         var actionCenter = new ActionCenter();
         actionCenter.OnMessageOfTheDayConfirmed += settings.AddOrUpdateConfirmedMessageOfTheDay;

@@ -153,9 +153,7 @@ public interface ISettingsManager
                          string.Join(", ", DefaultProfiles.Select(LogPackageHandler.TruncateProfileLink)));
             }
 
-            // The explicit controller URL is cleared whenever a new config is applied, and the
-            // config is stored last so that a parse failure leaves the previous one in place.
-            ControllerUrl = null;
+            // The config is stored last so that a parse failure leaves the previous one in place.
             ManagedAppConfig = provisionedConfig;
         }
         catch (Exception e)

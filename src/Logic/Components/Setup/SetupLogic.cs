@@ -29,6 +29,7 @@ public class SetupLogic
     private readonly object _lock = new();
     private readonly Dictionary<string, string> _storedConfigurations = new();
     private Profile? _activeMember;
+    private List<string> _defaultsAdded = [];
 
     public SetupLogic(Setup setup, AppConfiguration appConfig, Func<ISessionLogic?> currentSession)
     {
@@ -37,6 +38,7 @@ public class SetupLogic
         _storage = appConfig.SecureStorage;
         _currentSession = currentSession;
         _storage.OnReload += ReloadProfiles;
+        _settings.ProcessManagedAppConfig(_settings.ManagedAppConfig!, enforced: true);
     }
 
     /// <summary>
@@ -71,8 +73,8 @@ public class SetupLogic
     }
 
     /// <summary>
-    /// Brings in the migrated and managed profiles and selects one if none is; true once a
-    /// profile is selected.
+    /// Brings in the migrated profile and the managed ones new to the default list (a removed one
+    /// stays removed) and selects one if none is; true once a profile is selected.
     /// </summary>
     public bool Process(Time currentTime)
     {
@@ -83,10 +85,13 @@ public class SetupLogic
             TryPut(link, "migrated");
         }
 
-        foreach (var link in _settings.DefaultProfiles ?? new List<string>())
+        var defaults = _settings.DefaultProfiles ?? new List<string>();
+        foreach (var link in defaults.Except(_defaultsAdded))
         {
             TryPut(link, "managed");
         }
+
+        _defaultsAdded = defaults;
 
         if (Setup.Members(Setup.SelectedProfileName).Count == 0 && Setup.Names.FirstOrDefault() is { } first)
         {
