@@ -65,6 +65,8 @@ public class HeadlessTests
         Assert.Equal("ok: certificate 'device-1', preferred certificate 'device 1'",
             await s.SendAsync($"configure --certificate {file} --certificate-password pin --certificate-name \"device 1\""));
         Assert.Equal(("device-1", "pin"), new ConfiguratorManager(s.Folder, s.Config).GetAuthenticationCert() is { } c ? (c.Subject, c.Password) : default);
+        Assert.StartsWith("error:", await s.SendAsync($"configure --certificate {file}.x --certificate-password pin"));
+        Assert.Equal("pin", s.Manager.GetAuthenticationCert()?.Password);
 
         s.Config.SecureStorage.StoreCaCertificate("127.0.0.1:8443", "MIIB");
         s.Config.SettingsManager.ProfilesControlledByAdminCollectives = ["127.0.0.1#" + new string('c', 64)];
@@ -77,6 +79,9 @@ public class HeadlessTests
 
         File.WriteAllText(Path.Combine(s.Folder, "configurator.json"), $"{{\"controllerUrl\": \"{Link}\"}}");
         Assert.Equal("ok: configuration reloaded", await s.SendAsync("configure --reload"));
+        Assert.Equal(Link, s.Manager.ControllerUrl!.OriginalString);
+        File.WriteAllText(Path.Combine(s.Folder, "configurator.json"), "{");
+        Assert.StartsWith("error:", await s.SendAsync("configure --reload"));
         Assert.Equal(Link, s.Manager.ControllerUrl!.OriginalString);
     }
 

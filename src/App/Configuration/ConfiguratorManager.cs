@@ -69,17 +69,18 @@ public class ConfiguratorManager : IConfiguratorManager
     /// <summary>
     /// Returns the certificate's name; an empty path removes the stored certificate and returns null.
     /// </summary>
-    /// <exception cref="System.Security.Cryptography.CryptographicException">The file is no PKCS#12 or the password is wrong.</exception>
+    /// <exception cref="System.Security.Cryptography.CryptographicException">The file is no PKCS#12 or the password is wrong; nothing changed.</exception>
     public string? StoreAuthenticationCert(string authenticationCertificatePath, string authenticationCertificatePassword)
     {
-        RemoveStoredCertificate();
         if (string.IsNullOrEmpty(authenticationCertificatePath))
         {
+            RemoveStoredCertificate();
             return null;
         }
 
         using var certificate = X509CertificateLoader.LoadPkcs12FromFile(authenticationCertificatePath, authenticationCertificatePassword,
             X509KeyStorageFlags.EphemeralKeySet);
+        RemoveStoredCertificate();
         var stored = Path.Combine(_certificateStore.Folder, certificate.Thumbprint + ".p12");
         Directory.CreateDirectory(_certificateStore.Folder);
         File.Copy(authenticationCertificatePath, stored, true);

@@ -4,7 +4,7 @@ namespace Shared.Utility.Json;
 
 /// <summary>
 /// One object kept in a JSON file. Every change is written at once, through a temporary file so
-/// that a crash never leaves half a file; an unreadable file starts over from a new object.
+/// that a crash never leaves half a file; an unreadable file at start starts over from a new object.
 /// </summary>
 public class JsonFile<T> where T : new()
 {
@@ -19,11 +19,12 @@ public class JsonFile<T> where T : new()
 
     public T Value { get; private set; }
 
+    /// <exception cref="FormatException">The file is unreadable; the value in force stays.</exception>
     public void Reload()
     {
         lock (_lock)
         {
-            Value = Load();
+            Value = Load(true);
         }
     }
 
@@ -47,13 +48,13 @@ public class JsonFile<T> where T : new()
         }
     }
 
-    private T Load()
+    private T Load(bool throwIfUnreadable = false)
     {
         try
         {
             return File.Exists(_path) ? File.ReadAllText(_path).ToObject<T>() : new T();
         }
-        catch (FormatException e)
+        catch (FormatException e) when (!throwIfUnreadable)
         {
             Log.Error($"'{_path}' is unreadable, starting over: {e.Message}");
             return new T();
