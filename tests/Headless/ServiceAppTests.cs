@@ -13,7 +13,8 @@ public class ServiceAppTests
     {
         using var peers = PeerHost.Start(new PeersConfig
         {
-            Users = { new() { Name = "alice", Password = "a-pw", Sites = { "Office", "Lab" } }, new() { Name = "bob", Password = "b-pw", Sites = { "Lab" } } },
+            Users = { new() { Name = "alice", Password = "a-pw", Sites = { "Office", "Lab" } }, new() { Name = "bob", Password = "b-pw", Sites = { "Lab" } }, new() { Name = "carol", Sites = { "Lab" } } },
+            Controller = { IdentityProviders = { new() { Name = "cert", Type = "Certificate" } } },
             Sites = { new() { Name = "Office", Gateways = { new() { Name = "gw1" } } }, new() { Name = "Lab", Gateways = { new() { Name = "gw2" } } } }
         });
         var folder = Directory.CreateTempSubdirectory("headless").FullName;
@@ -51,6 +52,14 @@ public class ServiceAppTests
             await StatusBecomesAsync("Connected, profile 'Office'; sites all up: Lab, Office");
             Assert.StartsWith("ok:", await SendAsync("configure --username bob --password b-pw"));
             await StatusBecomesAsync("Connected, profile 'Office'; sites all up: Lab");
+
+            peers.Ca.WriteUserToken("carol", "1234", Path.Combine(folder, "carol.p12"));
+            new Shared.Client.App.Configuration.SecureStorage(folder).StoreCaCertificate(peers.Controller.Url.Authority, File.ReadAllText($"{folder}/carol.pem"));
+            Assert.StartsWith("ok:", await SendAsync($"configure --url {link.Replace("=local", "=cert").Replace("=Office", "=Carol")} " +
+                                                     $"--remove-credentials --certificate {folder}/carol.p12 --certificate-password 1234"));
+            await StatusBecomesAsync("Disconnected, profile 'Carol', sign-in failed: The controller's certificate is not valid.; sites: none");
+            Assert.StartsWith("ok:", await SendAsync($"configure --remove-ca {peers.Controller.Url.Authority}"));
+            await StatusBecomesAsync("Connected, profile 'Carol'; sites all up: Lab");
         }
 
         Directory.Delete(folder, true);

@@ -193,6 +193,12 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
     private async Task<bool> SignInAsync(LoginAnswer answer)
     {
         InitializeController();
+        if (_action is LoginAction shown && shown.IdentityProviderKind != LoginAction.KindOf(loginData.IdentityProvider))
+        {
+            ShowLoginAction(null);
+            return false;
+        }
+
         if (!PrepareProvider(answer))
         {
             return false;

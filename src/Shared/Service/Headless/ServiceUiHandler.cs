@@ -189,10 +189,15 @@ public sealed class ServiceUiHandler : IDisposable
         }
     }
 
+    /// <summary>
+    /// A provider not known yet shows as Credentials; with only a certificate configured, an empty
+    /// answer lets the sign-in learn the provider and ask again in its kind.
+    /// </summary>
     private LoginAnswer? CreateAnswer(LoginAction action) => action.IdentityProviderKind switch
     {
         IdentityProviderKind.Credentials when _configurator.GetCredentials() is { } credentials && !credentials.IsNullOrEmpty() =>
             new LoginAnswer { UserName = credentials.UserName, Password = credentials.Password },
+        IdentityProviderKind.Credentials when ChooseCertificate() != null => new LoginAnswer(),
         IdentityProviderKind.Certificate when ChooseCertificate() is { } certificate =>
             new LoginAnswer { UserName = certificate.Thumbprint, Password = certificate.Password },
         _ => null
