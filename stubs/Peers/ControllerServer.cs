@@ -164,18 +164,18 @@ public sealed class ControllerServer : IDisposable
         });
         _app.MapPost("/authentication/otp/", (OtpRequest body, HttpContext context) =>
         {
-            var user = Bearer(context).User;
+            var (user, _, _, acr) = Bearer(context);
             CheckOtp(user, body.Otp, context.Request.Host.Host);
-            return Authentication(user, null, null, body.ClaimSuffix);
+            return Authentication(user, null, null, $"{acr} {body.ClaimSuffix}".Trim());
         });
         _app.MapPost("/authentication/enter-password", (EnterPasswordRequest body, HttpContext context) =>
         {
-            var user = Bearer(context).User;
+            var (user, _, _, acr) = Bearer(context);
             var provider = C.IdentityProviders.Find(p => p.Id.ToString() == body.ProviderId)?.Name;
             var proven = body.Password != null ? body.Password == user.Password
                 : body.SignedData != null ? CheckSignedData(body.SignedData, provider) == user
                 : CheckAssertion(body.SamlResponse ?? body.IdToken, body.SamlResponse != null ? "saml" : "id", provider) == user;
-            return proven ? Authentication(user, null, null, body.ClaimSuffix) : throw Fail(401, "The answer does not prove the signed-in user.", "InvalidCredentials");
+            return proven ? Authentication(user, null, null, $"{acr} {body.ClaimSuffix}".Trim()) : throw Fail(401, "The answer does not prove the signed-in user.", "InvalidCredentials");
         });
         _app.MapGet("/authentication/refresh-token", (HttpContext context) => Authentication(Bearer(context).User, null, null));
         _app.MapPost("/authentication/logout/", (HttpContext context) =>
@@ -327,8 +327,8 @@ public sealed class ControllerServer : IDisposable
         return user.Password == login.Password ? user : throw Fail(401, "The password is wrong.", "InvalidCredentials");
     }
 
-    /// <summary>The user of the bearer's claims token, the token's id, and the untrusted device claims if any.</summary>
-    private (PeerUser User, string Jti, JsonElement? Device) Bearer(HttpContext context)
+    /// <summary>The user of the bearer's claims token, the token's id, the untrusted device claims if any, and the token's remedy claims.</summary>
+    private (PeerUser User, string Jti, JsonElement? Device, string? Acr) Bearer(HttpContext context)
     {
         var header = context.Request.Headers.Authorization.ToString();
         var bearer = header.StartsWith("Bearer ") ? Json(() => Convert.FromBase64String(header[7..])) : null;
@@ -342,7 +342,7 @@ public sealed class ControllerServer : IDisposable
         var user = _config.Users.Find(u => u.Name == Text(claims, "sub")) ?? throw Fail(401, "The user is no longer known.", "UnknownUser");
         var untrusted = Text(bearer, "untrustedClaimsToken");
         var device = untrusted == null ? null : Json(() => FromBase64Url(untrusted.Split('.')[1]));
-        return untrusted != null && device == null ? throw Fail(400, "The untrusted claims token is not a JWT.") : (user, jti, device);
+        return untrusted != null && device == null ? throw Fail(400, "The untrusted claims token is not a JWT.") : (user, jti, device, Text(claims, "acr"));
     }
 
     private object Authentication(PeerUser user, string? onBoardingCookie, string? deviceId, string? claimSuffix = null) => new
@@ -366,7 +366,7 @@ public sealed class ControllerServer : IDisposable
         passwordWarning = user.PasswordExpires is { } expires ? new { message = $"Your password expires on {expires:yyyy-MM-dd}.", expires } : null
     };
 
-    private object Authorization((PeerUser User, string Jti, JsonElement? Device) bearer)
+    private object Authorization((PeerUser User, string Jti, JsonElement? Device, string? Acr) bearer)
     {
         var user = bearer.User;
         if (C.UserLicenses > 0 && !_licensed.ContainsKey(user.Name) && _licensed.Count >= C.UserLicenses)

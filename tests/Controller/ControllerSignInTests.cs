@@ -116,6 +116,9 @@ public sealed class ControllerSignInTests : IDisposable
 
         loginData.OnBoardingOtpSeed = _loginApi.InitializeOnBoardingOtpSeed();
         Assert.IsType<SecretOtp>(loginData.OnBoardingOtpSeed);
+        _loginApi.OnCollectiveFailoverTriggered += () => Assert.Fail("failover");
+        var refused = await Assert.ThrowsAsync<ErrorMessageException>(() => _loginApi.LoginWithOnBoardingOtpAsync(loginData, "000000", () => false));
+        Assert.Equal("The one-time code is wrong.", refused.Message);
         await _loginApi.LoginWithOnBoardingOtpAsync(loginData, _host.Controller.CurrentOtp("bob"), () => false);
 
         Assert.Equal("bob", _tokens.AuthenticationData!.ClaimsToken.UserName);
@@ -150,19 +153,24 @@ public sealed class ControllerSignInTests : IDisposable
         Assert.Equal(["motd", "renewalMfa"], actions.PendingActions.Select(action => action.Kind));
     }
 
-    private ControllerLogic Upkeep(LoginData loginData) =>
-        new(_url, loginData.IdentityProvider, _api, new UserActionLifeCycleLogic(loginData, _api), _tokens, _certificates, new NotSuspended(), 3600);
+    private ControllerLogic Upkeep(LoginData loginData, UserActionLifeCycleLogic? actions = null) =>
+        new(_url, loginData.IdentityProvider, _api, actions ?? new UserActionLifeCycleLogic(loginData, _api), _tokens, _certificates, new NotSuspended(), 3600);
 
     [Fact]
     public async Task UpkeepRefreshesTheClaimsTokenFetchesEntitlementsAndRequestsTheVpnCertificate()
     {
-        var logic = Upkeep(await SignInAsync("alice", "a-pw"));
+        _host.Config.Controller.ClaimsTokenSeconds = _host.Config.Controller.EntitlementTokenSeconds = 60;
+        _host.Config.Users[0].PasswordExpires = DateTime.UtcNow.AddDays(3);
+        var loginData = await SignInAsync("alice", "a-pw");
+        var actions = new UserActionLifeCycleLogic(loginData, _api);
+        var logic = Upkeep(loginData, actions);
 
         var claimsToken = _tokens.ClaimsToken;
         _tokens.ClaimsTokenValidity = TokenValidity.Expiring;
         await logic.ProcessAsync(new Time(1));
         Assert.NotEqual(claimsToken, _tokens.ClaimsToken);
         Assert.Equal(TokenValidity.Valid, _tokens.ClaimsTokenValidity);
+        Assert.Equal("passwordExpiration", actions.PendingActions.Single().Kind);
 
         var authorizationData = _tokens.AuthorizationData;
         _tokens.EntitlementTokensValidity = TokenValidity.Expired;

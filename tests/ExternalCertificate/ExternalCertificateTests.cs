@@ -120,6 +120,14 @@ public sealed class ExternalCertificateTests : IDisposable
         }
 
         Assert.Equal("connected", siteStatus.Sites.Statuses["Office"].Status);
+
+        _tokens.ClaimsTokenValidity = TokenValidity.Expiring;
+        await controller.ProcessAsync(new Time(1000));
+        var renewal = actions.PendingActions.Single();
+        Assert.True(await actions.RespondAsync(renewal.Id, ""));
+        Assert.True(_status.CompleteExternalSignIn(await BrowseAsync(renewal.ExternalSignIn!.Url)));
+        await controller.ProcessAsync(new Time(2000));
+        Assert.False(((SamlProvider)_profile.IdentityProvider).HasAssertion);
     }
 
     [Fact]
@@ -131,6 +139,12 @@ public sealed class ExternalCertificateTests : IDisposable
         Answer(new LoginAnswer { LiveAppInstance = ui });
         Assert.False(await PassAsync(login));
         Assert.Equal(ui, Action.ExternalSignIn!.LiveAppInstance);
+        var cancelled = Action.ExternalSignIn.Url;
+        Answer(new LoginAnswer { Cancel = true });
+        await PassAsync(login);
+        Assert.False(_status.CompleteExternalSignIn(await BrowseAsync(cancelled)));
+        Answer(new LoginAnswer { LiveAppInstance = ui });
+        await PassAsync(login);
         Assert.True(_status.CompleteExternalSignIn(await BrowseAsync(Action.ExternalSignIn.Url)));
         Assert.True(await PassAsync(login));
         Assert.NotNull(_config.SecureStorage.FetchOidcRefreshToken("oidc"));
@@ -162,7 +176,11 @@ public sealed class ExternalCertificateTests : IDisposable
         await PassAsync(login);
         Answer(new LoginAnswer { UserName = listed[0].Thumbprint });
         Assert.False(await PassAsync(login));
-        Answer(new LoginAnswer { Password = "0000" });
+        Answer(new LoginAnswer { Cancel = true });
+        await PassAsync(login);
+        Answer(new LoginAnswer { Password = "1234" });
+        Assert.False(await PassAsync(login));
+        Answer(new LoginAnswer { UserName = listed[0].Thumbprint, Password = "0000" });
         Assert.False(await PassAsync(login));
         Assert.Equal((DisplayMessages.WrongPin, true), (Action.ErrorMessage?.Message, Action.PinRequired));
         Answer(new LoginAnswer { Password = "1234" });
@@ -193,9 +211,12 @@ public sealed class ExternalCertificateTests : IDisposable
         await Assert.ThrowsAsync<CryptographicCachedPinException>(() => _api.PostAuthenticationAsync(provider));
 
         _status.AppSettings.PinCaching = false;
+        _tokens.ClaimsTokenValidity = TokenValidity.Expiring;
         await upkeep.ProcessAsync(new Time(2000));
         var renewal = actions.PendingActions.Single();
         Assert.Equal((IdentityProviderKind.Certificate, true), (renewal.ProviderKind, renewal.PinRequired));
+        Assert.True(await actions.RespondAsync(renewal.Id, ""));
+        Assert.Equal(DisplayMessages.WrongPin, renewal.ErrorMessage?.Message);
         Assert.True(await actions.RespondAsync(renewal.Id, "1234"));
         await upkeep.ProcessAsync(new Time(3000));
         Assert.Empty(actions.PendingActions);

@@ -186,6 +186,7 @@ public sealed class MfaTests : IDisposable
     public async Task PasswordOrReasonRemedyBringsTheSiteUp(string remedyType)
     {
         _host.Config.Sites[0].Remedies[0].Type = remedyType;
+        _host.Config.Sites[0].Remedies.Add(new() { Entitlement = "ssh", Type = remedyType, ClaimSuffix = "pw2" });
         var loginData = await SignInAsync("alice");
         var factory = new ConnectedLogicFactory(_tokens, _certificates, _api, new(null, true), new ActionCenter(), _status, new RemedyConsumer(_status, _api));
         using var siteStatus = factory.CreateSiteStatusProvider(loginData);

@@ -134,8 +134,11 @@ public sealed class SessionLogicTests : IDisposable
     public async Task LogoutGoesBackToTheLoginActionAndForgetsTheCredentialsOnlyWhenAsked()
     {
         await StartAsync(Link("Office"));
+        _hosts[0].Config.Controller.MessageOfTheDay = "Welcome";
         await SignInAsync(Alice(rememberMe: true));
         await RunUntilAsync(() => Connected);
+        var motd = (MotdConsumable)_statusProvider.GetPendingConsumerActions().Single(action => action.Kind == "motd").Consumable!;
+        ((ActionCenter)Session.ActionCenter).ConfirmMessageOfTheDay(motd.Host, motd.Message);
 
         Session.Logout(false);
         await RunUntilAsync(() => Login != null);
@@ -144,6 +147,7 @@ public sealed class SessionLogicTests : IDisposable
 
         await SignInAsync(new LoginAnswer { UseStoredCredentials = true });
         await RunUntilAsync(() => Connected);
+        Assert.DoesNotContain(_statusProvider.GetPendingConsumerActions(), action => action.Kind == "motd");
 
         Session.Logout(true);
         await RunUntilAsync(() => Login != null);

@@ -25,10 +25,10 @@ public class CertificateProvider(ProviderNameObject contract) : IdentityProvider
 
     public bool PinRequired => SecureCertificate is { RequiresPin: true, Password: null };
 
-    public void Select(SecureCertificate certificate)
+    public void Select(SecureCertificate? certificate)
     {
         SecureCertificate = certificate;
-        UserName = certificate.Subject;
+        UserName = certificate?.Subject ?? "";
     }
 
     /// <exception cref="System.Security.Cryptography.CryptographicException">The PIN is wrong; it is not kept.</exception>

@@ -35,6 +35,7 @@ public class ControllerApi(ITokenProvider tokenProvider, ICertificateProvider ce
     private string? _apiVersion;
     private IdentityProvider? _identityProvider;
     private DeviceClaimsToken? _deviceClaimsToken;
+    private ClaimsToken? _remedyClaimsToken;
 
     public event Action<ProfileSettingsContract>? OnForceProfileSettings;
 
@@ -98,7 +99,8 @@ public class ControllerApi(ITokenProvider tokenProvider, ICertificateProvider ce
 
     /// <summary>
     /// Renews the claims token: refreshed while it is still accepted, else a new sign-in with the
-    /// identity provider.
+    /// identity provider; also a sign-in when the provider needs the user or holds an assertion,
+    /// which means the user answered a renewal.
     /// </summary>
     /// <exception cref="ClaimsTokenExpiredException">The controller refuses the token and the credentials.</exception>
     /// <exception cref="UnknownUserException">The controller does not know the user.</exception>
@@ -107,12 +109,14 @@ public class ControllerApi(ITokenProvider tokenProvider, ICertificateProvider ce
     {
         try
         {
-            if (tokenProvider.ClaimsToken != null && tokenProvider.ClaimsTokenValidity != TokenValidity.Expired)
+            if (tokenProvider.ClaimsToken != null && tokenProvider.ClaimsTokenValidity != TokenValidity.Expired &&
+                !identityProvider.RequireUiAction && identityProvider is not SamlProvider { HasAssertion: true })
             {
                 try
                 {
                     tokenProvider.ClaimsToken = Fetcher.RefreshClaimsToken(CurrentClaimsToken).Token;
-                    return new PostAuthenticationResponse(LoginFlowType.LoggedIn, null, null);
+                    // The sign-in's password warning is kept, so that its action stays until answered.
+                    return new PostAuthenticationResponse(LoginFlowType.LoggedIn, null, tokenProvider.AuthenticationData?.PasswordWarning);
                 }
                 catch (HttpUnauthorizedException e)
                 {
@@ -140,6 +144,7 @@ public class ControllerApi(ITokenProvider tokenProvider, ICertificateProvider ce
         }
     });
 
+    /// <exception cref="ErrorMessageException">The controller refuses the code or the push, as it says.</exception>
     public Task<PostAuthenticationResponse?> ValidateOnBoardingOtpAsync(IdentityProvider identityProvider, IOtpSeed otpSeed, string otp, Func<bool> isCanceled) =>
         Task.Run(() =>
         {
@@ -155,7 +160,16 @@ public class ControllerApi(ITokenProvider tokenProvider, ICertificateProvider ce
             }
 
             var claimsToken = tokenProvider.ClaimsToken == null ? null : CurrentClaimsToken;
-            var authentication = Fetcher.OnBoardWithOtp(identityProvider, claimsToken, DeviceInfo, otp, state, timeout);
+            AuthenticationData authentication;
+            try
+            {
+                authentication = Fetcher.OnBoardWithOtp(identityProvider, claimsToken, DeviceInfo, otp, state, timeout);
+            }
+            catch (HttpUnauthorizedException e)
+            {
+                throw new ErrorMessageException(e.Message, e.StatusCode);
+            }
+
             // A code answered after the user gave up is not used.
             return isCanceled() ? null : Keep(identityProvider, authentication);
         });
@@ -163,10 +177,10 @@ public class ControllerApi(ITokenProvider tokenProvider, ICertificateProvider ce
     public IOtpSeed InitializeOnBoardingOtpSeed(IdentityProvider identityProvider) => Fetcher.InitializeOnBoardingOtpSeed(identityProvider, DeviceInfo);
 
     /// <summary>A claims token that also carries the claim a gateway's remedy asks for, given the password again.</summary>
-    public Task<string> GetEnterPasswordClaimsTokenAsync(EnterPasswordInfo info) => Task.Run(() => Fetcher.GetEnterPasswordClaimsToken(CurrentClaimsToken, info).Token);
+    public Task<string> GetEnterPasswordClaimsTokenAsync(EnterPasswordInfo info) => Task.Run(() => Remedy(Fetcher.GetEnterPasswordClaimsToken(RemedyBase, info)));
 
     /// <summary>A claims token that also carries the claim a gateway's remedy asks for, given a one-time code.</summary>
-    public Task<string> GetOtpClaimsTokenAsync(OtpRequestInformation info) => Task.Run(() => Fetcher.GetOtpAuthenticationClaimsToken(CurrentClaimsToken, info).Token);
+    public Task<string> GetOtpClaimsTokenAsync(OtpRequestInformation info) => Task.Run(() => Remedy(Fetcher.GetOtpAuthenticationClaimsToken(RemedyBase, info)));
 
     public AuthorizationData UpdateEntitlementTokens() => UpdateEntitlementTokensAsync().GetAwaiter().GetResult();
 
@@ -259,6 +273,11 @@ public class ControllerApi(ITokenProvider tokenProvider, ICertificateProvider ce
 
     private DeviceInfo DeviceInfo => deviceClaimsHandler.DeviceInfo;
 
+    /// <summary>The last remedy's token while unexpired, so that the claims of an entitlement's remedies add up.</summary>
+    private ClaimsToken RemedyBase => _remedyClaimsToken is { } token && token.Expires > DateTime.UtcNow ? token : CurrentClaimsToken;
+
+    private string Remedy(ClaimsToken token) => (_remedyClaimsToken = token).Token;
+
     private ClaimsToken CurrentClaimsToken =>
         tokenProvider.ClaimsToken is { } token ? TokenParser.ParseClaimsToken(token) : throw new InvalidClaimsTokenException("There is no claims token; sign in first.");
 
@@ -324,6 +343,7 @@ public class ControllerApi(ITokenProvider tokenProvider, ICertificateProvider ce
         }
 
         _deviceClaimsToken = null;
+        _remedyClaimsToken = null;
         tokenProvider.UpdateAuthentication(authentication);
         return new PostAuthenticationResponse(LoginFlowType.LoggedIn, null, authentication.PasswordWarning);
     }

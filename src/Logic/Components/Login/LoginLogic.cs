@@ -103,16 +103,9 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
 
         if (answer.Cancel)
         {
-            if (_action.Kind == MfaKind)
-            {
-                ShowLoginAction(null);
-            }
-            else if (_action.PinRequired)
-            {
-                _action.PinRequired = false;
-                statusProvider.SendCurrentState();
-            }
-
+            // A new action: no sign-in URL, PIN request or chosen certificate outlives the cancel.
+            (loginData.IdentityProvider as CertificateProvider)?.Select(null);
+            ShowLoginAction(null);
             return false;
         }
 
@@ -270,7 +263,7 @@ public class LoginLogic(LoginData loginData, Func<bool> shouldAutoLogin, bool is
 
                 try
                 {
-                    if (!string.IsNullOrEmpty(answer.Password))
+                    if (!string.IsNullOrEmpty(answer.Password) && certificate.SecureCertificate != null)
                     {
                         certificate.EnterPin(answer.Password);
                     }

@@ -725,6 +725,7 @@ namespace Shared.Client.Logic.Components.Session
                     }
                     _userActionLifeCycleLogic = _connectedLogicFactory.CreateUserActionLifeCycleLogic(_loginData);
                     // Hands over the consumables that piled up while no user-action logic existed.
+                    _loginData.Consumables.RemoveAll(consumable => consumable is MotdConsumable motd && _settingsManager.IsConfirmedMessageOfTheDay(motd.Host, motd.Message));
                     await _userActionLifeCycleLogic.ConsumeAsync(_loginData.Consumables);
 
                     _sitesLogic = _connectedLogicFactory.CreateSitesLogic(_tokenProvider, _userActionLifeCycleLogic, _siteStatusProvider);

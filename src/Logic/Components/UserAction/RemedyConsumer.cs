@@ -62,7 +62,8 @@ public class RemedyConsumer : IRemedyConsumer
             _statusProvider.AddPendingConsumerAction(new ConsumerAction("remedy" + char.ToUpperInvariant(request.Kind[0]) + request.Kind[1..])
             {
                 Message = request.Message,
-                Consumable = new RemedyConsumable(request, this)
+                Consumable = new RemedyConsumable(request, this),
+                PinRequired = request.Kind == "password" && SignInProvider is CertificateProvider { PinRequired: true }
             });
         }
     }

@@ -101,7 +101,8 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
                 // Opening the action renews nothing: a password provider renews with the password given.
                 break;
             case TokenRenewalConsumable renewal:
-                if (!string.IsNullOrEmpty(answer) && loginData.IdentityProvider is CertificateProvider certificate && !TryEnterPin(action, certificate, answer))
+                if (answer != null && loginData.IdentityProvider is CertificateProvider certificate && (answer != "" || certificate.PinRequired) &&
+                    !TryEnterPin(action, certificate, answer))
                 {
                     break;
                 }

@@ -6,13 +6,14 @@ namespace Shared.Client.Logic.Provider.Implementation;
 
 public class TokenProvider : ITokenProvider
 {
-    /// <summary>How long before its expiry a token counts as Expiring and is renewed.</summary>
+    /// <summary>How long before its expiry a token counts as Expiring and is renewed; at most half its lifetime since received.</summary>
     public static readonly TimeSpan ExpiringMargin = TimeSpan.FromMinutes(5);
 
     private ClaimsToken? _claimsToken;
     private TokenValidity _claimsTokenValidity;
     private TokenValidity _entitlementTokensValidity;
     private bool _claimsTokenExpiredRaised;
+    private DateTime _claimsTokenReceived, _entitlementTokensReceived;
 
     public event Action<ClaimsToken>? OnClaimsTokenUpdated;
     public event Action? OnClaimsTokenExpired;
@@ -27,7 +28,7 @@ public class TokenProvider : ITokenProvider
                 return TokenValidity.Expired;
             }
 
-            var validity = Worst(_claimsTokenValidity, ValidityAt(_claimsToken.Expires));
+            var validity = Worst(_claimsTokenValidity, ValidityAt(_claimsToken.Expires, _claimsTokenReceived));
             if (validity == TokenValidity.Expired && !_claimsTokenExpiredRaised)
             {
                 _claimsTokenExpiredRaised = true;
@@ -44,7 +45,7 @@ public class TokenProvider : ITokenProvider
     {
         get => AuthorizationData == null
             ? TokenValidity.Expired
-            : Worst(_entitlementTokensValidity, AuthorizationData.Tokens.Select(token => ValidityAt(token.Expires)).DefaultIfEmpty(TokenValidity.Valid).Max());
+            : Worst(_entitlementTokensValidity, AuthorizationData.Tokens.Select(token => ValidityAt(token.Expires, _entitlementTokensReceived)).DefaultIfEmpty(TokenValidity.Valid).Max());
         set => _entitlementTokensValidity = value;
     }
 
@@ -68,6 +69,7 @@ public class TokenProvider : ITokenProvider
     {
         AuthorizationData = authorizationData;
         _entitlementTokensValidity = TokenValidity.Valid;
+        _entitlementTokensReceived = DateTime.UtcNow;
         foreach (var handler in OnEntitlementTokensUpdated?.GetInvocationList().Cast<Func<AuthorizationData, Task>>() ?? [])
         {
             await handler(authorizationData);
@@ -90,15 +92,16 @@ public class TokenProvider : ITokenProvider
         _claimsToken = claimsToken;
         _claimsTokenValidity = TokenValidity.Valid;
         _claimsTokenExpiredRaised = false;
+        _claimsTokenReceived = DateTime.UtcNow;
         if (claimsToken != null)
         {
             OnClaimsTokenUpdated?.Invoke(claimsToken);
         }
     }
 
-    private static TokenValidity ValidityAt(DateTime expires) =>
+    private static TokenValidity ValidityAt(DateTime expires, DateTime received) =>
         DateTime.UtcNow >= expires ? TokenValidity.Expired
-        : DateTime.UtcNow >= expires - ExpiringMargin ? TokenValidity.Expiring
+        : DateTime.UtcNow >= expires - ExpiringMargin && DateTime.UtcNow >= received + (expires - received) / 2 ? TokenValidity.Expiring
         : TokenValidity.Valid;
 
     private static TokenValidity Worst(TokenValidity a, TokenValidity b) => a > b ? a : b;
