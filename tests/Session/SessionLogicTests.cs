@@ -1,5 +1,8 @@
 using System.Reflection;
 using Peers;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
@@ -11,6 +14,7 @@ using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.Provider.Implementation;
 using Shared.Client.Resources;
@@ -35,6 +39,7 @@ public sealed class SessionLogicTests : IDisposable
     private readonly SettingsManager _settings;
     private readonly StatusProvider _statusProvider;
     private readonly BusinessLogic _logic;
+    private readonly EmpowerIncomingContractLogic _ui;
     private double _clock;
 
     public SessionLogicTests()
@@ -44,6 +49,7 @@ public sealed class SessionLogicTests : IDisposable
         var config = new AppConfiguration(_settings, _storage, new NullPlatformTools());
         _statusProvider = new StatusProvider(new AppSettings(new Setup(_settings, _storage)), config);
         _logic = new LogicFactory(_statusProvider, config, _folder).CreateBusinessLogic(false);
+        _ui = new EmpowerIncomingContractLogic(_statusProvider, config);
     }
 
     public void Dispose()
@@ -54,6 +60,8 @@ public sealed class SessionLogicTests : IDisposable
     }
 
     private SessionLogic Session => (SessionLogic)_statusProvider.CurrentSession!;
+
+    private bool Ui(IncomingContractLogic logic) => ((ResponseContract)_ui.ContractResponse(logic)).Success;
 
     private LoginAction? Login => _statusProvider.GetPendingConsumerActions().FindFirstLoginAction();
 
@@ -72,7 +80,7 @@ public sealed class SessionLogicTests : IDisposable
         {
             Controller = { InactivityTimeoutMinutes = inactivityTimeoutMinutes },
             Users = { new() { Name = "alice", Password = "a-pw", Sites = { "Office", "Lab" } } },
-            Sites = { new() { Name = "Office", Gateways = { new() { Name = "gw1" } } }, new() { Name = "Lab", Gateways = { new() { Name = "gw2" } } } }
+            Sites = { new() { Name = "Office", Gateways = { new() { Name = "gw1" } }, Entitlements = { new() { Name = "Web", AppShortcuts = { "https://web.example/" } } } }, new() { Name = "Lab", Gateways = { new() { Name = "gw2" } } } }
         });
         _hosts.Add(host);
         if (downGateways)
@@ -224,5 +232,28 @@ public sealed class SessionLogicTests : IDisposable
         Assert.False(_statusProvider.AppSettings.AutoSaml);
         Assert.False(_statusProvider.AppSettings.AutoStart);
         Assert.False(_settings.UiControllerSettings!.AutoStart);
+    }
+
+    [Fact]
+    public async Task AnAppWithoutOpenerEndsInTheUnsupportedShortcutAction()
+    {
+        var app = new AppTriggeredContractLogic(new() { Id = "Office/Web/https://web.example/" });
+        await StartAsync(Link("Office"));
+        Assert.False(Ui(app));
+        await SignInAsync(Alice());
+        await RunUntilAsync(() => Connected);
+        Assert.False(Ui(new AppTriggeredContractLogic(new() { Id = "Lab/Web/x" })));
+
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", "");
+        try
+        {
+            Assert.True(Ui(app));
+            await RunUntilAsync(() => _statusProvider.GetPendingConsumerActions().Any(a => a.Consumable is UnsupportedShortcutConsumable { Source: "Office" }));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 }

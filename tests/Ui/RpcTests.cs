@@ -36,6 +36,7 @@ public class RpcTests
         public string? HelpUrl => null;
         public IActionCenter ActionCenter { get; } = new ActionCenter();
         public SessionDetailsHandler SessionDetailsHandler { get; } = new();
+        public Shared.Client.Logic.Components.ClientApps.ClientAppLogic? ClientApps => null;
         public Task ProcessAsync(Time currentTime) => Task.CompletedTask;
         public Task SuspendAsync(bool byPolicy = false) => Task.CompletedTask;
         public void Resume() { }

@@ -95,6 +95,7 @@ namespace Shared.Client.Logic.Components.Session
         public ConnectionStatus ConnectionStatus => _internalState.ConnectionStatus;
         public IActionCenter ActionCenter { get; }
         public SessionDetailsHandler SessionDetailsHandler { get; }
+        public ClientAppLogic? ClientApps => _clientAppLogic;
         public bool IsSuspended => _siteStatusProvider?.Suspended ?? false;
         public Profile Profile { get; }
         /// <summary>

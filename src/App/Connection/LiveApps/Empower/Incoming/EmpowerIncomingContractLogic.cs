@@ -1,6 +1,7 @@
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
@@ -20,6 +21,9 @@ public interface IUiSession
     IActionCenter ActionCenter { get; }
 
     SessionDetailsHandler SessionDetailsHandler { get; }
+
+    /// <summary>The client apps while signed in; null before.</summary>
+    ClientAppLogic? ClientApps { get; }
 
     /// <summary>
     /// Answers one of the session's user actions; a null answer declines it. False when the

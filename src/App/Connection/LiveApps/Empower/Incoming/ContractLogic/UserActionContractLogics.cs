@@ -84,18 +84,15 @@ public class DeactivateActionContractLogic(UserActionContract contract) : Answer
 
 public class AppTriggeredContractLogic(AppTriggeredContract contract) : IncomingContractLogic
 {
-    public override Task<object> ExecuteAsync(EmpowerIncomingContractLogic context)
-    {
-        (context.UiSession.ActionCenter as ActionCenter)?.AppShortcutFinished(contract.Id, true);
-        return Done();
-    }
+    public override Task<object> ExecuteAsync(EmpowerIncomingContractLogic context) =>
+        context.UiSession.ClientApps?.Launch(contract.Id) == true ? Done() : Fail($"No client app '{contract.Id}' is on offer");
 }
 
 public class AppCancelledContractLogic(AppCancelledContract contract) : IncomingContractLogic
 {
     public override Task<object> ExecuteAsync(EmpowerIncomingContractLogic context)
     {
-        (context.UiSession.ActionCenter as ActionCenter)?.AppShortcutCancelled(contract.Id);
+        context.UiSession.ClientApps?.Cancel(contract.Id);
         return Done();
     }
 }
