@@ -202,6 +202,11 @@ public sealed class SessionLogicTests : IDisposable
         await RunUntilAsync(() => Session.Profile.Name == "West" && Connected);
         Assert.NotEqual(DateTimeOffset.MinValue, _statusProvider.SetupLogic.Setup.Members("HQ")[0].UnavailableAt);
         Assert.True(_statusProvider.IsSessionFallback());
+        var fallback = Assert.Single(_statusProvider.GetPendingConsumerActions(), a => a.Kind == "reconnectFallbackProfile");
+        Assert.Equal("East", fallback.Message);
+        Assert.True(Ui(new RespondCancelReconnectFallbackProfile(new() { Id = fallback.Id })));
+        await RunUntilAsync(() => _statusProvider.GetPendingConsumerActions().Count == 0);
+        Assert.Equal("West", Session.Profile.Name);
     }
 
     [Fact]

@@ -727,6 +727,10 @@ namespace Shared.Client.Logic.Components.Session
                     _userActionLifeCycleLogic = _connectedLogicFactory.CreateUserActionLifeCycleLogic(_loginData);
                     // Hands over the consumables that piled up while no user-action logic existed.
                     await _userActionLifeCycleLogic.ConsumeAsync(_loginData.Consumables);
+                    if (_statusProvider.SetupLogic.IsFallbackMember(Profile))
+                    {
+                        await _userActionLifeCycleLogic.ConsumeAsync(new ReconnectFallbackProfileConsumable(_statusProvider.SetupLogic.Setup.Members(Profile.Group)[0].Name));
+                    }
 
                     _sitesLogic = _connectedLogicFactory.CreateSitesLogic(_tokenProvider, _userActionLifeCycleLogic, _siteStatusProvider);
                     _sitesLogic.OnAllSitesUnavailable += HandleOnCollectiveFailoverTriggered;

@@ -22,3 +22,6 @@ public class TokenRenewalConsumable(Action onRenew) : IConsumable
 {
     public Action OnRenew { get; } = onRenew;
 }
+
+/// <summary>The session runs on a fallback member of its profile group; the user may move back to the preferred one.</summary>
+public record ReconnectFallbackProfileConsumable(string PreferredProfile) : IConsumable;

@@ -280,6 +280,7 @@ public class UserActionLifeCycleLogic(LoginData loginData, IControllerApi contro
         {
             PasswordWarningConsumable warning => new PasswordExpirationAction(warning),
             MotdConsumable motd => new ConsumerAction(kind) { Message = motd.Message, Consumable = consumable },
+            ReconnectFallbackProfileConsumable fallback => new ConsumerAction(kind) { Message = fallback.PreferredProfile, Consumable = consumable },
             RenewalMfaConsumable mfa => new ConsumerAction(kind) { Message = mfa.OtpMessage, Consumable = consumable },
             UpdateClientConsumable update => new ConsumerAction(kind) { Message = update.Result.FilePath ?? update.Result.Error, Consumable = consumable },
             TokenRenewalConsumable => new ConsumerAction(kind)
