@@ -10,7 +10,7 @@ public class PeerController
     public string Version { get; set; } = "1.0";
     public int ClaimsTokenSeconds { get; set; } = 3600;
     public int EntitlementTokenSeconds { get; set; } = 3600;
-    public int VpnCertificateDays { get; set; } = 30;
+    public int VpnCertificateMinutes { get; set; } = 30 * 1440;
     /// <summary>How long an on-boarding holds; after it a sign-in asks for the second factor again.</summary>
     public int OnBoardingSeconds { get; set; } = 30 * 86400;
     /// <summary>How long a push waits for the user's phone (the extra time the client gives the request).</summary>
@@ -27,11 +27,22 @@ public class PeerController
     public int InactivityTimeoutMinutes { get; set; }
     public string? MessageOfTheDay { get; set; }
     public string? HelpUrl { get; set; }
+    /// <summary>A client update to announce: a file in the working folder, served over plain HTTP as a download site would be.</summary>
+    public string? ClientUpdateFile { get; set; }
+    public bool ForceClientUpdate { get; set; }
+    public PeerProfileSettings? ProfileSettings { get; set; }
     public string? TrustedNetworkCheckDnsSuffix { get; set; }
     /// <summary>Scripts every device runs for its on-demand claims.</summary>
     public List<PeerDeviceScript> DeviceScripts { get; set; } = new();
     /// <summary>Controller names vouched for in a Verified DNS Names JWT (signed with the stand-in's own key).</summary>
     public List<string> VerifiedDnsNames { get; set; } = new();
+}
+
+/// <summary>The profile configuration the controller pushes.</summary>
+public class PeerProfileSettings
+{
+    public bool ControlledByAdmin { get; set; }
+    public bool Force { get; set; }
 }
 
 public class PeerIdentityProvider

@@ -26,7 +26,7 @@ public sealed class ControllerServer : IDisposable
 
     private readonly PeersConfig _config;
     private readonly PeerCa _ca;
-    private readonly Lazy<PeerCa> _nextCa = new();
+    private readonly Lazy<PeerCa> _nextCa = new(() => new PeerCa());
     private readonly WebApplication _app;
     private readonly ConcurrentDictionary<string, byte[]> _otpSecrets = new();
     private readonly ConcurrentDictionary<string, bool> _otpConfirmed = new();
@@ -44,7 +44,13 @@ public sealed class ControllerServer : IDisposable
         builder.Logging.ClearProviders();
         builder.Services.AddSingleton<IHostLifetime, HostedLifetime>();
         builder.WebHost.ConfigureKestrel(kestrel =>
-            kestrel.Listen(IPAddress.Loopback, config.ControllerPort, listen => listen.UseHttps(ca.IssueServerCertificate("controller"))));
+        {
+            kestrel.Listen(IPAddress.Loopback, config.ControllerPort, listen => listen.UseHttps(ca.IssueServerCertificate("controller")));
+            if (config.Controller.ClientUpdateFile != null)
+            {
+                kestrel.Listen(IPAddress.Loopback, 0);
+            }
+        });
         _app = builder.Build();
         _app.Use(GuardAsync);
         Map();
@@ -185,6 +191,8 @@ public sealed class ControllerServer : IDisposable
         });
 
         _app.MapGet("/authorization/", (HttpContext context) => Authorization(Bearer(context)));
+        _app.MapGet("/client-update/{name}", (string name) =>
+            name == Path.GetFileName(C.ClientUpdateFile) ? Results.File(Path.GetFullPath(C.ClientUpdateFile!)) : Results.NotFound());
         _app.MapGet("/device-scripts/download", (HttpContext context) =>
         {
             Bearer(context);
@@ -215,6 +223,11 @@ public sealed class ControllerServer : IDisposable
     {
         try
         {
+            if (!context.Request.IsHttps && !context.Request.Path.StartsWithSegments("/client-update"))
+            {
+                throw Fail(404, "Only the client update is served over HTTP.");
+            }
+
             var asked = context.Request.Headers[ApiVersionHeader].ToString();
             if (asked != "" && Numeric(asked) < Numeric(C.MinimumApiVersion))
             {
@@ -389,6 +402,9 @@ public sealed class ControllerServer : IDisposable
             })).ToList(),
             messageOfTheDay = C.MessageOfTheDay,
             helpUrl = C.HelpUrl,
+            clientUpdateUrl = C.ClientUpdateFile == null ? null : $"{_app.Urls.Last()}/client-update/{Path.GetFileName(C.ClientUpdateFile)}",
+            forceClientUpdate = C.ForceClientUpdate,
+            profileSettings = C.ProfileSettings,
             trustedNetworkCheckDnsSuffix = C.TrustedNetworkCheckDnsSuffix
         };
     }
@@ -411,7 +427,7 @@ public sealed class ControllerServer : IDisposable
         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.2") }, false));
         using var certificate = request.Create(_ca.Certificate, DateTimeOffset.UtcNow.AddMinutes(-5),
-                                               DateTimeOffset.UtcNow.AddDays(C.VpnCertificateDays), RandomNumberGenerator.GetBytes(16));
+                                               DateTimeOffset.UtcNow.AddMinutes(C.VpnCertificateMinutes), RandomNumberGenerator.GetBytes(16));
         return certificate.ExportCertificatePem();
     }
 
