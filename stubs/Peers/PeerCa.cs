@@ -10,13 +10,24 @@ namespace Peers;
 /// </summary>
 public class PeerCa
 {
-    public PeerCa()
+    /// <summary>The CA kept in the file (PKCS#12 with its key), or a new one, then kept there when a file is given.</summary>
+    public PeerCa(string? file = null)
     {
+        if (File.Exists(file))
+        {
+            Certificate = X509CertificateLoader.LoadPkcs12FromFile(file, null);
+            return;
+        }
+
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=Peers CA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
         Certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
+        if (file != null)
+        {
+            File.WriteAllBytes(file, Certificate.Export(X509ContentType.Pkcs12));
+        }
     }
 
     public X509Certificate2 Certificate { get; }

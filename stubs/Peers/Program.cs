@@ -6,7 +6,7 @@ if (args.Length != 1)
     return 2;
 }
 
-using var host = PeerHost.Start(PeersConfig.Load(args[0]));
+using var host = PeerHost.Start(PeersConfig.Load(args[0]), "peers-ca.p12");
 foreach (var (name, port) in host.Gateways.Ports)
 {
     Console.WriteLine($"gateway {name} on 127.0.0.1:{port}");
