@@ -95,6 +95,7 @@ namespace Shared.Client.Logic.Components.Session
         public ConnectionStatus ConnectionStatus => _internalState.ConnectionStatus;
         public IActionCenter ActionCenter { get; }
         public SessionDetailsHandler SessionDetailsHandler { get; }
+        public ClientAppLogic? ClientApps => _clientAppLogic;
         public bool IsSuspended => _siteStatusProvider?.Suspended ?? false;
         public Profile Profile { get; }
         /// <summary>
@@ -727,6 +728,10 @@ namespace Shared.Client.Logic.Components.Session
                     // Hands over the consumables that piled up while no user-action logic existed.
                     _loginData.Consumables.RemoveAll(consumable => consumable is MotdConsumable motd && _settingsManager.IsConfirmedMessageOfTheDay(motd.Host, motd.Message));
                     await _userActionLifeCycleLogic.ConsumeAsync(_loginData.Consumables);
+                    if (_statusProvider.SetupLogic.IsFallbackMember(Profile))
+                    {
+                        await _userActionLifeCycleLogic.ConsumeAsync(new ReconnectFallbackProfileConsumable(_statusProvider.SetupLogic.Setup.Members(Profile.Group)[0].Name));
+                    }
 
                     _sitesLogic = _connectedLogicFactory.CreateSitesLogic(_tokenProvider, _userActionLifeCycleLogic, _siteStatusProvider);
                     _sitesLogic.OnAllSitesUnavailable += HandleOnCollectiveFailoverTriggered;
