@@ -84,6 +84,9 @@ public class SiteInfo
     public List<GatewayInfo> Gateways { get; set; } = new();
     /// <summary>The API version the site's gateways speak on the control channel.</summary>
     public string ApiVersion { get; set; } = "";
+    /// <summary>The user's client addresses in the site.</summary>
+    public string? Ip4 { get; set; }
+    public string? Ip6 { get; set; }
 }
 
 public class GatewayInfo

@@ -383,6 +383,7 @@ public sealed class ControllerServer : IDisposable
                 siteInfo = new
                 {
                     name = site.Name, description = site.Description, apiVersion = C.ApiVersion,
+                    ip4 = ClientAddress(site, user, 4), ip6 = ClientAddress(site, user, 16),
                     gateways = site.Gateways.Select(g => new { name = g.Name, host = "127.0.0.1", port = g.Port, weight = g.Weight })
                 },
                 siteEntitlements = new { entitlements = site.Entitlements }
@@ -392,6 +393,11 @@ public sealed class ControllerServer : IDisposable
             trustedNetworkCheckDnsSuffix = C.TrustedNetworkCheckDnsSuffix
         };
     }
+
+    /// <summary>The user's address in the site's client network of that many bytes: its host numbered by the user's place among the users.</summary>
+    private string? ClientAddress(PeerSite site, PeerUser user, int bytes) => site.ClientNetworks
+        .Select(n => IPNetwork.Parse(n).BaseAddress.GetAddressBytes()).Where(a => a.Length == bytes)
+        .Select(a => { a[^1] += (byte)(_config.Users.IndexOf(user) + 1); return new IPAddress(a).ToString(); }).FirstOrDefault();
 
     /// <summary>A client certificate (clientAuth) for the CSR's key, naming the signed-in user.</summary>
     private string SignCsr(PeerUser user, string csrPem)

@@ -39,6 +39,8 @@ public class PeerSite
     public string? Description { get; set; }
     public List<string> Routes { get; set; } = new();
     public List<string> ExcludedRoutes { get; set; } = new();
+    /// <summary>At most one network per address family, giving each user an address in the site.</summary>
+    public List<string> ClientNetworks { get; set; } = new();
     public List<PeerGateway> Gateways { get; set; } = new();
     public List<PeerEntitlement> Entitlements { get; set; } = new();
     /// <summary>What the gateways ask the user for before they admit these entitlements.</summary>

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Peers;
 using Shared.Base.Types;
@@ -47,7 +48,7 @@ public class ConnectedTests
             Users = { new() { Name = "alice", Password = "a-pw", Sites = { "Office", "Lab" } } },
             Sites =
             {
-                new() { Name = "Office", Gateways = { new() { Name = "gw1" }, new() { Name = "gw2" } } },
+                new() { Name = "Office", Routes = { "10.10.0.0/16" }, ClientNetworks = { "100.64.0.0/24" }, Gateways = { new() { Name = "gw1" }, new() { Name = "gw2" } } },
                 new() { Name = "Lab", Gateways = { new() { Name = "gw3" } } }
             }
         });
@@ -95,6 +96,9 @@ public class ConnectedTests
             Assert.Equal(GatewayStatus.Accepted, Assert.Single(sites.GatewayLogics[site], g => g.GatewayName == status.GatewayId).Status);
         }
         Assert.Equal(2, siteStatus.Sites.Statuses.Count);
+        var device = (ProxyVpnDevice)typeof(ConnectedLogicFactory).GetField("_vpnDevice", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(factory)!;
+        Assert.Equal("100.64.0.1", device.Ip4);
+        Assert.Equal(["10.10.0.0/16"], Enumerable.Range(1, 9).Select(id => device.GetProxySiteByVpnId(id)).OfType<VpnProxySite>().Single(s => s.Name == "Office").DynamicRoutes);
         controller.Dispose();
         Directory.Delete(data, true);
     }

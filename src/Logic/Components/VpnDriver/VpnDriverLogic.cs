@@ -99,6 +99,8 @@ public class VpnDriverLogic : IDisposable
         Sites = sites.Select(t => new VpnSite
         {
             Name = t.SiteInfo.Name,
+            Ip4 = t.SiteInfo.Ip4,
+            Ip6 = t.SiteInfo.Ip6,
             Routes = t.SiteEntitlements.Entitlements.SelectMany(e => e.Hosts).Select(ToRoute).OfType<string>().Distinct().ToList(),
             EntitlementBasedRouting = true,
             Gateways = t.SiteInfo.Gateways.Select(g => new VpnGateway
