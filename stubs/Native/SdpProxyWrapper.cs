@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
+using System.Net;
 using System.Runtime.InteropServices;
+using System.Text;
 using Shared.Debug;
 using Shared.Ssl;
 
@@ -9,7 +11,7 @@ namespace Shared.Proxy;
 /// Stands in for the native local web proxy library (sdp_proxy_*). It keeps each proxy's
 /// configuration in memory, runs until stopped, and reads the tunnel of every added gateway: each
 /// control packet (type 0xfa, 4-byte header) goes to the control callback, the end of the tunnel to
-/// the close callback. It proxies no HTTP traffic and serves no PAC script.
+/// the close callback. It serves the current PAC script and proxies no HTTP traffic.
 /// </summary>
 public static class SdpProxyWrapper
 {
@@ -45,8 +47,41 @@ public static class SdpProxyWrapper
     {
         var s = State(p);
         Emit(s, LogLevel.Info, $"proxy set for {s.ListenHost}:{s.ListenPorts.First} (+{s.ListenPorts.Count}), PAC {s.PacListenHost}:{s.PacListenPorts.First}");
+        using var pac = ServePac(s);
         s.Stopped.Wait();
         return 0;
+    }
+
+    /// <summary>Serves the current PAC script on the first free port of the PAC range and hands its URL to the PAC callback.</summary>
+    private static HttpListener? ServePac(ProxyState s)
+    {
+        for (var port = s.PacListenPorts.First; port < s.PacListenPorts.First + s.PacListenPorts.Count; port++)
+        {
+            var url = $"http://{s.PacListenHost}:{port}/sdp_proxy_pac_{port}/";
+            var listener = new HttpListener { Prefixes = { url } };
+            try
+            {
+                listener.Start();
+            }
+            catch (HttpListenerException)
+            {
+                continue;
+            }
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var context = await listener.GetContextAsync();
+                    context.Response.ContentType = "application/x-ns-proxy-autoconfig";
+                    await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(s.CurrentPacScript));
+                    context.Response.Close();
+                }
+            });
+            s.PacCallback?.Invoke(url);
+            return listener;
+        }
+        Emit(s, LogLevel.Warn, "no free PAC port");
+        return null;
     }
 
     public static void sdp_proxy_stop(IntPtr p) => State(p).Stopped.Set();
