@@ -741,7 +741,7 @@ public class ProxyVpnDevice : IVpnDevice
            Log.Info("Deployment had been aborted. Aborting connection to site " + site.Name);
            return;
         }
-        while (_keepConnecting)
+        while (_keepConnecting && localDeployment == _vpnDeployment)
         {
 
             VpnErrorCode err = site.Connect(_p12, _ca);
