@@ -46,7 +46,7 @@ public class ServiceAppTests
             Assert.StartsWith("ok:", await SendAsync($"configure --url {link} --username alice --password a-pw"));
             await StatusBecomesAsync("Connected, profile 'Office'; sites all up: Lab, Office");
             Assert.Equal("ok: paused", await SendAsync("pause"));
-            await StatusBecomesAsync("Disconnected (paused), profile 'Office'; sites none up: Lab, Office");
+            await StatusBecomesAsync("Disconnected (paused), profile 'Office'; sites: none");
             Assert.Equal("ok: resumed", await SendAsync("resume"));
             await StatusBecomesAsync("Connected, profile 'Office'; sites all up: Lab, Office");
             Assert.StartsWith("ok:", await SendAsync("configure --username bob --password b-pw"));

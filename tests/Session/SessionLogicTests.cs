@@ -161,6 +161,7 @@ public sealed class SessionLogicTests : IDisposable
         await Session.SuspendAsync();
         await RunUntilAsync(() => Session.ConnectionStatus == ConnectionStatus.Disconnected);
         Assert.Equal(SessionLogic.ConnectedSitesStatus.None, Session.GetConnectedSites());
+        Assert.Empty(Session.SessionDetailsHandler.Sites);
         Assert.True(Session.IsSuspended);
         Assert.True(Session.SessionDetailsHandler.Suspended);
 

@@ -256,6 +256,7 @@ namespace Shared.Client.Logic.Components.Session
             _sitesLogic.SynchronizeSites(new Sites.Types.Sites(), true, currentTime);
             ProcessVpnDriver(currentTime);
             await _clientAppLogic.ProcessAsync();
+            UpdateAvailableSites();
         }
 
         public void ResetAllSitesDownTimeStamp()
