@@ -33,6 +33,7 @@ public sealed class SessionLogicTests : IDisposable
     private readonly List<PeerHost> _hosts = new();
     private readonly ISecureStorage _storage;
     private readonly SettingsManager _settings;
+    private readonly Tools _tools = new();
     private readonly StatusProvider _statusProvider;
     private readonly BusinessLogic _logic;
     private double _clock;
@@ -41,7 +42,7 @@ public sealed class SessionLogicTests : IDisposable
     {
         _settings = new SettingsManager(_folder);
         _storage = new SecureStorage(_folder);
-        var config = new AppConfiguration(_settings, _storage, new NullPlatformTools());
+        var config = new AppConfiguration(_settings, _storage, _tools);
         _statusProvider = new StatusProvider(new AppSettings(new Setup(_settings, _storage)), config);
         _logic = new LogicFactory(_statusProvider, config, _folder).CreateBusinessLogic(false);
     }
@@ -51,6 +52,12 @@ public sealed class SessionLogicTests : IDisposable
         _logic.Dispose();
         _hosts.ForEach(host => host.Dispose());
         Directory.Delete(_folder, true);
+    }
+
+    private sealed class Tools : NullPlatformTools, IPlatformTools
+    {
+        public int Idle;
+        int IPlatformTools.UserSecondsIdle => Idle;
     }
 
     private SessionLogic Session => (SessionLogic)_statusProvider.CurrentSession!;
@@ -180,7 +187,7 @@ public sealed class SessionLogicTests : IDisposable
 
         await Session.EvaluateIdleTimeoutAsync(60, new Time(_clock));
         await RunUntilAsync(() => Connected);
-        await Session.EvaluateIdleTimeoutAsync(61, new Time(_clock));
+        _tools.Idle = 61;
         await RunUntilAsync(() => Login != null);
         Assert.Equal(I18NHelper.Localize("Warning.SignOutAfterIdle"), Login!.ErrorMessage!.Message);
     }

@@ -13,4 +13,7 @@ public interface IPlatformTools
     bool Pause { set; }
 
     void ClearCookies();
+
+    /// <summary>Seconds since the user's last input; 0 without a user.</summary>
+    int UserSecondsIdle => 0;
 }

@@ -671,6 +671,7 @@ namespace Shared.Client.Logic.Components.Session
                 _controllerLogic?.Dispose();
                 _loginLogic?.Dispose();
             }
+            await EvaluateIdleTimeoutAsync(_platformTools.UserSecondsIdle, currentTime);
         }
 
         public bool IsLicenseExpiredErrorMessage()
