@@ -25,6 +25,8 @@ public class PeerController
     public List<string> DnsServers { get; set; } = new();
     public List<string> DnsSearchDomains { get; set; } = new();
     public int InactivityTimeoutMinutes { get; set; }
+    /// <summary>Also signs out after that long without tunnel traffic.</summary>
+    public bool NetworkInactivityTimeoutEnabled { get; set; }
     public string? MessageOfTheDay { get; set; }
     public string? HelpUrl { get; set; }
     /// <summary>A client update to announce: a file in the working folder, served over plain HTTP as a download site would be.</summary>

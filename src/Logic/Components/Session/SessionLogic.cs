@@ -257,6 +257,7 @@ namespace Shared.Client.Logic.Components.Session
             _sitesLogic.SynchronizeSites(new Sites.Types.Sites(), true, currentTime);
             ProcessVpnDriver(currentTime);
             await _clientAppLogic.ProcessAsync();
+            UpdateAvailableSites();
         }
 
         public void ResetAllSitesDownTimeStamp()
@@ -671,6 +672,7 @@ namespace Shared.Client.Logic.Components.Session
                 _controllerLogic?.Dispose();
                 _loginLogic?.Dispose();
             }
+            await EvaluateIdleTimeoutAsync(_platformTools.UserSecondsIdle, currentTime);
         }
 
         public bool IsLicenseExpiredErrorMessage()
