@@ -74,6 +74,7 @@ public class BusinessLogic : IStateLogic, IDisposable
         Log.Debug("Begin dispose");
         _sessionCollectionLogic.Dispose();
         Shutdown();
+        _setupLogic.OnSetupWillBeUpdated -= HandleOnSetupWillBeUpdated;
         _statusProvider.OnReady -= HandleOnReady;
         _statusProvider.OnCleanUpState -= HandleOnCleanUpState;
         _statusProvider.OnShutdown -= HandleOnShutdown;

@@ -104,6 +104,9 @@ public sealed class ControllerSignInTests : IDisposable
         Assert.Equal(CaFingerprint, certificate.GetSha256ThumbprintLower());
         Assert.Equal(CaFingerprint, fingerprint);
         Assert.True(_loginApi.IsControllerInitialized());
+
+        Assert.Throws<ErrorMessageException>(() => _loginApi.InitializeController(_url, CaFingerprint, "unknown", null, out _, out _, out _));
+        Assert.False(_loginApi.IsControllerInitialized());
     }
 
     [Fact]

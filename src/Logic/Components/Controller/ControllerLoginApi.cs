@@ -151,6 +151,7 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
    private void SetNewController(ControllerUrl controllerUrl, out string newCertificate)
   {
     this._controllerUrl = controllerUrl;
+    this._identityProvider = (IdentityProvider) null;
     Log.Debug($"HostInfo '{controllerUrl}'");
     try
     {

@@ -756,6 +756,7 @@ namespace Shared.Client.Logic.Components.Session
             switch (internalState)
             {
                 case LoggingInState:
+                    _loginLogic?.Dispose();
                     _loginLogic = null;
                     break;
 
