@@ -68,6 +68,23 @@ public class ProxyVpnDeviceTests(ProxyVpnDeviceTests.Gateways gateways) : IClass
 
         device.Logout();
         Assert.Equal(new[] { "disconnected", "disconnected" }, _status.Values.Select(s => s.Status));
+
+        var errors = new List<string>();
+        device.OnControlChannelErrorReceived += errors.Add;
+        device.SendToServer(new VpnDriverControlChannelMessageContract { SiteId = "Lab", Message = new { id = 8 } });
+        Assert.Equal(["Lab"], errors);
+    }
+
+    [Fact]
+    public void ADeploymentWhoseSitesAllFailReturnsAndARenewedCaIsUsed()
+    {
+        var device = Device();
+        var deployment = new VpnDeployment { Sites = { Site("Lab", "lab-gw") } }.ToJson();
+        Assert.True(Task.Run(() => device.Deploy(deployment, _p12, "not a CA")).Wait(TimeSpan.FromSeconds(20)));
+
+        device.Deploy(deployment, _p12, _ca);
+        WaitFor(() => _status["Lab"].Status == "connected");
+        device.Logout();
     }
 
     [Fact]

@@ -49,6 +49,7 @@ public class ProxyVpnDevice : IVpnDevice
     private string _ip6 = null;
     private bool _proxyRunning = false;
     private bool _keepConnecting = true;
+    private int _sitesConnecting = 0;
     const string _debugName = "VPN Proxy Device";
     const string _dnsPolicyFallbackServer = "169.254.254.169";
 
@@ -301,15 +302,19 @@ public class ProxyVpnDevice : IVpnDevice
             return;
         }
         VpnDeployment vpnDeployment = deploymentJson.ToObject<VpnDeployment>();
-        if (vpnDeployment.Equals(_vpnDeployment))
+        if (vpnDeployment.Equals(_vpnDeployment) && p12 == _p12 && ca == _ca)
         {
             return;
         }
 
         // _redeploying is raised before Redeploy so close callbacks from tearing down old gateways
-        // do not start their own reconnects.
+        // do not start their own reconnects. A restart still running is waited for.
         lock (_redeployLock)
         {
+            while (_redeploying)
+            {
+                Monitor.Wait(_redeployLock);
+            }
             _redeploying = true;
         }
         try
@@ -325,6 +330,7 @@ public class ProxyVpnDevice : IVpnDevice
             lock (_redeployLock)
             {
                 _redeploying = false;
+                Monitor.PulseAll(_redeployLock);
             }
         }
     }
@@ -337,13 +343,14 @@ public class ProxyVpnDevice : IVpnDevice
         string redactedContract = Regex.Replace(contract.ToJson(), "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
 
         bool delivered = false;
-        lock (_vpnDeployment.Sites)
+        lock (_vpnProxySites)
         {
-            // Lookup by SiteId throws KeyNotFoundException if the site has not finished connecting
-            // or was removed by logout.
-            VpnProxySite site = _vpnProxySites[contract.SiteId];
-            Log.Debug("SendToServer / " + site.Name + " : " + redactedContract);
-            delivered =  site.SendTo(contract.Message.ToJson());
+            // A site that has not finished connecting or was removed by logout is not delivered to.
+            if (_vpnProxySites.TryGetValue(contract.SiteId, out VpnProxySite site))
+            {
+                Log.Debug("SendToServer / " + site.Name + " : " + redactedContract);
+                delivered =  site.SendTo(contract.Message.ToJson());
+            }
         }
         if (!delivered)
         {
@@ -359,9 +366,9 @@ public class ProxyVpnDevice : IVpnDevice
     }
 
     /// <summary>
-    /// Only one restart or deploy may run at a time; a second call while _redeploying is set
-    /// returns at once. The work runs on its own thread because the pause and the site reconnects
-    /// block.
+    /// Only one restart or deploy may run at a time; a restart while _redeploying is set returns at
+    /// once, and a deploy waits. The work runs on its own thread because the pause and the site
+    /// reconnects block.
     /// </summary>
     public void Restart()
     {
@@ -391,6 +398,7 @@ public class ProxyVpnDevice : IVpnDevice
                     lock (_redeployLock)
                     {
                         _redeploying = false;
+                        Monitor.PulseAll(_redeployLock);
                     }
                 }
            });
@@ -413,7 +421,7 @@ public class ProxyVpnDevice : IVpnDevice
             _ip4 = null;
             _ip6 = null;
             _keepConnecting = false;
-            lock (deployment?.Sites)
+            lock (_vpnProxySites)
             {
                 Log.Debug("Sites Logout");
                 foreach (VpnSite site in deployment?.Sites ?? new List<VpnSite>())
@@ -433,12 +441,12 @@ public class ProxyVpnDevice : IVpnDevice
                         }
                     }
                 }
+                _vpnProxySites.Clear();
             }
             MarkAllSitesDown();
             lock (_sites)
             {
                 _sites.Statuses.Clear();
-                _vpnProxySites.Clear();
             }
             // A deployment may require its PAC URL to stay active after logout; otherwise the
             // settings captured at construction are restored.
@@ -504,12 +512,20 @@ public class ProxyVpnDevice : IVpnDevice
         string allocatedIp6 = null;
         _keepConnecting = true;
 
-        if (_vpnProxySites.Count > 0)
+        lock (_vpnProxySites)
         {
-            // Clears the native gateways, routes and DNS state from the previous deployment before
-            // sites are registered again.
-            SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-            _vpnProxySites.Clear();
+            if (_vpnProxySites.Count > 0)
+            {
+                // Clears the native gateways, routes and DNS state and closes the sites of the
+                // previous deployment before sites are registered again.
+                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                foreach (VpnProxySite oldSite in _vpnProxySites.Values)
+                {
+                    oldSite.Logout();
+                    oldSite.CloseTunnel(false);
+                }
+                _vpnProxySites.Clear();
+            }
         }
 
         // Create new connection(s)
@@ -538,17 +554,22 @@ public class ProxyVpnDevice : IVpnDevice
         // do not write OS settings halfway through.
         _proxyPacUpdateDisabled = true; // Disable sending pac & proxy settings until full redeploy
         bool waitingForSites = true;
-        // This loop has no timeout: if no site ever connects, for example after certificate errors
-        // only, Redeploy never returns.
+        // The wait ends once a site has registered or no site is still connecting, for example
+        // after certificate errors only or a logout.
         do
         {
             lock (_vpnProxySites)
             {
-                waitingForSites = _vpnProxySites.Count == 0;
+                waitingForSites = _vpnProxySites.Count == 0 && _sitesConnecting > 0;
             }
             Thread.Sleep(500);
         }
         while(waitingForSites);
+
+        if (_vpnDeployment == null)
+        {
+            return;
+        }
 
         bool haveEvsatixDns = false;
         bool addDnsWithoutWebInspection = false;
@@ -718,10 +739,12 @@ public class ProxyVpnDevice : IVpnDevice
             Log.Info("Reconnecting to Site: '" + site.Name + "'");
         }
 
+        Interlocked.Increment(ref _sitesConnecting);
         Thread newThread
            = new Thread(() =>
            {
                this.ConnectSite(site);
+               Interlocked.Decrement(ref _sitesConnecting);
            });
         newThread.IsBackground = true;
         newThread.Start();
@@ -765,6 +788,13 @@ public class ProxyVpnDevice : IVpnDevice
 
                 lock (_vpnProxySites)
                 {
+                    // A logout or a new deployment while this site connected leaves it unregistered.
+                    if (localDeployment != _vpnDeployment)
+                    {
+                        SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, site.ProxySiteId);
+                        site.CloseTunnel(false);
+                        return;
+                    }
                     _vpnProxySites[site.Name] = site;
                 }
                 Log.Info("Registering routes for '" + site.Name + "'");

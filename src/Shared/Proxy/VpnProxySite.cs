@@ -779,8 +779,8 @@ namespace Shared.Proxy
         }
 
         /// <summary>
-        /// Removals are sent first, then additions. Routes already in the static Routes list are
-        /// not added again. The stored list is replaced at the end so the next message is compared
+        /// Removals are sent first, then additions. Routes in the static Routes list are neither
+        /// added again nor removed. The stored list is replaced at the end so the next message is compared
         /// against this one.
         /// </summary>
         private void UpdateDynamicRoutes(List<string> routes, bool excluded)
@@ -789,7 +789,7 @@ namespace Shared.Proxy
 
             foreach (var route in dr)
             {
-                if (!routes.Exists(x => x.Equals(route)))
+                if (!routes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
                 {
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Route '{route}' was removed, removing from SdpProxy"));
                     if (excluded)
@@ -904,8 +904,8 @@ namespace Shared.Proxy
                     // VpnSubTypeJsonRpc
                     fdata[4] = VpnSubTypeJsonRpc;
 
-                    // ZlibCompression
-                    fdata[5] = ZlibCompression;
+                    // compression of the whole message
+                    fdata[5] = data[4];
 
                     var off = 6;
 
