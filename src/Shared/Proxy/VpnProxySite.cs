@@ -780,8 +780,8 @@ namespace Shared.Proxy
 
         /// <summary>
         /// Removals are sent first, then additions. Routes in the static Routes list are neither
-        /// added again nor removed. The stored list is replaced at the end so the next message is compared
-        /// against this one.
+        /// added again nor removed. The stored list is replaced at the end so the next message is
+        /// compared against this one.
         /// </summary>
         private void UpdateDynamicRoutes(List<string> routes, bool excluded)
         {
