@@ -192,7 +192,7 @@ namespace Shared.Client.Logic.Components.Controller {
 
             // A null contract is the "ignore this JWT" signal that the caller checks for. The
             // false flag has no meaning here.
-            return ((VerifiedDnsNamesContract)null, false);
+            return (null, false);
         }
 
         /// <summary>

@@ -28,7 +28,7 @@ using Action = System.Action;
 
 namespace Shared.Client.Logic.Components.Controller;
 
-public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Interfaces.IControllerLoginApi, IDisposable
+public class ControllerLoginApi : IControllerLoginApi, IDisposable
   {
    private readonly IControllerApi _controllerApi;
    private readonly ICertificateProvider _certificateProvider;
@@ -58,8 +58,8 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
 
    private void CleanLoginTokens()
   {
-    this._tokenProvider.ClaimsToken = (string) null;
-    this._tokenProvider.AuthorizationData = (AuthorizationData) null;
+    this._tokenProvider.ClaimsToken = null;
+    this._tokenProvider.AuthorizationData = null;
     this._certificateProvider.CleanLoginTokens();
   }
 
@@ -99,7 +99,7 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
      out string newCertificate,
      out string newCertificateFingerprint)
   {
-    newCertificateFingerprint = (string) null;
+    newCertificateFingerprint = null;
     this.SetNewController(controllerUrl, out newCertificate);
     if (!string.IsNullOrEmpty(newCertificate))
     {
@@ -116,7 +116,7 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
       // newCertificateFingerprint reports which one matched so the caller can persist it.
       if (!ControllerLoginApi.CheckFingerprints(certificateThumbprint, caFingerprint, nextCaFingerprint, out newCertificateFingerprint))
       {
-        newCertificateFingerprint = (string) null;
+        newCertificateFingerprint = null;
         Log.Warn($"CA fingerprint does not match the one from the URL. URL: {caFingerprint}, Controller: {certificateThumbprint}\nFull Certificate: " + newCertificate);
         throw new ErrorMessageException(DisplayMessages.InvalidCertificateError);
       }
@@ -151,7 +151,7 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
    private void SetNewController(ControllerUrl controllerUrl, out string newCertificate)
   {
     this._controllerUrl = controllerUrl;
-    this._identityProvider = (IdentityProvider) null;
+    this._identityProvider = null;
     Log.Debug($"HostInfo '{controllerUrl}'");
     try
     {
@@ -164,7 +164,7 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
       }
       catch (CertificateInvalidException ex)
       {
-        newCertificate = (string) null;
+        newCertificate = null;
         // Only an invalid CA can be recovered, and only if the controller API can switch to the
         // next CA; any other certificate failure is fatal. After a successful migration
         // newCertificate stays null, so the fingerprint check is skipped.
@@ -174,7 +174,7 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
     }
     catch (ApiVersionIncompatibleException ex)
     {
-      newCertificate = (string) null;
+      newCertificate = null;
       Log.Error($"Incompatible API version with controller '{controllerUrl}'. Details: {ex.Message}]");
       throw new ErrorMessageException(DisplayMessages.ApiIncompatibleError);
     }
@@ -393,17 +393,13 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
     }
     catch (HttpNotAcceptableException ex)
     {
-      Action failoverTriggered = this.OnCollectiveFailoverTriggered;
-      if (failoverTriggered != null)
-        failoverTriggered();
+      this.OnCollectiveFailoverTriggered?.Invoke();
       throw new ApiVersionIncompatibleException(ex.Message, ex);
     }
     catch (IOException ex)
     {
       Log.Error($"Connection to controller '{this._controllerUrl}' during login has failed. Reason: {ex.Message}");
-      Action failoverTriggered = this.OnCollectiveFailoverTriggered;
-      if (failoverTriggered != null)
-        failoverTriggered();
+      this.OnCollectiveFailoverTriggered?.Invoke();
       throw new IOErrorMessageException(ex.Message);
     }
     catch (HttpUnauthorizedException)
@@ -421,10 +417,11 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
       OnBoardingRestErrorContract boardingRestErrorContract = Serializer.ToObject<OnBoardingRestErrorContract>(ex.Body);
       if (boardingRestErrorContract.OtpRequired)
       {
-        OnBoardingOtpException boardingOtpException = new OnBoardingOtpException();
-        boardingOtpException.OtpMessage = boardingRestErrorContract.OtpMessage;
-        boardingOtpException.Username = boardingRestErrorContract.Username;
-        throw boardingOtpException;
+        throw new OnBoardingOtpException
+        {
+          OtpMessage = boardingRestErrorContract.OtpMessage,
+          Username = boardingRestErrorContract.Username
+        };
       }
       Log.Warn($"On-boarding failed on the controller '{this._controllerUrl}'. " + boardingRestErrorContract.Message);
       throw new ErrorMessageException(DisplayMessages.OnBoardingFailedError);
@@ -432,9 +429,7 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
     catch (HttpException ex)
     {
       Log.Error($"Request to controller '{this._controllerUrl}' during login has been rejected. Reason: (HTTP {ex.StatusCode}) {ex.Message}");
-      Action failoverTriggered = this.OnCollectiveFailoverTriggered;
-      if (failoverTriggered != null)
-        failoverTriggered();
+      this.OnCollectiveFailoverTriggered?.Invoke();
       throw new ErrorMessageException(DisplayMessages.InternalError);
     }
     catch (CryptographicException ex)
@@ -443,17 +438,13 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
     }
     catch (ArgumentException ex)
     {
-      Action failoverTriggered = this.OnCollectiveFailoverTriggered;
-      if (failoverTriggered != null)
-        failoverTriggered();
+      this.OnCollectiveFailoverTriggered?.Invoke();
       throw new ErrorMessageException(DisplayMessages.PleaseContactYourAdministrator + " (" + ex.Message + ")");
     }
     catch (FormatException ex)
     {
       Log.Error($"JSON parsing error. {ex}");
-      Action failoverTriggered = this.OnCollectiveFailoverTriggered;
-      if (failoverTriggered != null)
-        failoverTriggered();
+      this.OnCollectiveFailoverTriggered?.Invoke();
       throw new ErrorMessageException(DisplayMessages.PleaseContactYourAdministrator);
     }
   }
@@ -490,33 +481,25 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
     catch (IOException ex)
     {
       Log.Error($"Retrieving new entitlement token from '{this._controllerUrl}' during login has failed." + $" Reason: {ex.Message}");
-      Action failoverTriggered = this.OnCollectiveFailoverTriggered;
-      if (failoverTriggered != null)
-        failoverTriggered();
+      this.OnCollectiveFailoverTriggered?.Invoke();
       throw new IOErrorMessageException(ex.Message);
     }
     catch (HttpLicenseException ex)
     {
       Log.Warn($"The user license limit has been reached on the controller '{this._controllerUrl}'.");
-      Action failoverTriggered = this.OnCollectiveFailoverTriggered;
-      if (failoverTriggered != null)
-        failoverTriggered();
+      this.OnCollectiveFailoverTriggered?.Invoke();
       throw new ErrorMessageException(DisplayMessages.LicenseError, ex.StatusCode);
     }
     catch (HttpException ex)
     {
       Log.Error($"Retrieving entitlement token from controller '{this._controllerUrl}' during login has been rejected." + $" Reason: (HTTP {ex.StatusCode}) {ex.Message}");
-      Action failoverTriggered = this.OnCollectiveFailoverTriggered;
-      if (failoverTriggered != null)
-        failoverTriggered();
+      this.OnCollectiveFailoverTriggered?.Invoke();
       throw new ErrorMessageException(ex.Message);
     }
     catch (FormatException ex)
     {
       Log.Error($"JSON parsing error. {ex}");
-      Action failoverTriggered = this.OnCollectiveFailoverTriggered;
-      if (failoverTriggered != null)
-        failoverTriggered();
+      this.OnCollectiveFailoverTriggered?.Invoke();
       throw new ErrorMessageException(DisplayMessages.PleaseContactYourAdministrator);
     }
     catch (InvalidClaimsTokenException ex)
@@ -553,17 +536,13 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
     catch (IOException ex)
     {
       Log.Error($"Retrieving vpn certificate from controller '{this._controllerUrl}' during login has failed." + $" Reason: {ex.Message}");
-      Action failoverTriggered = this.OnCollectiveFailoverTriggered;
-      if (failoverTriggered != null)
-        failoverTriggered();
+      this.OnCollectiveFailoverTriggered?.Invoke();
       throw new IOErrorMessageException(ex.Message);
     }
     catch (HttpException ex)
     {
       Log.Error($"Retrieving vpn certificate from controller '{this._controllerUrl}' during login has been rejected." + $" Reason: (HTTP {ex.StatusCode}) {ex.Message}");
-      Action failoverTriggered = this.OnCollectiveFailoverTriggered;
-      if (failoverTriggered != null)
-        failoverTriggered();
+      this.OnCollectiveFailoverTriggered?.Invoke();
       throw new ErrorMessageException(ex.Message);
     }
   }
@@ -630,8 +609,8 @@ public class ControllerLoginApi : Shared.Client.Logic.Components.Controller.Inte
     this.CleanLoginTokens();
     // Clearing the URL and provider makes IsOperationValid reject further login calls until
     // InitializeController runs again.
-    this._controllerUrl = (ControllerUrl) null;
-    this._identityProvider = (IdentityProvider) null;
+    this._controllerUrl = null;
+    this._identityProvider = null;
     this._controllerApi.CleanUp();
   }
 
