@@ -297,7 +297,7 @@ public class ProxyVpnDevice : IVpnDevice
         }
         // An unchanged JSON string with the same certificates is treated as a no-op before
         // parsing; the parsed Equals check below also catches JSON that differs only in form.
-        if (_vpnDeployment != null && deploymentJson == _jsonDeployment && p12 == _p12 & ca == _ca)
+        if (_vpnDeployment != null && deploymentJson == _jsonDeployment && p12 == _p12 && ca == _ca)
         {
             return;
         }
@@ -798,39 +798,39 @@ public class ProxyVpnDevice : IVpnDevice
                     _vpnProxySites[site.Name] = site;
                 }
                 Log.Info("Registering routes for '" + site.Name + "'");
-                foreach (string route_percent in site.Routes)
+                foreach (string route in site.Routes)
                 {
                     // Limitation with this DLL. All IPv4 routes are registered first, then all the IPv6 routes.
-                    string[] route_percent_ips = route_percent.Split('/');
+                    string[] routeParts = route.Split('/');
                     // Routes whose address family has no allocated site address are skipped; an
                     // entry with ':' counts as IPv6.
-                    if ((route_percent_ips[0].IndexOf(':') == -1 && site.Ip4 != null) ||
-                        (route_percent_ips[0].IndexOf(':') != -1 && site.Ip6 != null))
+                    if ((routeParts[0].IndexOf(':') == -1 && site.Ip4 != null) ||
+                        (routeParts[0].IndexOf(':') != -1 && site.Ip6 != null))
                     {
-                        AddSiteRoute(site.ProxySiteId, route_percent);
-                        Log.Debug("Site '" + site.Name + "' Static route: " + route_percent);
+                        AddSiteRoute(site.ProxySiteId, route);
+                        Log.Debug("Site '" + site.Name + "' Static route: " + route);
                     }
                 }
-                foreach (string route_percent in site.ExcludedRoutes)
+                foreach (string route in site.ExcludedRoutes)
                 {
                     // Limitation with this DLL. All IPv4 routes are registered first, then all the IPv6 routes.
-                    string[] route_percent_ips = route_percent.Split('/');
-                    if ((route_percent_ips[0].IndexOf(':') == -1 && site.Ip4 != null) ||
-                        (route_percent_ips[0].IndexOf(':') != -1 && site.Ip6 != null))
+                    string[] routeParts = route.Split('/');
+                    if ((routeParts[0].IndexOf(':') == -1 && site.Ip4 != null) ||
+                        (routeParts[0].IndexOf(':') != -1 && site.Ip6 != null))
                     {
-                        AddSiteExcludedRoute(site.ProxySiteId, route_percent);
-                        Log.Debug("Site '" + site.Name + "' Excluded route: " + route_percent);
+                        AddSiteExcludedRoute(site.ProxySiteId, route);
+                        Log.Debug("Site '" + site.Name + "' Excluded route: " + route);
                     }
                 }
-                foreach (string route_percent in site.DynamicRoutes)
+                foreach (string route in site.DynamicRoutes)
                 {
                     // Limitation with this DLL. All IPv4 routes are registered first, then all the IPv6 routes.
-                    string[] route_percent_ips = route_percent.Split('/');
-                    if ((route_percent_ips[0].IndexOf(':') == -1 && site.Ip4 != null) ||
-                        (route_percent_ips[0].IndexOf(':') != -1 && site.Ip6 != null))
+                    string[] routeParts = route.Split('/');
+                    if ((routeParts[0].IndexOf(':') == -1 && site.Ip4 != null) ||
+                        (routeParts[0].IndexOf(':') != -1 && site.Ip6 != null))
                     {
-                        AddSiteRoute(site.ProxySiteId, route_percent);
-                        Log.Debug("Site '" + site.Name + "' Dynamic route: " + route_percent);
+                        AddSiteRoute(site.ProxySiteId, route);
+                        Log.Debug("Site '" + site.Name + "' Dynamic route: " + route);
                     }
                 }
                 break;
@@ -858,43 +858,43 @@ public class ProxyVpnDevice : IVpnDevice
     /// The route must be "address/prefix"; a string without '/' throws IndexOutOfRangeException
     /// when index 1 is read.
     /// </summary>
-    public void AddSiteRoute(long siteId, string routeIp4)
+    public void AddSiteRoute(long siteId, string route)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            string[] routePercent = routeIp4.Split('/');
-            Log.Debug($"Adding route {routeIp4} through site {siteId}");
-            SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, routePercent[0], routePercent[1], siteId);
+            string[] routeParts = route.Split('/');
+            Log.Debug($"Adding route {route} through site {siteId}");
+            SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, routeParts[0], routeParts[1], siteId);
         }
     }
 
-    public void AddSiteExcludedRoute(long siteId, string routeIp4)
+    public void AddSiteExcludedRoute(long siteId, string route)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            string[] routePercent = routeIp4.Split('/');
-            Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
-            SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, routePercent[0], routePercent[1], siteId);
+            string[] routeParts = route.Split('/');
+            Log.Debug($"Adding Excluded route {route} through site {siteId}");
+            SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, routeParts[0], routeParts[1], siteId);
         }
     }
 
-    public void RemoveSiteRoute(long siteId, string routeIp4)
+    public void RemoveSiteRoute(long siteId, string route)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            string[] routePercent = routeIp4.Split('/');
-            Log.Debug($"Removing route {routeIp4} from site {siteId}");
-            SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, routePercent[0], routePercent[1], siteId);
+            string[] routeParts = route.Split('/');
+            Log.Debug($"Removing route {route} from site {siteId}");
+            SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, routeParts[0], routeParts[1], siteId);
         }
     }
 
-    public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+    public void RemoveSiteExcludedRoute(long siteId, string route)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            string[] routePercent = routeIp4.Split('/');
-            Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
-            SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, routePercent[0], routePercent[1], siteId);
+            string[] routeParts = route.Split('/');
+            Log.Debug($"Removing Excluded route {route} from site {siteId}");
+            SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, routeParts[0], routeParts[1], siteId);
         }
     }
 
