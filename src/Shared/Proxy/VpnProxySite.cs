@@ -122,8 +122,8 @@ namespace Shared.Proxy
             {
                 DNSLookup.Resolve(host, 10, out IPHostEntry ipEntry);
 
-                var lookup = new Random();
-                ipAddress = ipEntry.AddressList[lookup.Next(0, ipEntry.AddressList.Length)].ToString();
+                var random = new Random();
+                ipAddress = ipEntry.AddressList[random.Next(0, ipEntry.AddressList.Length)].ToString();
             }
             catch (SocketException e)
             {
@@ -177,8 +177,8 @@ namespace Shared.Proxy
             // fallbacks.
             if (totalWeight > 0)
             {
-                var lookup = new Random();
-                var index = lookup.Next(0, totalWeight);
+                var random = new Random();
+                var index = random.Next(0, totalWeight);
                 totalWeight = 0;
 
                 foreach (var gw in Gateways)
@@ -451,9 +451,9 @@ namespace Shared.Proxy
                             // The decompression buffer is sized at 64 times the compressed length.
                             // A negative result from unpack means failure, and the message is
                             // dropped.
-                            var x = new byte[plen * 64];
+                            var unpacked = new byte[plen * 64];
 
-                            plen = SslWrapper.shim_unpack(c, data, dpos, plen, x, x.Length);
+                            plen = SslWrapper.shim_unpack(c, data, dpos, plen, unpacked, unpacked.Length);
 
                             if (plen < 0)
                             {
@@ -461,7 +461,7 @@ namespace Shared.Proxy
                                 break;
                             }
 
-                            data = x;
+                            data = unpacked;
                             dpos = 0;
                         }
                         else
@@ -500,9 +500,9 @@ namespace Shared.Proxy
                         {
                             Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Got compressed routes"));
 
-                            var x = new byte[dlen * 64];
+                            var unpacked = new byte[dlen * 64];
 
-                            dlen = SslWrapper.shim_unpack(c, data, dpos, dlen, x, x.Length);
+                            dlen = SslWrapper.shim_unpack(c, data, dpos, dlen, unpacked, unpacked.Length);
 
                             if (dlen < 0)
                             {
@@ -510,7 +510,7 @@ namespace Shared.Proxy
                                 break;
                             }
 
-                            data = x;
+                            data = unpacked;
                             dpos = 0;
                         }
                         else
@@ -773,9 +773,7 @@ namespace Shared.Proxy
         /// </summary>
         private uint GetUInt32(byte[] x, int pos)
         {
-            var ret = (uint)x[pos] << 24 | (uint)x[pos + 1] << 16 | (uint)x[pos + 2] << 8 | x[pos + 3];
-
-            return ret;
+            return (uint)x[pos] << 24 | (uint)x[pos + 1] << 16 | (uint)x[pos + 2] << 8 | x[pos + 3];
         }
 
         /// <summary>
