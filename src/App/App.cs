@@ -10,12 +10,11 @@ namespace Shared.Client.App;
 /// <summary>
 /// Owns one service listener at a time and ties its shutdown event to stopping the business logic.
 /// </summary>
-public class App(LogicFactory logicConfig, IServiceListenerFactory serviceListenerFactory)
-    : ApplicationContext(logicConfig)
+public class App(LogicFactory logicFactory, IServiceListenerFactory serviceListenerFactory)
+    : ApplicationContext(logicFactory)
 {
     private readonly IServiceListenerFactory _serviceListenerFactory = serviceListenerFactory;
 
-    private const bool _isDebug = false; // Keep this for your IDE to offer contextual recommendations
     public const bool DefaultQuitOnConnectionLost = true;
 
     public static void RegisterAppExceptionHandler()
@@ -33,7 +32,6 @@ public class App(LogicFactory logicConfig, IServiceListenerFactory serviceListen
     /// </summary>
     public static TReturnType EvaluateIfRelease<TReturnType>(Func<TReturnType> func)
     {
-        const bool isDebug = _isDebug; // This is a workaround for Intellij
         return func();
     }
 

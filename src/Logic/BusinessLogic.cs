@@ -18,7 +18,7 @@ public class BusinessLogic : IStateLogic, IDisposable
 
     private readonly bool _waitForReady;
 
-    public static BusinessLogic CreateAsync(
+    public static BusinessLogic Create(
         SetupLogic setupLogic,
         StatusProvider statusProvider,
         SessionCollectionLogic sessionCollectionLogic,
@@ -109,7 +109,7 @@ public class BusinessLogic : IStateLogic, IDisposable
         // takes effect on the next iteration, not mid-step.
         await UpdateToQueuedStateAsync();
 
-        await _internalState!.ProcessAsync(currentTime);
+        await _internalState.ProcessAsync(currentTime);
     }
     
     public async Task ProcessSetupAsync(Time currentTime)
@@ -182,7 +182,7 @@ public class BusinessLogic : IStateLogic, IDisposable
     {
         // A rejected transition leaves the current state unchanged; the caller still clears the
         // queue, so the request is dropped.
-        if (!await _internalState!.DoTransitionAsync(newState))
+        if (!await _internalState.DoTransitionAsync(newState))
         {
             return;
         }

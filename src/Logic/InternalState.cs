@@ -25,8 +25,8 @@ public abstract class InternalState<T> : IInternalState
             return false;
         }
 
-        Logic!.DiscardState(this);
-        await Logic!.PrepareStateAsync(newState);
+        Logic.DiscardState(this);
+        await Logic.PrepareStateAsync(newState);
         return true;
     }
 

@@ -72,7 +72,7 @@ public class SessionTests
     public async Task BusinessLogicMovesIdleSetupProfileOnlyAlongItsTransitions()
     {
         var (statusProvider, settings, collection, sessions) = NewApp();
-        var logic = BusinessLogic.CreateAsync(statusProvider.SetupLogic, statusProvider, collection, 0, waitForReady: false);
+        var logic = BusinessLogic.Create(statusProvider.SetupLogic, statusProvider, collection, 0, waitForReady: false);
         var states = new List<StateContract>();
         statusProvider.OnStateChanged += states.Add;
 

@@ -50,7 +50,7 @@ public class LogicFactory
     public ActionCenter ActionCenter { get; } = new();
 
     public BusinessLogic CreateBusinessLogic(bool waitForReady) =>
-        BusinessLogic.CreateAsync(_statusProvider.SetupLogic, _statusProvider, new SessionCollectionLogic(_statusProvider, CreateSessionAsync),
+        BusinessLogic.Create(_statusProvider.SetupLogic, _statusProvider, new SessionCollectionLogic(_statusProvider, CreateSessionAsync),
             _processLoopWait, waitForReady);
 
     private async Task<ISessionLogic> CreateSessionAsync(Profile profile)

@@ -52,7 +52,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
         // Sets the baseline that later polls compare against; if this call fails it is an empty
         // set.
         _adapterIps = GetValidAdapterIps();
-        Log.Info("Initial network: " + string.Join(", ", _adapterIps!));
+        Log.Info("Initial network: " + string.Join(", ", _adapterIps));
         
         // An address change resets the poll timer so the next Process checks soon instead of
         // waiting out the 30-second interval.
