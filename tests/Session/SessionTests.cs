@@ -142,7 +142,7 @@ public class SessionTests
         Assert.True(statusProvider.IsProfileGroup);
         Assert.False(statusProvider.IsSessionFallback());
         sessions[0].UnavailableAt = DateTimeOffset.UtcNow;
-        Assert.Equal(DateTimeOffset.MinValue, statusProvider.GetFirstUnavailableAtAtInGroup());
+        Assert.Equal(DateTimeOffset.MinValue, statusProvider.GetFirstUnavailableAtInGroup());
         await setupLogic.RefreshSelectedProfileAsync();
         await collection.ProcessAsync(new Time(1));
         Assert.Equal("West", statusProvider.CurrentSession!.Profile.Name);
@@ -151,12 +151,12 @@ public class SessionTests
         Assert.Equal(ProfileSwitching.Failover, statusProvider.AppSettings.LastProfileSwitch!.SwitchingStatus);
 
         sessions[1].UnavailableAt = DateTimeOffset.UtcNow.AddSeconds(1);
-        Assert.Equal(sessions[0].UnavailableAt, statusProvider.GetFirstUnavailableAtAtInGroup());
+        Assert.Equal(sessions[0].UnavailableAt, statusProvider.GetFirstUnavailableAtInGroup());
         await setupLogic.RefreshSelectedProfileAsync();
         Assert.Equal("East", setupLogic.SelectedProfile!.Name);
 
         setupLogic.ResetAllUnavailableAtForCurrentProfileGroup();
-        Assert.Equal(DateTimeOffset.MinValue, statusProvider.GetFirstUnavailableAtAtInGroup());
+        Assert.Equal(DateTimeOffset.MinValue, statusProvider.GetFirstUnavailableAtInGroup());
     }
 
     [Fact]

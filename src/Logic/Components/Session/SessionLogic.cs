@@ -636,7 +636,7 @@ namespace Shared.Client.Logic.Components.Session
 
             // Failover is skipped when the first server in the group went down less than one
             // minute ago, which stops the servers from bouncing between each other in a loop.
-            var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtAtInGroup();
+            var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtInGroup();
             var minutesFromFirstUnavailable = (DateTimeOffset.Now - firstUnavailableAt).TotalMinutes;
             var waitTime = 1; // If we fail multiple time within this minute, don't retry connecting. Let the user handle this.
             if (minutesFromFirstUnavailable < waitTime)

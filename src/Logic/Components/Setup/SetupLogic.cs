@@ -205,7 +205,7 @@ public class SetupLogic
     /// The earliest time a member of the selected group was found unavailable; MinValue while
     /// any member is still available.
     /// </summary>
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
         RecordSessionUnavailableAt();
         return Setup.Members(Setup.SelectedProfileName).Select(p => p.UnavailableAt).DefaultIfEmpty(DateTimeOffset.MinValue).Min();

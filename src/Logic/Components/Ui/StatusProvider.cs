@@ -171,7 +171,7 @@ public class StatusProvider
 
     public bool IsSessionFallback() => CurrentSession is { } session && SetupLogic.IsFallbackMember(session.Profile);
 
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup() => SetupLogic.GetFirstUnavailableAtAtInGroup();
+    public DateTimeOffset GetFirstUnavailableAtInGroup() => SetupLogic.GetFirstUnavailableAtInGroup();
 
     /// <summary>
     /// Stores a configuration a controller pushed, unless it is the one in force; applies it at

@@ -743,8 +743,7 @@ public class EmpowerRpcService(
     public string saveLogs(string? _ = null)
     {
         Log.Debug("saveLogs");
-        var fileName = StatusProvider.SaveLogs();
-        return fileName;
+        return StatusProvider.SaveLogs();
     }
 
     public object getEntitlements(string? _ = null)

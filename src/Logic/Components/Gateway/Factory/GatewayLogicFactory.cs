@@ -69,8 +69,7 @@ public class GatewayLogicFactory : IGatewayLogicFactory
         RetryTimerIncreasing retryTimer = new RetryTimerIncreasing(1.0, 30.0, RetryTimer.Behavior.Inactive);
         RetryTimerIncreasing errorReportTimer = new RetryTimerIncreasing(3.0, 10.0, RetryTimer.Behavior.Inactive);
 
-        var callerLog = debugName.CreateCallerLog("Connected to '" + gatewayName + "'");
-        Log.Info(callerLog);
+        Log.Info(debugName.CreateCallerLog("Connected to '" + gatewayName + "'"));
 
         return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory,
                                 _tokenProvider, _deviceTokenConsumer,
@@ -85,7 +84,6 @@ public class GatewayLogicFactory : IGatewayLogicFactory
     {
         var siteEntitlement = _tokenProvider.AuthorizationData?
                                   .Tokens.Find(token => token.SiteInfo.Name == siteId);
-        var gateways = siteEntitlement?.SiteInfo.Gateways.Count;
-        return gateways.GetValueOrDefault();
+        return siteEntitlement?.SiteInfo.Gateways.Count ?? 0;
     }
 }
