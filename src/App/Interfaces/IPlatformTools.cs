@@ -1,53 +1,19 @@
-using System.Runtime.InteropServices;
-
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
-/// No-op tools: always running, and pausing has no effect.
-/// The user is idle since the newest access to a /dev/pts/* or /dev/tty* device they own, as `w` shows.
+/// What the logic asks of the platform it runs on.
 /// </summary>
-public class NullPlatformTools : IPlatformTools
+public interface IPlatformTools
 {
-    public int UserSecondsIdle
-    {
-        get
-        {
-            var status = new byte[256];
-            var newest = Directory.GetFiles("/dev/pts").Concat(Directory.GetFiles("/dev", "tty*")).Max(path =>
-                statx(-100, path, 0, 0x7ff, status) == 0 && BitConverter.ToUInt32(status, 20) == geteuid() ? BitConverter.ToInt64(status, 64) : 0);
-            return newest == 0 ? 0 : (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - newest);
-        }
-    }
+    /// <summary>
+    /// False while the platform wants the session paused (its sub-logic is then skipped).
+    /// </summary>
+    bool ShouldIBeRunning { get; }
 
-    public bool ShouldIBeRunning => true;
+    bool Pause { set; }
 
-    public bool Pause
-    {
-        set { }
-    }
+    void ClearCookies();
 
-    public virtual void ClearCookies()
-    {
-    }
-
-    [DllImport("libc")]
-    private static extern uint geteuid();
-
-    /// <summary>The kernel's statx layout: the owner at byte 20, the access time's seconds at 64.</summary>
-    [DllImport("libc")]
-    private static extern int statx(int directory, string path, int flags, uint mask, byte[] status);
-}
-
-/// <summary>
-/// Running state is simply the inverse of Pause.
-/// </summary>
-public class AlwaysOnHeadlessPlatformTools : IPlatformTools
-{
-    public bool ShouldIBeRunning => !Pause;
-
-    public void ClearCookies()
-    {
-    }
-
-    public bool Pause { get; set; } = false;
+    /// <summary>Seconds since the user's last input; 0 without a user.</summary>
+    int UserSecondsIdle => 0;
 }
