@@ -555,7 +555,7 @@ namespace Shared.Proxy
                                 // added. Duplicates within the message are dropped.
                                 if (Ip4 != null && suff > 0 && IsIP4Routeable(addr))
                                 {
-                                    newroute = new IPAddress(addr)?.ToString() + "/" + suff.ToString();
+                                    newroute = new IPAddress(addr).ToString() + "/" + suff.ToString();
                                 }
 
                                 dpos += 4;
@@ -573,7 +573,7 @@ namespace Shared.Proxy
 
                                 if (Ip6 != null && suff > 0 && IsIP6Routeable(addr))
                                 {
-                                    newroute = new IPAddress(addr)?.ToString() + "/" + suff.ToString();
+                                    newroute = new IPAddress(addr).ToString() + "/" + suff.ToString();
                                 }
 
                                 dpos += 16;
