@@ -22,7 +22,7 @@ using Shared.Client.Logic.Components.UserAction;
 
 namespace Shared.Client.Logic.Components.Controller
 {
-    public partial class ControllerLogic
+    public class ControllerLogic
     {
         public event LogoutDelegate OnLogout;
         public event RefreshSelectedProfileDelegate OnRefreshSelectedProfile;
