@@ -188,6 +188,19 @@ public sealed class SessionLogicTests : IDisposable
         Assert.Equal(ConnectionStatus.Connecting, Session.ConnectionStatus);
         await RunUntilAsync(() => Connected);
         Assert.False(Session.SessionDetailsHandler.Suspended);
+
+        await Session.SuspendAsync();
+        await RunUntilAsync(() => Session.ConnectionStatus == ConnectionStatus.Disconnected);
+        // A pass that falls between Resume's Connecting and its clearing of the suspension.
+        _statusProvider.OnStateChanged += state =>
+        {
+            if (state is { ConnectionStatus: ConnectionStatus.Connecting, Suspended: true })
+            {
+                ((Task)Pass.Invoke(_logic, [new Time(_clock)])!).GetAwaiter().GetResult();
+            }
+        };
+        Session.Resume();
+        await RunUntilAsync(() => Connected);
     }
 
     [Fact]

@@ -52,7 +52,8 @@ public class LoggingInState(SessionLogic logic) : SessionLogicState(logic, Conne
 
 /// <summary>
 /// Signed in: Connecting until the sites are online or connectingTimeout seconds have passed,
-/// Disconnected while suspended. It is left only by signing out.
+/// Disconnected while suspended and Connecting again once resumed, even when a pass that still saw
+/// the suspension ends after Resume set Connecting. It is left only by signing out.
 /// </summary>
 public class LoggedInState(SessionLogic logic, int connectingTimeout) : SessionLogicState(logic, ConnectionStatus.Connecting)
 {
@@ -67,6 +68,11 @@ public class LoggedInState(SessionLogic logic, int connectingTimeout) : SessionL
         {
             ConnectionStatus = ConnectionStatus.Disconnected;
             return;
+        }
+
+        if (ConnectionStatus == ConnectionStatus.Disconnected)
+        {
+            ConnectionStatus = ConnectionStatus.Connecting;
         }
 
         if (ConnectionStatus != ConnectionStatus.Connecting)
